@@ -1,0 +1,5 @@
+namespace Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
+
+public partial class AccountAllocationByIndexForm : AccountAllocationByIbanForm
+{
+}

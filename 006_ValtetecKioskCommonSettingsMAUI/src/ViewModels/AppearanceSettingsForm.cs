@@ -1,0 +1,71 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Valtetec.Kiosk.Application.Settings;
+using Valtetec.Kiosk.Common.Contracts.Enums;
+using Valtetec.Kiosk.Common.MAUI.Navigation;
+using Valtetec.Kiosk.Common.MAUI.ViewModels;
+using Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
+using System.ComponentModel.DataAnnotations;
+
+namespace Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
+
+/// <summary>
+/// ویومدل فرم ظاهر
+/// </summary>
+public partial class AppearanceSettingsForm : BaseFormViewModel<AppearanceSettingsPage>
+{
+    private readonly INavigationService act;
+    /// <summary>
+    /// نام غرفه
+    /// </summary>
+    [ObservableProperty]
+    [NotifyDataErrorInfo]
+    [Required(ErrorMessage = "kiosk-name-required")]
+    public partial string KioskName { get; set; } = string.Empty;
+
+    /// <summary>
+    /// صفحه شروع
+    /// </summary>
+    [ObservableProperty]
+    public partial StartPageMode StartPageMode { get; set; } = StartPageMode.purchase_id;
+
+    /// <summary>
+    /// مودتقریر رسید
+    /// </summary>
+    [ObservableProperty]
+    public partial PrintReceiptMode PrintReceiptMode { get; set; } = PrintReceiptMode.PromptWithPrintOption;
+    /// <summary>
+    /// سازنده
+    /// </summary>
+    public AppearanceSettingsForm(INavigationService navigation)
+    {
+        act = navigation;
+    }
+
+
+    protected override async Task OnLoadedAsync()
+    {
+        // Loaded values overwrite the defaults set on the properties.
+        var response = await Mediator.Send(new GetManagerSettingsQuery.GetManagerSettingsQuery());
+        KioskName = response.KioskName;
+        // The stored setting is a bool: true maps to purchase_id, false to apportion.
+        StartPageMode = response.StartPage ? StartPageMode.purchase_id : StartPageMode.apportion;
+        PrintReceiptMode = response.PrintReceiptMode;
+    }
+
+    /// <summary>
+    /// فراخوانی دستور صفحه
+    /// </summary>
+    [RelayCommand]
+
+    private async Task SubmitAsync()
+    {
+        // Live validation begins here, so errors appear only after the first submit attempt.
+        StartLiveValidation();
+        // While invalid, nothing is saved and the page stays open.
+        if (!IsValid) return;
+        await Mediator.Send(new SetAppearanceSettingsCommand.SetAppearanceSettingsCommand(KioskName, StartPageMode == StartPageMode.purchase_id,PrintReceiptMode));
+        // Goes back only after the save has completed.
+        await act.BackAsync();
+    }
+}

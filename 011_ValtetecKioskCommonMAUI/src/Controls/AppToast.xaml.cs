@@ -1,0 +1,26 @@
+namespace Valtetec.Kiosk.Common.MAUI.Controls;
+
+#pragma warning disable S101
+public partial class AppToast
+#pragma warning restore S101
+{
+    public AppToast()
+    {
+        InitializeComponent();
+
+        OnBindingContextChanged();
+
+        _resetTimer = new System.Timers.Timer();
+        // One-shot timer: each elapse closes the toast once and does not repeat.
+        _resetTimer.AutoReset = false;
+        _resetTimer.Elapsed += Timer_Elapsed;
+
+        SetBinding(IsOpenedProperty, new Binding(IsOpenedPropertyName) { Mode = BindingMode.TwoWay });
+    }
+
+    /// <summary>
+    /// Raised on a timer thread, not the UI thread.
+    /// </summary>
+    private void Timer_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)
+        => IsOpened = false;
+}

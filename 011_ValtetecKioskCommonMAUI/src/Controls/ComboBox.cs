@@ -1,0 +1,21 @@
+using Syncfusion.Maui.Inputs;
+
+namespace Valtetec.Kiosk.Common.MAUI.Controls
+{
+    public class ComboBox : SfComboBox
+    {
+        public sealed record ComboItem<TId>(TId ID, string Name)
+        {
+            public override string ToString()
+            {
+                // A null Name shows "-" instead of an empty entry.
+                return this.Name ?? "-";
+            }
+        }
+
+        public ComboBox()
+        {
+        }
+    }
+
+}

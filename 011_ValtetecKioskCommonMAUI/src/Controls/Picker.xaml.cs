@@ -1,0 +1,13 @@
+using Valtetec.Kiosk.Common.MAUI.Resources.Styles;
+
+namespace Valtetec.Kiosk.Common.MAUI.Controls;
+
+public partial class Picker : Microsoft.Maui.Controls.Picker
+{
+	public Picker()
+	{
+		// Set before InitializeComponent so keyed styles resolve while the markup loads.
+		this.ResourceDictionary = new Styles();
+		InitializeComponent();
+	}
+}
