@@ -9,4 +9,5 @@ public enum BusinessType : byte
     Donation,
     Ticketing,
     Charity,
+    Hospitality,
 }

@@ -2,6 +2,7 @@ namespace Valtetec.Kiosk.Common.Contracts.Enums;
 
 public enum ManagementSoftwareType
 {
+    None,
     /// <summary>
     /// Internal development in ASP.NET Core
     /// </summary>

@@ -10,4 +10,5 @@ public enum PrintReceiptMode
     /// Shows brief information such as payment store (not in use) and total price / custom text
     /// </summary>
     BriefPrint,
+    PromptWithPrintOption,
 }

@@ -1,5 +1,3 @@
-using Valtetec.Kiosk.Common.Commons.Enums.TotalSolution;
-
 namespace Valtetec.Kiosk.Common.Contracts.TotalSolution;
 
 /// <summary>

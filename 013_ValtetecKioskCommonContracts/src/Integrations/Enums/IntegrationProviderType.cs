@@ -10,4 +10,5 @@ public enum IntegrationProviderType
     Ralvivel,
     ImenAfzar,
     Alrolia,
+    Garbevio,
 }

@@ -11,4 +11,5 @@ public enum PrinterProviderType
     Delta=3,
     MJ8330 = 4,
     SmartPOS = 5,
+    Mock = 6,
 }
