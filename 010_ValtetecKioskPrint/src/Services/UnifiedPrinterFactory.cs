@@ -131,10 +131,10 @@ public sealed class UnifiedPrinterFactory : IPrinterStrategyFactory
         // UnsupportedConnectionType.
         return config.ConnectionType switch
         {
-            PrinterConnectionType.USB =>
+            PrinterConnectionType.Usb =>
                 CreateUsbConnection(config),
 
-            PrinterConnectionType.TCPIP =>
+            PrinterConnectionType.TcpIp =>
                 CreateTcpConnection(config),
 
             _ =>
@@ -154,12 +154,12 @@ public sealed class UnifiedPrinterFactory : IPrinterStrategyFactory
             config.IPAddress,
             config.Port);
 
-        // The null-forgiving operators depend on ValidateForCreate having required an address and
-        // port for TCP/IP; without that check, Port!.Value throws InvalidOperationException here.
+        // The null-forgiving operator depends on ValidateForCreate having required an address and
+        // port for TCP/IP.
         return ActivatorUtilities.CreateInstance<Connections.TCPIP.TcpPrinterConnection>(
             _serviceProvider,
             config.IPAddress!,
-            config.Port!.Value);
+            config.Port);
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ namespace Valtetec.Kiosk.Print.Validation
 
             switch (config.ConnectionType)
             {
-                case PrinterConnectionType.USB:
+                case PrinterConnectionType.Usb:
                     ValidateUsb(config);
                     break;
 

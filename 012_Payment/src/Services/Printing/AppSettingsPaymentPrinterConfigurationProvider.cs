@@ -23,10 +23,10 @@ public sealed class AppSettingsPaymentPrinterConfigurationProvider : IPaymentPri
         {
             ProviderType = ReadProviderType(
                 section["ProviderType"],
-                PrinterProviderType.MJ),
+                PrinterProviderType.MJ8330),
             ConnectionType = ReadEnum(
                 section["ConnectionType"],
-                PrinterConnectionType.USB),
+                PrinterConnectionType.Usb),
             PrinterName = section["PrinterName"] ?? "POS-80-Series",
             PaperWidth = ReadInt(
                 section["PaperWidth"],
@@ -63,7 +63,7 @@ public sealed class AppSettingsPaymentPrinterConfigurationProvider : IPaymentPri
         // "MJ" is matched explicitly before the general parse.
         if (string.Equals(value, "MJ", StringComparison.OrdinalIgnoreCase))
         {
-            return PrinterProviderType.MJ;
+            return PrinterProviderType.MJ8330;
         }
 
         // A blank provider value falls back to the default, but a value that cannot be parsed
