@@ -196,6 +196,21 @@ public static class BidiReshape
             i = end - 1;
         }
 
+        var lastStrong = baseKind;
+        for (var i = 0; i < count; i++)
+        {
+            // Western and Persian digits after Latin text (or at the start of a left-to-right line)
+            // belong to it; Arabic-Indic digits stay numbers.
+            if (kinds[i] is Kind.Left or Kind.Right)
+            {
+                lastStrong = kinds[i];
+            }
+            else if (kinds[i] == Kind.Number && lastStrong == Kind.Left && chars[i] is not (>= '\u0660' and <= '\u0669'))
+            {
+                kinds[i] = Kind.Left;
+            }
+        }
+
         for (var i = 0; i < count; i++)
         {
             if (kinds[i] is not (Kind.Neutral or Kind.Separator))
