@@ -1,5 +1,4 @@
 using Valtetec.Kiosk.Application.Contracts;
-using Valtetec.Kiosk.Application.Exceptions;
 using Valtetec.Kiosk.Common.Contracts.Enums;
 
 namespace Valtetec.Kiosk.Application.Services
@@ -29,7 +28,7 @@ namespace Valtetec.Kiosk.Application.Services
             // default arm and throws like an unknown type.
             return (options.Settings.KioskSettings?.ManagementSoftwareType) switch
             {
-                ManagementSoftwareType.TotalSolution => totalSolution,
+                ManagementSoftwareType.Ts => totalSolution,
                 ManagementSoftwareType.Manager => manager,
                 _ => throw new NotImplementedException()
             };

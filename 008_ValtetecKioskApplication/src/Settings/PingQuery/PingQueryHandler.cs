@@ -13,14 +13,15 @@ public record PingQueryHandler(IOptionService Options, IApplicationServiceRouter
             // the stored ones.
             Options.Settings.UpdateKioskSetting(request.KioskSettings);
 
-            bool result = await ServiceRouter.Current.PingAsync();
-            await Options.ReloadAsync(cancellationToken);
-
-            return result;
+            return await ServiceRouter.Current.PingAsync();
         }
         catch
         {
             return false;
+        }
+        finally
+        {
+            await Options.ReloadAsync(cancellationToken);
         }
     }
 }

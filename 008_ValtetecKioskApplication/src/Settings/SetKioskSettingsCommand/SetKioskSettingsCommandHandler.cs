@@ -33,6 +33,8 @@ internal record SetKioskSettingsCommandHandler(IOptionService options, IApplicat
         var token = await router.Current.RegisterKiosk(request.UserName, request.Password);
         setting.Values.KioskSettings.Token = token;
         await context.SaveChangesAsync(cancellationToken);
+        // Reload again so the options see the saved token.
+        await options.ReloadAsync();
     }
 
 

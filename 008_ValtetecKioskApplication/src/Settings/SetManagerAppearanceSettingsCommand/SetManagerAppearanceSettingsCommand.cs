@@ -30,14 +30,14 @@ namespace Valtetec.Kiosk.Application.Settings.SetManagerAppearanceSettingsComman
         {
             if (!string.IsNullOrEmpty(dto?.PreviousFileName))
             {
-                if (dto.StreamDto == null || dto.StreamDto.FileName != dto.PreviousFileName)
+                if (dto.StreamDto == null || dto.StreamDto.FileName != Path.GetFileName(dto.PreviousFileName))
                 {
                     await storage.DeleteAsync(dto.PreviousFileName);
                 }
             }
             if (dto?.StreamDto != null)
             {
-                if (dto?.StreamDto?.FileName != dto?.PreviousFileName)
+                if (dto?.StreamDto?.FileName != Path.GetFileName(dto?.PreviousFileName))
                 {
                     // The name returned by storage is kept, not the uploaded name, so later
                     // comparisons use whatever storage chose.
