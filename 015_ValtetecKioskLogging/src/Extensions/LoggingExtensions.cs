@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
+using Serilog.Events;
 using Serilog.Formatting.Compact;
 using Valtetec.Kiosk.Common.Logging.Interfaces;
 using Valtetec.Kiosk.Logging.Services;
@@ -28,6 +29,8 @@ public static class LoggingExtensions
         var folder = Path.Combine(basePath, LogsFolder);
         var logger = new LoggerConfiguration()
             .MinimumLevel.Verbose()
+            // Framework chatter (EF Core's every query) stays out unless it is a warning or worse.
+            .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
             .Enrich.FromLogContext()
             .WriteTo.Map(LoggerService.StreamProperty, LoggerService.GeneralStream, (stream, to) => to.File(
                 new CompactJsonFormatter(), Path.Combine(folder, stream + "-.clef"),
