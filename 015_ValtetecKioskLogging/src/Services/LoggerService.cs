@@ -24,7 +24,7 @@ internal sealed class LoggerService(ILogger logger) : ILoggerService
             entry.ProviderName, entry.OperationType, entry.TransactionState, entry.Amount);
 
     public void LogDebug(string message, object? data = null)
-        => logger.ForContext("Data", data, destructureObjects: true).Debug("{Message:l}", message);
+        => (data == null ? logger : logger.ForContext("Data", data, destructureObjects: true)).Debug("{Message:l}", message);
 
     public void LogError(Exception ex, string message) => logger.Error(ex, "{Message:l}", message);
 
