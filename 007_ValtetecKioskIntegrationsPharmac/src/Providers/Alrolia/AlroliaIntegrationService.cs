@@ -1,4 +1,5 @@
 using IxriVia;
+using IxriVia.Dtos;
 using IxriVia.Services;
 using Microsoft.Extensions.Logging;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Interfaces;
