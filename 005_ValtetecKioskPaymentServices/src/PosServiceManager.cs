@@ -159,7 +159,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
                         : PaymentTransactionState.ConnectionFailed,
                     FailureCategory = result
                         ? PaymentFailureCategory.None
-                        : PaymentFailureCategory.ProviderConnectionFailed,
+                        : PaymentFailureCategory.Connection,
                     ProviderName = GetProviderName(),
                     IsSuccessful = result,
                     IsFinal = true,
@@ -187,7 +187,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
                 PaymentOperationOutcome.Failed(
                     operationType: PaymentOperationType.Connect,
                     state: PaymentTransactionState.ConnectionFailed,
-                    failureCategory: PaymentFailureCategory.ProviderConnectionFailed,
+                    failureCategory: PaymentFailureCategory.Connection,
                     providerName: GetProviderName(),
                     providerResponseCode: null,
                     providerMessage: null,
@@ -310,7 +310,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
                     PaymentOperationOutcome.Failed(
                         operationType: PaymentOperationType.Sale,
                         state: PaymentTransactionState.Failed,
-                        failureCategory: PaymentFailureCategory.ValidationFailed,
+                        failureCategory: PaymentFailureCategory.Validation,
                         providerName: GetProviderName(),
                         providerResponseCode: validationResponse.ResponseCode.ToString(CultureInfo.InvariantCulture),
                         providerMessage: validationText,
@@ -341,7 +341,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
             // during the sale carry these transaction fields.
             using var paymentScope = BeginPaymentScope(
                 operationType: PaymentOperationType.Sale,
-                transactionState: PaymentTransactionState.Initializing,
+                transactionState: PaymentTransactionState.Started,
                 failureCategory: PaymentFailureCategory.None,
                 amount: validation.TotalAmount,
                 localTransactionId: request.LocalTransactionId);
@@ -482,7 +482,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
 
             using var paymentScope = BeginPaymentScope(
                 operationType: PaymentOperationType.Inquiry,
-                transactionState: PaymentTransactionState.VerifyingWithBank,
+                transactionState: PaymentTransactionState.Inquiring,
                 failureCategory: PaymentFailureCategory.None,
                 rrn: request.RefNumberOrRRN,
                 traceNumber: request.TraceNumber);
@@ -502,7 +502,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
             var outcome = CreateResponseOutcome(
                 operationType: PaymentOperationType.Inquiry,
                 response: posResponse,
-                successState: PaymentTransactionState.Verified,
+                successState: PaymentTransactionState.InquirySucceeded,
                 failureState: PaymentTransactionState.InquiryRequired,
                 defaultFailureCategory: PaymentFailureCategory.InquiryRequired,
                 elapsed: stopwatch.Elapsed);
@@ -587,7 +587,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
         // operation type, the success and failure states and the failure category used below.
         var operationType = isSuccess
             ? PaymentOperationType.Finalize
-            : PaymentOperationType.Reversal;
+            : PaymentOperationType.Reverse;
 
         // Different success state per direction: Finalized for finalize, Reversed for reversal.
         var successState = isSuccess
@@ -930,7 +930,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
 
             LogPaymentOutcome(
                 PaymentOperationOutcome.Failed(
-                    operationType: PaymentOperationType.Reset,
+                    operationType: PaymentOperationType.ResetProviderState,
                     state: PaymentTransactionState.Failed,
                     failureCategory: PaymentFailureCategory.ProviderNotConfigured,
                     providerName: GetProviderName(),
@@ -963,7 +963,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
 
             LogPaymentOutcome(
                 PaymentOperationOutcome.Failed(
-                    operationType: PaymentOperationType.Reset,
+                    operationType: PaymentOperationType.ResetProviderState,
                     state: PaymentTransactionState.Failed,
                     failureCategory: PaymentFailureCategory.OperationCanceled,
                     providerName: GetProviderName(),
@@ -1012,7 +1012,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
             LogPaymentOutcome(
                 new PaymentOperationOutcome
                 {
-                    OperationType = PaymentOperationType.Reset,
+                    OperationType = PaymentOperationType.ResetProviderState,
                     State = reset
                         ? PaymentTransactionState.Idle
                         : PaymentTransactionState.Reconciling,
@@ -1055,7 +1055,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
 
             LogPaymentOutcome(
                 PaymentOperationOutcome.Uncertain(
-                    operationType: PaymentOperationType.Reset,
+                    operationType: PaymentOperationType.ResetProviderState,
                     failureCategory: PaymentFailureCategory.Unknown,
                     providerName: GetProviderName(),
                     developerMessage: ex.Message) with
@@ -1110,7 +1110,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
                         : PaymentTransactionState.ConnectionFailed,
                     FailureCategory = result
                         ? PaymentFailureCategory.None
-                        : PaymentFailureCategory.ProviderConnectionFailed,
+                        : PaymentFailureCategory.Connection,
                     ProviderName = GetProviderName(),
                     IsSuccessful = result,
                     IsFinal = true,
@@ -1131,7 +1131,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
                 PaymentOperationOutcome.Failed(
                     operationType: PaymentOperationType.Ping,
                     state: PaymentTransactionState.ConnectionFailed,
-                    failureCategory: PaymentFailureCategory.ProviderConnectionFailed,
+                    failureCategory: PaymentFailureCategory.Connection,
                     providerName: GetProviderName(),
                     providerResponseCode: null,
                     providerMessage: null,
@@ -1391,7 +1391,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
         {
             OperationType = operationType,
             State = failureCategory is PaymentFailureCategory.Timeout
-                ? PaymentTransactionState.Timeout
+                ? PaymentTransactionState.TimedOut
                 : failureState,
             FailureCategory = failureCategory,
             ProviderName = GetProviderName(),

@@ -54,30 +54,30 @@ public sealed record PcPosConnectionSettings
         // otherwise parsed here, so a malformed address fails only when the connection is
         // attempted.
         if (string.IsNullOrWhiteSpace(Host))
-            throw new PcPosTransportException(PcPosTransportFailure.InvalidConfiguration, "PcPos host/IP address is required.");
+            throw new PcPosTransportException(PcPosTransportFailure.InvalidSettings, "PcPos host/IP address is required.");
 
         // Port 0 is rejected because a client cannot connect to it, and 65535 is the largest TCP
         // port number.
         if (Port <= 0 || Port > 65535)
-            throw new PcPosTransportException(PcPosTransportFailure.InvalidConfiguration, "PcPos port must be between 1 and 65535.");
+            throw new PcPosTransportException(PcPosTransportFailure.InvalidSettings, "PcPos port must be between 1 and 65535.");
 
         // A zero or negative timeout would either fail immediately or be read as no limit by some
         // socket APIs, so only positive durations are accepted.
         if (ConnectTimeout <= TimeSpan.Zero)
-            throw new PcPosTransportException(PcPosTransportFailure.InvalidConfiguration, "PcPos connect timeout must be greater than zero.");
+            throw new PcPosTransportException(PcPosTransportFailure.InvalidSettings, "PcPos connect timeout must be greater than zero.");
 
         if (ReadTimeout <= TimeSpan.Zero)
-            throw new PcPosTransportException(PcPosTransportFailure.InvalidConfiguration, "PcPos read timeout must be greater than zero.");
+            throw new PcPosTransportException(PcPosTransportFailure.InvalidSettings, "PcPos read timeout must be greater than zero.");
 
         if (WriteTimeout <= TimeSpan.Zero)
-            throw new PcPosTransportException(PcPosTransportFailure.InvalidConfiguration, "PcPos write timeout must be greater than zero.");
+            throw new PcPosTransportException(PcPosTransportFailure.InvalidSettings, "PcPos write timeout must be greater than zero.");
 
         // Sizes are checked only for being positive; there is no upper bound and no requirement
         // that the buffer be at least as large as MaxResponseBytes.
         if (ReceiveBufferSize <= 0)
-            throw new PcPosTransportException(PcPosTransportFailure.InvalidConfiguration, "PcPos receive buffer size must be greater than zero.");
+            throw new PcPosTransportException(PcPosTransportFailure.InvalidSettings, "PcPos receive buffer size must be greater than zero.");
 
         if (MaxResponseBytes <= 0)
-            throw new PcPosTransportException(PcPosTransportFailure.InvalidConfiguration, "PcPos max response bytes must be greater than zero.");
+            throw new PcPosTransportException(PcPosTransportFailure.InvalidSettings, "PcPos max response bytes must be greater than zero.");
     }
 }

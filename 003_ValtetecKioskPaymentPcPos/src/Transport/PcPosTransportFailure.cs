@@ -23,6 +23,7 @@ public enum PcPosTransportFailure : byte
     /// error.
     /// </summary>
     IncompleteResponse = 32,
+    ResponseTooLarge = 33,
     Disconnected = 40,
     Disposed = 90
 }

@@ -57,7 +57,7 @@ internal static class PaymentResultInterpreter
         // the sale open, so the caller must either finalize or reverse it.
         return config.CaptureMode switch
         {
-            PaymentCaptureMode.OneStep => new PaymentResultInterpretation
+            PaymentCaptureMode.OneStepImmediateCapture => new PaymentResultInterpretation
             {
                 Status = "Success",
                 IsProviderSuccess = true,
@@ -70,7 +70,7 @@ internal static class PaymentResultInterpreter
                 DeveloperMessage = "One-step payment completed and captured."
             },
 
-            PaymentCaptureMode.TwoStepAutoConfirmAfterDelay => new PaymentResultInterpretation
+            PaymentCaptureMode.TwoStepAutoConfirm => new PaymentResultInterpretation
             {
                 Status = "ApprovedFinalizeRequiredAutoConfirm",
                 IsProviderSuccess = true,
@@ -78,12 +78,12 @@ internal static class PaymentResultInterpreter
                 RequiresFinalize = true,
                 RequiresReversal = true,
                 RequiresInquiry = false,
-                TransactionState = PaymentTransactionState.ApprovedPendingFinalization,
+                TransactionState = PaymentTransactionState.FinalizeRequired,
                 FailureCategory = PaymentFailureCategory.None,
                 DeveloperMessage = "Two-step payment first step approved. Confirm/finalize or reverse is required. Terminal may auto-confirm after timeout."
             },
 
-            PaymentCaptureMode.TwoStepExplicitConfirmOrReverse => new PaymentResultInterpretation
+            PaymentCaptureMode.TwoStepExplicitConfirm => new PaymentResultInterpretation
             {
                 Status = "ApprovedFinalizeRequiredExplicit",
                 IsProviderSuccess = true,
@@ -91,7 +91,7 @@ internal static class PaymentResultInterpreter
                 RequiresFinalize = true,
                 RequiresReversal = true,
                 RequiresInquiry = false,
-                TransactionState = PaymentTransactionState.ApprovedPendingFinalization,
+                TransactionState = PaymentTransactionState.FinalizeRequired,
                 FailureCategory = PaymentFailureCategory.None,
                 DeveloperMessage = "Two-step payment first step approved. Explicit confirm/finalize or reverse is required."
             },
@@ -119,11 +119,11 @@ internal static class PaymentResultInterpreter
         {
             17 => PaymentFailureCategory.CancelledByTerminal,
             51 => PaymentFailureCategory.InsufficientFunds,
-            54 => PaymentFailureCategory.CardExpired,
-            55 => PaymentFailureCategory.PinFailure,
+            54 => PaymentFailureCategory.ExpiredCard,
+            55 => PaymentFailureCategory.IncorrectPin,
             61 => PaymentFailureCategory.ExchangeDeclined,
             68 or 99 => PaymentFailureCategory.Timeout,
-            _ => PaymentFailureCategory.ProviderDeclined
+            _ => PaymentFailureCategory.ProviderRejected
         };
 
         // On a timeout the terminal's outcome is unknown, so the result is not final and the

@@ -140,7 +140,7 @@ internal static class PosRequestValidator
                 nameof(POSRequest.CustomizedPrints)));
         }
 
-        if (config.POSPurchaseMode == POSPurchaseModes.MultiAccount
+        if (config.POSPurchaseMode == POSPurchaseModes.MultiAccountPurchase
             && !config.SupportsMultiAccount)
         {
             errors.Add(Error(
@@ -160,15 +160,15 @@ internal static class PosRequestValidator
         // enum values become an error instead of throwing.
         switch (config.POSPurchaseMode)
         {
-            case POSPurchaseModes.Default:
+            case POSPurchaseModes.DefaultPOSPurchase:
                 ValidateDefaultPurchase(request, amountCount, errors);
                 break;
 
-            case POSPurchaseModes.SinglePurchaseID:
+            case POSPurchaseModes.SinglePurchaseIdPurchase:
                 ValidateSinglePurchaseIdPurchase(request, amountCount, errors);
                 break;
 
-            case POSPurchaseModes.MultiAccount:
+            case POSPurchaseModes.MultiAccountPurchase:
                 ValidateMultiAccountPurchase(request, config, amountCount, errors);
                 break;
 
@@ -295,7 +295,7 @@ internal static class PosRequestValidator
                     errors);
                 break;
 
-            case MultiAccountTypes.Dynamic:
+            case MultiAccountTypes.ByDynamicApportion:
                 ValidateDynamicApportion(request, config, amountCount, errors);
                 break;
 
@@ -470,7 +470,7 @@ internal static class PosRequestValidator
                 break;
 
             // Single-step capture ignores the timeout and auto-confirm settings.
-            case PaymentCaptureMode.SingleStep:
+            case PaymentCaptureMode.OneStepImmediateCapture:
                 break;
 
             default:
@@ -495,7 +495,7 @@ internal static class PosRequestValidator
             case PaymentIdentifierMode.None:
                 // PurchaseIDs are allowed under IdentifierMode None when routing is by purchase
                 // IDs, because there they select the accounts rather than act as identifiers.
-                if (config.AccountRoutingMode != AccountRoutingMode.MultiAccountByPurchaseIds
+                if (config.AccountRoutingMode != AccountRoutingMode.MultiAccountWithIdentifier
                     && purchaseIds.Count > 0)
                 {
                     errors.Add(Error(
@@ -506,7 +506,7 @@ internal static class PosRequestValidator
 
                 break;
 
-            case PaymentIdentifierMode.Treasury:
+            case PaymentIdentifierMode.TreasuryIdentifier:
                 // When there are no identifiers, the break skips the count and format checks, so
                 // only one error is reported.
                 if (purchaseIds.Count == 0)
@@ -521,7 +521,7 @@ internal static class PosRequestValidator
 
                 // With purchase-ID routing, Treasury mode expects one identifier per amount.
                 // Otherwise it expects exactly one identifier for the whole sale.
-                if (config.AccountRoutingMode == AccountRoutingMode.MultiAccountByPurchaseIds)
+                if (config.AccountRoutingMode == AccountRoutingMode.MultiAccountWithIdentifier)
                 {
                     RequireSameCount(
                         purchaseIds,
@@ -620,7 +620,7 @@ internal static class PosRequestValidator
 
                 break;
 
-            case AccountRoutingMode.MultiAccountByPercentage:
+            case AccountRoutingMode.PercentageApportionment:
                 EnsureMultiAccountSupported(config, errors);
                 ValidateMaxAccountItems(config, amountCount, errors);
 
@@ -634,7 +634,7 @@ internal static class PosRequestValidator
 
             // PurchaseIDs are normalized twice here. The count and format checks see the same
             // trimmed, non-blank list.
-            case AccountRoutingMode.MultiAccountByPurchaseIds:
+            case AccountRoutingMode.MultiAccountWithIdentifier:
                 EnsureMultiAccountSupported(config, errors);
                 ValidateMaxAccountItems(config, amountCount, errors);
 
@@ -765,9 +765,9 @@ internal static class PosRequestValidator
         POSProviderTypes providerType)
     {
         return providerType is
-            POSProviderTypes.PcPos1 or
-            POSProviderTypes.PcPos2 or
-            POSProviderTypes.PcPos3;
+            POSProviderTypes.Saman or
+            POSProviderTypes.Parsian or
+            POSProviderTypes.Pasargad;
     }
 
     private static PaymentValidationError Error(

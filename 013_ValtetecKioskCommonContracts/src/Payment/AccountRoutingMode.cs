@@ -11,4 +11,6 @@ public enum AccountRoutingMode : byte
     FixedAmountApportionment = 3,
     PercentageApportionment = 4,
     MultiAccountWithIdentifier = 5,
+    MultiAccountByShebaWithRef = 6,
+    ExtendedPercentage = 7,
 }

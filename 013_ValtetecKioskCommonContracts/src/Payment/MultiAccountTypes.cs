@@ -8,5 +8,6 @@ public enum MultiAccountTypes
     ByIndex = 0,
     ByMultiPurchaseIds = 1,
     ByDynamicApportion = 2,
-    ByIBAN = 3
+    ByIBAN = 3,
+    MellatOrSheba = 4
 }

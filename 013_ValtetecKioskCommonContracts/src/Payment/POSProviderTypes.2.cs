@@ -15,4 +15,7 @@ public enum POSProviderTypes
     BehSmartPos = 101,
 
     Fake = 250,
+
+    // Not 0: 0 (Saman) is what an unset stored setting means.
+    None = -1,
 }

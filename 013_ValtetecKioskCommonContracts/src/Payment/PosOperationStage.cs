@@ -7,10 +7,12 @@ namespace Valtetec.Kiosk.Common.Contracts.Payment;
 public enum PosOperationStage : byte
 {
     Idle = 0,
+    PreparingRequest = 5,
 
     WaitingForCard = 10,
     CardDetected = 20,
     Processing = 30,
+    PaymentApproved = 35,
     FinalizeRequired = 40,
     Finalizing = 50,
     Reversing = 60,
@@ -22,5 +24,7 @@ public enum PosOperationStage : byte
     Completed = 80,
     Failed = 90,
     Cancelled = 100,
-    Uncertain = 110
+    Uncertain = 110,
+    FinalizationFailed = 120,
+    Faulted = 130
 }

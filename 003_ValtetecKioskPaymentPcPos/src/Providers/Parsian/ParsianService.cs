@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Valtetec.Kiosk.Common.Contracts.Payment;
 using Valtetec.Kiosk.Common.Contracts.Payment.Interfaces;
-using Valtetec.Kiosk.Common.Contracts.Payment.Metadata;
 using Valtetec.Kiosk.Common.Contracts.Payment.Models;
 using Valtetec.Kiosk.Payment.PcPos.Providers.Parsian.Internals;
 using Valtetec.Kiosk.Payment.PcPos.Providers.Parsian.Messages;
@@ -144,7 +143,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
         {
             // If the reset throws, the state of the last transaction is unknown, so the stage is
             // set to InquiryRequired.
-            PublishStage(PosOperationStage.InquiryRequired, "Parsian clean-slate reset failed.");
+            PublishStage(PosOperationStage.Uncertain, "Parsian clean-slate reset failed.");
 
             _logger.LogError(
                 ex,
@@ -226,7 +225,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
                 requestBytes.Length);
 
             PublishStage(
-                PosOperationStage.WaitingForCustomerInput,
+                PosOperationStage.WaitingForCard,
                 "Parsian POS is waiting for card/PIN/final sale response.");
 
             POSResponse response = await ExecuteSingleRequestAsync(
@@ -271,7 +270,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
         catch (PcPosTransportException ex)
         {
             PublishStage(
-                PosOperationStage.InquiryRequired,
+                PosOperationStage.Uncertain,
                 "Parsian sale transport failed. Inquiry may be required.");
 
             _logger.LogWarning(
@@ -284,7 +283,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
         catch (OperationCanceledException ex)
         {
             PublishStage(
-                PosOperationStage.InquiryRequired,
+                PosOperationStage.Uncertain,
                 "Parsian sale was interrupted. Inquiry may be required.");
 
             _logger.LogWarning(
@@ -339,7 +338,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
         try
         {
             PublishStage(
-                PosOperationStage.PreparingFinalize,
+                PosOperationStage.Finalizing,
                 "Building Parsian reversal request.");
 
             byte[] requestBytes = ParsianProtocol.BuildFinalizeRequest(
@@ -368,7 +367,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
             if (response.ResponseCode != SharedMetadata.ResponseCodes.Success)
             {
                 PublishStage(
-                    PosOperationStage.InquiryRequired,
+                    PosOperationStage.Uncertain,
                     "Parsian reversal failed. Inquiry may be required.");
 
                 throw new InvalidOperationException(
@@ -389,7 +388,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
         catch
         {
             PublishStage(
-                PosOperationStage.InquiryRequired,
+                PosOperationStage.Uncertain,
                 "Parsian reversal failed. Inquiry may be required.");
 
             throw;
@@ -457,7 +456,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
         }
         catch (PcPosTransportException ex)
         {
-            PublishStage(PosOperationStage.InquiryRequired, "Parsian inquiry transport failed.");
+            PublishStage(PosOperationStage.Uncertain, "Parsian inquiry transport failed.");
 
             _logger.LogWarning(
                 ex,

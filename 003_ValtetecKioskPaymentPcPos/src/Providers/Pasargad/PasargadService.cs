@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Valtetec.Kiosk.Common.Contracts.Payment;
 using Valtetec.Kiosk.Common.Contracts.Payment.Interfaces;
 using Valtetec.Kiosk.Common.Contracts.Payment.Models;
 using Valtetec.Kiosk.Payment.PcPos.Providers.Pasargad.Messages;
@@ -111,7 +112,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
 
         try
         {
-            PublishStage(PosOperationStage.BuildingRequest, "Building Pasargad sale request.");
+            PublishStage(PosOperationStage.PreparingRequest, "Building Pasargad sale request.");
 
             // The total is validated before the request is built so a bad amount fails as a
             // protocol error without touching the terminal.
@@ -120,7 +121,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 request,
                 _config);
 
-            PublishStage(PosOperationStage.WaitingForCardTap, "Pasargad POS is waiting for card/PIN/final sale response.");
+            PublishStage(PosOperationStage.WaitingForCard, "Pasargad POS is waiting for card/PIN/final sale response.");
 
             byte[] responseBytes = await SendSingleRequestAsync(
                 requestBytes,
@@ -128,7 +129,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
 
             // The stage goes back to BuildingRequest while parsing, which keeps
             // CancelCurrentOperationAsync willing to act during this window.
-            PublishStage(PosOperationStage.BuildingRequest, "Parsing Pasargad sale response.");
+            PublishStage(PosOperationStage.PreparingRequest, "Parsing Pasargad sale response.");
 
             POSResponse response = PasargadResponseParser.ParseResponseFrame(responseBytes);
             ApplyProviderMessages(response);
@@ -138,10 +139,10 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 // In two-stage mode an approved sale is not final; its details are kept so
                 // FinalizePaymentAsync can confirm or reverse it, and the caller must do one or
                 // the other.
-                if (_config.CaptureMode is PaymentCaptureMode.TwoStageAutoConfirm or PaymentCaptureMode.TwoStageWaitForConfirm)
+                if (_config.CaptureMode is PaymentCaptureMode.TwoStepAutoConfirm or PaymentCaptureMode.TwoStepExplicitConfirm)
                 {
                     StorePendingTwoStagePayment(response, amount);
-                    PublishStage(PosOperationStage.TransactionApproved, "Pasargad two-stage sale approved. Confirm or reverse is required.");
+                    PublishStage(PosOperationStage.PaymentApproved, "Pasargad two-stage sale approved. Confirm or reverse is required.");
 
                     _logger.LogInformation(
                         "Pasargad two-stage sale approved. Amount={Amount}, RRN={RRN}, Trace={Trace}, TerminalId={TerminalId}",
@@ -158,7 +159,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 // inquiry instead of treating the sale as final.
                 if (!HasDefinitiveSaleIdentifiers(response))
                 {
-                    PublishStage(PosOperationStage.InquiryRequired, "Pasargad sale returned success without definitive transaction identifiers.");
+                    PublishStage(PosOperationStage.Uncertain, "Pasargad sale returned success without definitive transaction identifiers.");
 
                     _logger.LogWarning(
                         "Pasargad sale returned success without definitive identifiers. ResponseCode={ResponseCode}, RRN={RRN}, Trace={Trace}, TerminalId={TerminalId}",
@@ -213,7 +214,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
 
             if (PasargadErrorTranslator.IsTimeout(response.ResponseCode))
             {
-                PublishStage(PosOperationStage.InquiryRequired, "Pasargad sale returned timeout/no definitive response.");
+                PublishStage(PosOperationStage.Uncertain, "Pasargad sale returned timeout/no definitive response.");
 
                 _logger.LogWarning(
                     "Pasargad sale timeout/uncertain. ResponseCode={ResponseCode}, Message={Message}, RRN={RRN}, Trace={Trace}",
@@ -258,7 +259,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         }
         catch (PcPosTransportException ex)
         {
-            PublishStage(PosOperationStage.InquiryRequired, "Pasargad sale transport failed. Inquiry may be required.");
+            PublishStage(PosOperationStage.Uncertain, "Pasargad sale transport failed. Inquiry may be required.");
 
             _logger.LogError(
                 ex,
@@ -291,7 +292,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
 
         try
         {
-            PublishStage(PosOperationStage.BuildingRequest, "Building Pasargad inquiry request.");
+            PublishStage(PosOperationStage.PreparingRequest, "Building Pasargad inquiry request.");
 
             byte[] requestBytes = PasargadProtocol.BuildInquiryRequest(request);
 
@@ -299,7 +300,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 requestBytes,
                 cancellationToken).ConfigureAwait(false);
 
-            PublishStage(PosOperationStage.BuildingRequest, "Parsing Pasargad inquiry response.");
+            PublishStage(PosOperationStage.PreparingRequest, "Parsing Pasargad inquiry response.");
 
             POSResponse response = PasargadResponseParser.ParseInquiryResponseFrame(responseBytes);
             ApplyProviderMessages(response);
@@ -351,7 +352,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         }
         catch (PcPosTransportException ex)
         {
-            PublishStage(PosOperationStage.InquiryRequired, "Pasargad inquiry transport failed.");
+            PublishStage(PosOperationStage.Uncertain, "Pasargad inquiry transport failed.");
 
             _logger.LogError(
                 ex,
@@ -409,7 +410,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
             }
 
             PublishStage(
-                isSuccess ? PosOperationStage.Confirming : PosOperationStage.Reversing,
+                isSuccess ? PosOperationStage.Finalizing : PosOperationStage.Reversing,
                 isSuccess
                     ? "Building Pasargad two-stage confirmation request."
                     : "Building Pasargad two-stage correction/reversal request.");
@@ -417,15 +418,15 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
             // The completion request reuses the amount and sequence number captured at sale time,
             // not values supplied by the caller.
             byte[] requestBytes = PasargadProtocol.BuildTwoStageCompletionRequest(
-                totalAmount: _pendingTwoStageAmount.Value,
+                amount: _pendingTwoStageAmount.Value,
                 sequenceNumber: _pendingTwoStageSequenceNumber!,
-                isSuccess: isSuccess);
+                confirm: isSuccess);
 
             byte[] responseBytes = await SendSingleRequestAsync(
                 requestBytes,
                 cancellationToken).ConfigureAwait(false);
 
-            PublishStage(PosOperationStage.BuildingRequest, "Parsing Pasargad finalize/reverse response.");
+            PublishStage(PosOperationStage.PreparingRequest, "Parsing Pasargad finalize/reverse response.");
 
             POSResponse response = PasargadResponseParser.ParseResponseFrame(responseBytes);
             ApplyProviderMessages(response);
@@ -466,7 +467,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         catch (OperationCanceledException)
         {
             PublishStage(
-                PosOperationStage.InquiryRequired,
+                PosOperationStage.Uncertain,
                 "Pasargad finalize/reverse operation was cancelled. Inquiry is required.");
 
             _logger.LogWarning(
@@ -479,7 +480,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         catch (PasargadProtocolException ex)
         {
             PublishStage(
-                PosOperationStage.InquiryRequired,
+                PosOperationStage.Uncertain,
                 "Pasargad finalize/reverse failed because of protocol error. Inquiry is required.");
 
             _logger.LogError(
@@ -494,7 +495,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         catch (PcPosTransportException ex)
         {
             PublishStage(
-                PosOperationStage.InquiryRequired,
+                PosOperationStage.Uncertain,
                 "Pasargad finalize/reverse transport failed. Inquiry is required.");
 
             _logger.LogError(
@@ -519,7 +520,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
 
         // Cancel is only attempted while a request is being built, parsed or waiting for the card;
         // in any other stage it returns false without contacting the terminal.
-        if (_currentStage is not PosOperationStage.WaitingForCardTap and not PosOperationStage.BuildingRequest)
+        if (_currentStage is not PosOperationStage.WaitingForCard and not PosOperationStage.PreparingRequest)
         {
             _logger.LogWarning(
                 "Pasargad cancel rejected because current stage is not cancellable. CurrentStage={CurrentStage}",
@@ -539,7 +540,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
             bool cancelSucceeded = await TrySendCancelPreviousRequestAsync(cancellationToken).ConfigureAwait(false);
 
             PublishStage(
-                cancelSucceeded ? PosOperationStage.Cancelled : PosOperationStage.InquiryRequired,
+                cancelSucceeded ? PosOperationStage.Cancelled : PosOperationStage.Uncertain,
                 cancelSucceeded ? "Pasargad operation cancelled." : "Pasargad cancel request was not confirmed.");
 
             // True only when the terminal answered with 0 or a user-cancelled code; a failed or
@@ -548,7 +549,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         }
         catch (Exception ex)
         {
-            PublishStage(PosOperationStage.InquiryRequired, "Pasargad cancel failed.");
+            PublishStage(PosOperationStage.Uncertain, "Pasargad cancel failed.");
 
             _logger.LogError(
                 ex,
@@ -581,7 +582,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
 
             // The stage is read after local cancellation; a cancel request is sent to the terminal
             // only if an operation was still in progress.
-            if (_currentStage is PosOperationStage.WaitingForCardTap or PosOperationStage.BuildingRequest)
+            if (_currentStage is PosOperationStage.WaitingForCard or PosOperationStage.PreparingRequest)
             {
                 cancelSent = await TrySendCancelPreviousRequestAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -604,7 +605,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         }
         catch (Exception ex)
         {
-            PublishStage(PosOperationStage.InquiryRequired, "Pasargad clean-slate reset failed.");
+            PublishStage(PosOperationStage.Uncertain, "Pasargad clean-slate reset failed.");
 
             _logger.LogError(
                 ex,
@@ -652,7 +653,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         if (requestBytes.Length == 0)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.InsufficientData,
+                PasargadProtocolFailure.InvalidLength,
                 "Cannot send an empty Pasargad request frame.");
         }
 
@@ -684,7 +685,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 if (jsonLength <= 0 || jsonLength > 1024 * 1024)
                 {
                     throw new PasargadProtocolException(
-                        PasargadProtocolFailure.BufferLengthMismatch,
+                        PasargadProtocolFailure.InvalidLength,
                         $"Invalid Pasargad response JSON length: {jsonLength}.");
                 }
 
@@ -802,7 +803,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 response.ResNumberOrTraceNumber);
 
             PublishStage(
-                PosOperationStage.InquiryRequired,
+                PosOperationStage.Uncertain,
                 "Pasargad two-stage sale approved but sequence number is missing.");
 
             return;

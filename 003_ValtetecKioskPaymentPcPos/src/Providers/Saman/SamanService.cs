@@ -298,8 +298,8 @@ public sealed class SamanService : IPosService, IDisposable, IPosOperationStageS
 
         PublishStage(
             isSuccess
-                ? PosOperationStage.ConfirmingTwoStepPayment
-                : PosOperationStage.ReversingTwoStepPayment,
+                ? PosOperationStage.Finalizing
+                : PosOperationStage.Reversing,
             isSuccess
                 ? "Confirming Saman two-step payment."
                 : "Reversing Saman two-step payment.");
@@ -866,7 +866,7 @@ public sealed class SamanService : IPosService, IDisposable, IPosOperationStageS
             _pendingTwoStepResponse = response;
 
             PublishStage(
-                PosOperationStage.WaitingForFinalization,
+                PosOperationStage.FinalizeRequired,
                 "Two-step payment approved. Confirm or reverse is required.");
 
             _logger.LogInformation(
@@ -1141,7 +1141,7 @@ public sealed class SamanService : IPosService, IDisposable, IPosOperationStageS
 
     private bool RequiresDeferredSamanCompletion()
     {
-        return _config.CaptureMode is PaymentCaptureMode.Completion or PaymentCaptureMode.PreAuthorized;
+        return _config.CaptureMode is PaymentCaptureMode.TwoStepExplicitConfirm or PaymentCaptureMode.TwoStepAutoConfirm;
     }
 
     private void ClearPendingTwoStepState()

@@ -74,8 +74,8 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
         // CaptureMode is read after initialisation so it reflects the settings just applied.
         return posConfig.CaptureMode switch
         {
-            PaymentCaptureMode.OneStepSale => await HandleOneStepAsync(order, token),
-            PaymentCaptureMode.TwoStepAuthorization or PaymentCaptureMode.TwoStepSaleCapture =>
+            PaymentCaptureMode.OneStepImmediateCapture => await HandleOneStepAsync(order, token),
+            PaymentCaptureMode.TwoStepExplicitConfirm or PaymentCaptureMode.TwoStepAutoConfirm =>
                 await HandleTwoStepAsync(order, posResponse, posConfig, token),
             _ => PaymentPageFlowResult.Failure("نوع تراکنش پشتیبانی نمی‌شود.")
         };
@@ -83,7 +83,7 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
 
     public async Task CancelAsync(CancellationToken token)
     {
-        await _posServiceManager.CancelCurrentOperationAsync(PaymentCancelReason.UserCancelled, token);
+        await _posServiceManager.CancelCurrentOperationAsync(PaymentCancelReason.UserPressedBackBeforeCardSwipe, token);
     }
 
     private async Task<PaymentPageFlowResult> HandleOneStepAsync(OrderDto order, CancellationToken token)
@@ -217,7 +217,7 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
     }
 
     private static bool CanAutoConfirm(POSConfigurations config)
-        => config.CaptureMode == PaymentCaptureMode.TwoStepSaleCapture ||
+        => config.CaptureMode == PaymentCaptureMode.TwoStepAutoConfirm ||
            config.AutoConfirmAfterTimeout;
 
     /// <summary>

@@ -15,10 +15,15 @@ public enum PaymentFailureCategory : byte
     /// provider-rejected band.
     /// </summary>
     CancelledByUser = 3,
+    ProviderNotConfigured = 4,
+    OperationCanceled = 5,
+    CancelCompleted = 6,
+    InvalidAmount = 7,
 
     Connection = 10,
     Timeout = 11,
     Transport = 12,
+    ProviderDisconnectFailed = 13,
 
     ProviderRejected = 20,
     UserCancelled = 21,
@@ -27,6 +32,9 @@ public enum PaymentFailureCategory : byte
     IncorrectPin = 24,
     ExpiredCard = 25,
     AmountLimitExceeded = 26,
+    CancelledByTerminal = 27,
+    ExchangeDeclined = 28,
+    RequestRejected = 29,
 
     ProtocolBuildFailed = 30,
     ProtocolParseFailed = 31,
@@ -36,11 +44,20 @@ public enum PaymentFailureCategory : byte
     FinalizeFailed = 40,
     InquiryFailed = 41,
     ReverseFailed = 42,
+    InquiryRequired = 43,
+    RequiresFinalize = 44,
+    RequiresReversal = 45,
+    OperationNotCompleted = 46,
+    TransactionNotFound = 47,
+    InvalidAccount = 48,
 
     VendorServiceUnavailable = 50,
     VendorAppMissing = 51,
     AndroidServiceBindingFailed = 52,
     AndroidActivityResultMissing = 53,
+    POSBusy = 54,
+    HostIssue = 55,
+    DeviceProblem = 56,
 
     InternalException = 90,
     Unknown = 99

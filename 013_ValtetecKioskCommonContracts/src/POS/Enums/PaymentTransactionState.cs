@@ -9,6 +9,7 @@ public enum PaymentTransactionState : byte
     Unknown = 0,
 
     NotStarted = 1,
+    Idle = 2,
     Started = 10,
     RequestValidated = 11,
     ProviderSelected = 12,
@@ -30,6 +31,8 @@ public enum PaymentTransactionState : byte
     /// </summary>
     CancelledByUser = 42,
     TimedOut = 43,
+    ApprovedFinalized = 44,
+    Cancelled = 45,
 
     FinalizeRequired = 50,
     Finalizing = 51,
@@ -40,11 +43,14 @@ public enum PaymentTransactionState : byte
     Inquiring = 61,
     InquirySucceeded = 62,
     InquiryFailed = 63,
+    TimeoutInquiryRequired = 64,
 
     ReversalRequired = 70,
     Reversing = 71,
     Reversed = 72,
     ReverseFailed = 73,
+
+    Reconciling = 80,
 
     Failed = 90,
     Uncertain = 91

@@ -31,7 +31,7 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat.Internals
             var sb = new StringBuilder();
 
             // 1. تعیین کدهای عملیات بر اساس حالت پرداخت
-            bool isMultiAccount = config.POSPurchaseMode == POSPurchaseModes.MultiAccountSpecifiedPurchase;
+            bool isMultiAccount = config.POSPurchaseMode == POSPurchaseModes.MultiAccountPurchase;
             // Only the multi-account purchase mode gets opcode 04. Every other mode, including
             // plain purchase, is sent as 01.
             string opcodeOuter = isMultiAccount ? "04" : "01"; // 04 = Multi, 01 = Single
@@ -59,7 +59,7 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat.Internals
                 string multiAccData = BuildMultiAccountString(request, config);
                 AppendTlv(sb, TAG_ACCOUNT_MULTI, HexEncode(multiAccData));
             }
-            else if (config.POSPurchaseMode == POSPurchaseModes.SingleAccountSpecifiedPurchase)
+            else if (config.POSPurchaseMode == POSPurchaseModes.SinglePurchaseIdPurchase)
             {
                 // حالت تک حسابی با شماره فاکتور
                 if (request.PurchaseIDs?.Count > 0)
@@ -151,10 +151,10 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat.Internals
 
                 switch (config.MultiAccountType)
                 {
-                    case MultiAccountTypes.Mellat:
+                    case MultiAccountTypes.ByIndex:
                         if (ids.Count > i) txInfo = ids[i];
                         break;
-                    case MultiAccountTypes.Sheba:
+                    case MultiAccountTypes.ByIBAN:
                         if (shabas.Count > i) txInfo = shabas[i];
                         break;
                     case MultiAccountTypes.MellatOrSheba:

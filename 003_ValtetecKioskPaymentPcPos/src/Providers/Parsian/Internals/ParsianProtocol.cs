@@ -131,21 +131,21 @@ internal static class ParsianProtocol
     /// </summary>
     private static void EnsureSupportedSaleConfiguration(POSConfigurations config)
     {
-        if (config.CaptureMode is not PaymentCaptureMode.OneStep)
+        if (config.CaptureMode is not PaymentCaptureMode.OneStepImmediateCapture)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.UnsupportedPaymentModel,
+            throw new ParsianProtocolException(ParsianProtocolFailure.UnsupportedPaymentMode,
                 "Parsian DLL evidence only confirms one-step sale behavior. Two-step Parsian payment is not implemented yet.");
         }
 
-        if (config.IdentifierMode is not (PaymentIdentifierMode.OptionalIdentifier or PaymentIdentifierMode.RequiredHostIdentifier))
+        if (config.IdentifierMode is not (PaymentIdentifierMode.None or PaymentIdentifierMode.TreasuryIdentifier))
         {
             throw new ParsianProtocolException(ParsianProtocolFailure.UnsupportedIdentifierMode,
                 $"Unsupported Parsian identifier mode: {config.IdentifierMode}.");
         }
 
-        if (config.AccountRoutingMode is not (AccountRoutingMode.SingleAuto or AccountRoutingMode.MultiAuto))
+        if (config.AccountRoutingMode is not (AccountRoutingMode.SingleAccount or AccountRoutingMode.MultiAccountByIndex))
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.UnsupportedAccountRouting,
+            throw new ParsianProtocolException(ParsianProtocolFailure.UnsupportedAccountRoutingMode,
                 $"Unsupported Parsian account routing mode: {config.AccountRoutingMode}.");
         }
     }
@@ -174,7 +174,7 @@ internal static class ParsianProtocol
     /// </summary>
     private static void AddMultiAccountTagsIfNeeded(List<KeyValuePair<string, string>> tags, POSRequest request, POSConfigurations config)
     {
-        if (config.AccountRoutingMode is not AccountRoutingMode.MultiAuto)
+        if (config.AccountRoutingMode is not AccountRoutingMode.MultiAccountByIndex)
         {
             return;
         }
@@ -184,19 +184,19 @@ internal static class ParsianProtocol
 
         if (amounts is null || accountIds is null)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.MissingRequiredInput,
+            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidRequest,
                 "Parsian multi-account payment requires both Amounts and AccountIDs.");
         }
 
         if (amounts.Count != accountIds.Count)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.MissingRequiredInput,
+            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidRequest,
                 "Parsian multi-account payment requires equal Amounts and AccountIDs counts.");
         }
 
         if (amounts.Count is > 10 or 0)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.MissingRequiredInput,
+            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidRequest,
                 "Parsian multi-account payment supports between 1 and 10 account items.");
         }
 
@@ -319,7 +319,7 @@ internal static class ParsianProtocol
     {
         if (string.IsNullOrWhiteSpace(value))
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.MissingRequiredInput,
+            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidRequest,
                 $"{fieldName} is required for Parsian request.");
         }
 

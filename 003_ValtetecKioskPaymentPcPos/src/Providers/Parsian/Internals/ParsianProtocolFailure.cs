@@ -14,6 +14,7 @@ internal enum ParsianProtocolFailure : byte
     InvalidIdentifier = 3,
     UnsupportedPaymentMode = 4,
     UnsupportedAccountRoutingMode = 5,
+    UnsupportedIdentifierMode = 6,
     /// <summary>
     /// Build and parse failures sit in their own ranges apart from request validation.
     /// </summary>

@@ -25,7 +25,7 @@ internal static class ParsianResponseParser
         // Null or empty input is rejected here because the decoded text would be blank.
         if (responseBytes is null || responseBytes.Length == 0)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidResponse,
+            throw new ParsianProtocolException(ParsianProtocolFailure.ResponseParseFailed,
                 "Parsian response bytes are empty.");
         }
 
@@ -39,7 +39,7 @@ internal static class ParsianResponseParser
     {
         if (string.IsNullOrWhiteSpace(responseText))
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidResponse,
+            throw new ParsianProtocolException(ParsianProtocolFailure.ResponseParseFailed,
                 "Parsian response text is empty.");
         }
 
@@ -53,7 +53,7 @@ internal static class ParsianResponseParser
 
             if (response.ResponseCode == -1)
             {
-                throw new ParsianProtocolException(ParsianProtocolFailure.InvalidResponse,
+                throw new ParsianProtocolException(ParsianProtocolFailure.ResponseParseFailed,
                     $"Parsian response did not contain a valid RS tag. Response='{responseText}'.");
             }
 
@@ -65,7 +65,7 @@ internal static class ParsianResponseParser
         }
         catch (Exception exception)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidResponse,
+            throw new ParsianProtocolException(ParsianProtocolFailure.ResponseParseFailed,
                 "Failed to parse Parsian response.", exception);
         }
     }
@@ -75,7 +75,7 @@ internal static class ParsianResponseParser
         var normalized = responseText.TrimEnd('\0', '\r', '\n', ' ');
         if (normalized.Length < 4)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidResponse,
+            throw new ParsianProtocolException(ParsianProtocolFailure.ResponseParseFailed,
                 "Parsian response is shorter than the 4-character length header.");
         }
 
@@ -90,14 +90,14 @@ internal static class ParsianResponseParser
 
         if (declaredLength < 0)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidResponse,
+            throw new ParsianProtocolException(ParsianProtocolFailure.ResponseParseFailed,
                 $"Parsian response length is invalid: {declaredLength}.");
         }
 
         var availableBytes = normalized.Length - 4;
         if (availableBytes <= 0)
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidResponse,
+            throw new ParsianProtocolException(ParsianProtocolFailure.ResponseParseFailed,
                 "Parsian response length header exists but payload is empty.");
         }
 
@@ -229,7 +229,7 @@ internal static class ParsianResponseParser
     {
         if (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number))
         {
-            throw new ParsianProtocolException(ParsianProtocolFailure.InvalidResponse,
+            throw new ParsianProtocolException(ParsianProtocolFailure.ResponseParseFailed,
                 $"Invalid Parsian response code value: '{value}'.");
         }
 

@@ -50,7 +50,7 @@ public static class ParsianErrorTranslator
     public static PaymentFailureCategory GetFailureCategory(int code) => code switch
     {
         0 => PaymentFailureCategory.None,
-        17 => PaymentFailureCategory.UserCanceled,
+        17 => PaymentFailureCategory.UserCancelled,
         33 => PaymentFailureCategory.ExpiredCard,
         50 => PaymentFailureCategory.POSBusy,
         51 => PaymentFailureCategory.InsufficientFunds,
@@ -60,12 +60,12 @@ public static class ParsianErrorTranslator
         61 => PaymentFailureCategory.InvalidAmount,
         68 => PaymentFailureCategory.Timeout,
         91 => PaymentFailureCategory.Timeout,
-        96 => PaymentFailureCategory.InternalError,
+        96 => PaymentFailureCategory.InternalException,
         99 => PaymentFailureCategory.Timeout,
-        -41 => PaymentFailureCategory.InvalidPacket,
-        -42 => PaymentFailureCategory.InvalidPacket,
-        -43 => PaymentFailureCategory.UnsupportedOperation,
-        -44 => PaymentFailureCategory.UnsupportedOperation,
+        -41 => PaymentFailureCategory.ProtocolBuildFailed,
+        -42 => PaymentFailureCategory.ProtocolBuildFailed,
+        -43 => PaymentFailureCategory.UnsupportedProviderFeature,
+        -44 => PaymentFailureCategory.UnsupportedProviderFeature,
         _ => PaymentFailureCategory.Unknown
     };
 
@@ -74,7 +74,7 @@ public static class ParsianErrorTranslator
     /// </summary>
     public static bool IsSuccess(int code) => code == 0;
 
-    public static bool IsUserCancelled(int code) => GetFailureCategory(code) == PaymentFailureCategory.UserCanceled;
+    public static bool IsUserCancelled(int code) => GetFailureCategory(code) == PaymentFailureCategory.UserCancelled;
 
     public static bool IsTimeout(int code) => GetFailureCategory(code) == PaymentFailureCategory.Timeout;
 }

@@ -10,7 +10,7 @@ public static class PasargadErrorTranslator
     /// <summary>
     /// Gets the localized error message for a given Pasargad error code.
     /// </summary>
-    public static (string Farsi, string English) GetMessage(int code) => code switch
+    public static (string Persian, string English) GetMessage(int code) => code switch
     {
         0 => ("تراکنش با موفقیت انجام شد", "Transaction successful"),
         1 => ("تراکنش لغو شد", "Transaction cancelled"),
@@ -132,23 +132,23 @@ public static class PasargadErrorTranslator
 
         -2 or 13 or 30 or 111 or 120 or 124 or 131 => PaymentFailureCategory.RequestRejected,
 
-        14 or 36 or 41 or 43 or 56 or 57 or 58 or 62 or 67 or 78 or 92 => PaymentFailureCategory.CardRestriction,
+        14 or 36 or 41 or 43 or 56 or 57 or 58 or 62 or 67 or 78 or 92 => PaymentFailureCategory.InvalidCard,
 
-        33 or 54 => PaymentFailureCategory.CardExpired,
+        33 or 54 => PaymentFailureCategory.ExpiredCard,
 
         38 or 55 or 75 or 95 => PaymentFailureCategory.IncorrectPin,
 
         51 or 110 or 161 => PaymentFailureCategory.InsufficientFunds,
 
-        61 or 65 => PaymentFailureCategory.LimitExceeded,
+        61 or 65 => PaymentFailureCategory.AmountLimitExceeded,
 
-        68 or 84 or 91 or 127 or 132 or 133 => PaymentFailureCategory.POSTimeout,
+        68 or 84 or 91 or 127 or 132 or 133 => PaymentFailureCategory.Timeout,
 
-        2 or 64 or 140 => PaymentFailureCategory.Declined,
+        2 or 64 or 140 => PaymentFailureCategory.ProviderRejected,
 
         6 or 80 or 96 or 112 or 129 or 136 or 139 or 1000 => PaymentFailureCategory.HostIssue,
 
-        501 => PaymentFailureCategory.MacError,
+        501 => PaymentFailureCategory.SecurityMacFailed,
 
         126 => PaymentFailureCategory.TransactionNotFound,
 
@@ -171,5 +171,5 @@ public static class PasargadErrorTranslator
     /// <summary>
     /// Determines if the error code represents a timeout.
     /// </summary>
-    public static bool IsTimeout(int code) => GetFailureCategory(code) == PaymentFailureCategory.POSTimeout;
+    public static bool IsTimeout(int code) => GetFailureCategory(code) == PaymentFailureCategory.Timeout;
 }

@@ -75,7 +75,7 @@ public sealed record PasargadFrame(
         if (string.IsNullOrWhiteSpace(jsonMessage))
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.InvalidJsonMessage,
+                PasargadProtocolFailure.InvalidJson,
                 "Pasargad JSON message cannot be empty.");
         }
 
@@ -89,7 +89,7 @@ public sealed record PasargadFrame(
                 jsonBytes.Length > PasargadFrameConstants.MaxJsonPayloadBytes)
             {
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.InvalidJsonLength,
+                    PasargadProtocolFailure.InvalidLength,
                     $"Invalid Pasargad JSON payload length: {jsonBytes.Length}.");
             }
 
@@ -136,7 +136,7 @@ public sealed record PasargadFrame(
         catch (Exception ex)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.RequestBuildFailed,
+                PasargadProtocolFailure.PacketBuildFailed,
                 "Failed to build Pasargad request frame.",
                 ex);
         }
@@ -160,7 +160,7 @@ public sealed record PasargadFrame(
         if (frameBytes.Length < minFrameSize)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.InvalidFrameLength,
+                PasargadProtocolFailure.InvalidFrame,
                 $"Pasargad response frame is too short. Length={frameBytes.Length}.");
         }
 
@@ -179,7 +179,7 @@ public sealed record PasargadFrame(
                 jsonLength > PasargadFrameConstants.MaxJsonPayloadBytes)
             {
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.InvalidJsonLength,
+                    PasargadProtocolFailure.InvalidLength,
                     $"Invalid Pasargad response JSON length: {jsonLength}.");
             }
 
@@ -193,7 +193,7 @@ public sealed record PasargadFrame(
             if (frameBytes.Length != expectedFrameLength)
             {
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.InvalidJsonLength,
+                    PasargadProtocolFailure.InvalidLength,
                     $"Pasargad response frame length mismatch. Expected={expectedFrameLength}, Actual={frameBytes.Length}.");
             }
 
@@ -208,7 +208,7 @@ public sealed record PasargadFrame(
             if (!PasargadMac.Validate(messageWithoutMac, mac))
             {
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.MacValidationFailed,
+                    PasargadProtocolFailure.InvalidMac,
                     "Pasargad response MAC validation failed.");
             }
 

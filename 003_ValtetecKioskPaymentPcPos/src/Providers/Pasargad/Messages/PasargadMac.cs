@@ -21,7 +21,7 @@ public static class PasargadMac
         if (messageWithoutMac.IsEmpty)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.InvalidFrameLength,
+                PasargadProtocolFailure.InvalidFrame,
                 "Cannot generate Pasargad MAC for an empty message.");
         }
 

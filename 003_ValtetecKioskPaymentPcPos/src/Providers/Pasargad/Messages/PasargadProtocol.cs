@@ -55,7 +55,7 @@ public static class PasargadProtocol
         catch (Exception ex)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.RequestBuildFailed,
+                PasargadProtocolFailure.PacketBuildFailed,
                 "Failed to build Pasargad sale request.",
                 ex);
         }
@@ -80,7 +80,7 @@ public static class PasargadProtocol
             if (string.IsNullOrWhiteSpace(request.RefNumberOrRRN))
             {
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.MissingRequiredField,
+                    PasargadProtocolFailure.InvalidRequest,
                     "Pasargad inquiry requires RRN or trace/sequence number.");
             }
 
@@ -97,7 +97,7 @@ public static class PasargadProtocol
         catch (Exception ex)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.RequestBuildFailed,
+                PasargadProtocolFailure.PacketBuildFailed,
                 "Failed to build Pasargad inquiry request.",
                 ex);
         }
@@ -120,7 +120,7 @@ public static class PasargadProtocol
         if (string.IsNullOrWhiteSpace(sequenceNumber))
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.MissingRequiredField,
+                PasargadProtocolFailure.InvalidRequest,
                 "Pasargad two-stage confirm/reverse requires sequence_number.");
         }
 
@@ -179,39 +179,39 @@ public static class PasargadProtocol
     {
         return config.CaptureMode switch
         {
-            PaymentCaptureMode.OneStep =>
+            PaymentCaptureMode.OneStepImmediateCapture =>
                 ResolveOneStepSaleTransactionType(config),
 
-            PaymentCaptureMode.TwoStepAuthorizeOnly or
-            PaymentCaptureMode.TwoStepWithConfirmReverse =>
+            PaymentCaptureMode.TwoStepAutoConfirm or
+            PaymentCaptureMode.TwoStepExplicitConfirm =>
                 ResolveTwoStepSaleTransactionType(config),
 
             _ =>
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.InvalidTransactionType,
+                    PasargadProtocolFailure.UnsupportedPaymentMode,
                     $"Unsupported Pasargad capture mode: {config.CaptureMode}.")
         };
     }
 
     private static string ResolveOneStepSaleTransactionType(POSConfigurations config)
     {
-        if (config.IdentifierMode == PaymentIdentifierMode.Identifier)
+        if (config.IdentifierMode == PaymentIdentifierMode.TreasuryIdentifier)
         {
             return "202";
         }
 
         return config.AccountRoutingMode switch
         {
-            AccountRoutingMode.Normal =>
+            AccountRoutingMode.SingleAccount =>
                 "200",
 
-            AccountRoutingMode.IbanSplit or
-            AccountRoutingMode.IbanSplitMultiAccount =>
+            AccountRoutingMode.MultiAccountByIban or
+            AccountRoutingMode.MultiAccountByIban =>
                 "204",
 
             _ =>
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.InvalidTransactionType,
+                    PasargadProtocolFailure.UnsupportedPaymentMode,
                     $"Unsupported Pasargad one-step account routing mode: {config.AccountRoutingMode}.")
         };
     }
@@ -220,17 +220,17 @@ public static class PasargadProtocol
     {
         // For two-stage capture only plain identifier mode and normal routing are accepted. Any
         // other combination throws instead of falling back to another type.
-        if (config.IdentifierMode != PaymentIdentifierMode.Normal)
+        if (config.IdentifierMode != PaymentIdentifierMode.None)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.InvalidTransactionType,
+                PasargadProtocolFailure.UnsupportedPaymentMode,
                 "Pasargad v2 two-stage identifier purchase is not documented.");
         }
 
-        if (config.AccountRoutingMode != AccountRoutingMode.Normal)
+        if (config.AccountRoutingMode != AccountRoutingMode.SingleAccount)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.InvalidTransactionType,
+                PasargadProtocolFailure.UnsupportedPaymentMode,
                 "Pasargad v2 two-stage split/multi-account purchase is not documented.");
         }
 
@@ -244,29 +244,29 @@ public static class PasargadProtocol
         // Two-stage sales always send an empty Additional field, whatever the identifier or
         // routing settings are.
         if (config.CaptureMode is
-            PaymentCaptureMode.TwoStepAuthorizeOnly or
-            PaymentCaptureMode.TwoStepWithConfirmReverse)
+            PaymentCaptureMode.TwoStepAutoConfirm or
+            PaymentCaptureMode.TwoStepExplicitConfirm)
         {
             return string.Empty;
         }
 
-        if (config.IdentifierMode == PaymentIdentifierMode.Identifier)
+        if (config.IdentifierMode == PaymentIdentifierMode.TreasuryIdentifier)
         {
             return BuildIdentifierAdditional(request);
         }
 
         return config.AccountRoutingMode switch
         {
-            AccountRoutingMode.Normal =>
+            AccountRoutingMode.SingleAccount =>
                 string.Empty,
 
-            AccountRoutingMode.IbanSplit or
-            AccountRoutingMode.IbanSplitMultiAccount =>
+            AccountRoutingMode.MultiAccountByIban or
+            AccountRoutingMode.MultiAccountByIban =>
                 BuildIbanSplitAdditional(request),
 
             _ =>
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.InvalidTransactionType,
+                    PasargadProtocolFailure.UnsupportedPaymentMode,
                     $"Unsupported Pasargad account routing mode: {config.AccountRoutingMode}.")
         };
     }
@@ -280,7 +280,7 @@ public static class PasargadProtocol
         if (string.IsNullOrWhiteSpace(identifier))
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.MissingRequiredField,
+                PasargadProtocolFailure.InvalidRequest,
                 "Pasargad identifier purchase requires PurchaseIDs[0].");
         }
 
@@ -292,21 +292,21 @@ public static class PasargadProtocol
         if (request.Shabas is not { Count: > 0 })
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.MissingRequiredField,
+                PasargadProtocolFailure.InvalidRequest,
                 "Pasargad split purchase requires Shabas.");
         }
 
         if (request.Amounts is not { Count: > 0 })
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.MissingRequiredField,
+                PasargadProtocolFailure.InvalidRequest,
                 "Pasargad split purchase requires Amounts.");
         }
 
         if (request.Shabas.Count != request.Amounts.Count)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.MissingRequiredField,
+                PasargadProtocolFailure.InvalidRequest,
                 "Pasargad split purchase requires Shabas count to match Amounts count.");
         }
 
@@ -326,7 +326,7 @@ public static class PasargadProtocol
             if (string.IsNullOrWhiteSpace(shaba))
             {
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.MissingRequiredField,
+                    PasargadProtocolFailure.InvalidRequest,
                     $"Pasargad split purchase has empty IBAN at index {i}.");
             }
 

@@ -17,5 +17,7 @@ public enum PasargadProtocolFailure : byte
     InvalidAmount = 6,
     UnsupportedPaymentMode = 7,
     PacketBuildFailed = 10,
-    ResponseParseFailed = 11
+    ResponseParseFailed = 11,
+    BufferNotValid = 12,
+    InvalidMessageStructure = 13
 }

@@ -46,7 +46,7 @@ public static class PasargadResponseParser
             // Any other failure, including from frame parsing, becomes a recoverable invalid
             // response. The original exception is kept as the inner one.
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.RecoverableInvalidResponse,
+                PasargadProtocolFailure.ResponseParseFailed,
                 "Failed to parse Pasargad response frame.",
                 ex);
         }
@@ -64,7 +64,7 @@ public static class PasargadResponseParser
         if (string.IsNullOrWhiteSpace(jsonMessage))
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.NonRecoverableCryptography,
+                PasargadProtocolFailure.InvalidJson,
                 "Pasargad response JSON cannot be empty.");
         }
 
@@ -80,7 +80,7 @@ public static class PasargadResponseParser
             if (json is null)
             {
                 throw new PasargadProtocolException(
-                    PasargadProtocolFailure.NonRecoverableCryptography,
+                    PasargadProtocolFailure.InvalidJson,
                     "Pasargad response JSON deserialized to null.");
             }
 
@@ -137,14 +137,14 @@ public static class PasargadResponseParser
         catch (JsonException ex)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.NonRecoverableCryptography,
+                PasargadProtocolFailure.InvalidJson,
                 "Invalid Pasargad response JSON.",
                 ex);
         }
         catch (Exception ex)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.RecoverableInvalidResponse,
+                PasargadProtocolFailure.ResponseParseFailed,
                 "Failed to parse Pasargad response JSON.",
                 ex);
         }
@@ -161,7 +161,7 @@ public static class PasargadResponseParser
         if (string.IsNullOrWhiteSpace(jsonMessage))
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.NonRecoverableCryptography,
+                PasargadProtocolFailure.InvalidJson,
                 "Pasargad response JSON cannot be empty.");
         }
 
@@ -175,7 +175,7 @@ public static class PasargadResponseParser
                     JsonOptions)
 
                 ?? throw new PasargadProtocolException(
-                    PasargadProtocolFailure.NonRecoverableCryptography,
+                    PasargadProtocolFailure.InvalidJson,
                     "Pasargad response JSON deserialized to null.");
         }
         catch (PasargadProtocolException)
@@ -185,7 +185,7 @@ public static class PasargadResponseParser
         catch (JsonException ex)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.NonRecoverableCryptography,
+                PasargadProtocolFailure.InvalidJson,
                 "Invalid Pasargad response JSON.",
                 ex);
         }
@@ -199,7 +199,7 @@ public static class PasargadResponseParser
         if (string.IsNullOrWhiteSpace(responseCode))
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.RecoverableInvalidResponse,
+                PasargadProtocolFailure.ResponseParseFailed,
                 "Pasargad response does not contain RespCode.");
         }
 
@@ -224,7 +224,7 @@ public static class PasargadResponseParser
         }
 
         throw new PasargadProtocolException(
-            PasargadProtocolFailure.RecoverableInvalidResponse,
+            PasargadProtocolFailure.ResponseParseFailed,
             $"Invalid Pasargad RespCode: {responseCode}.");
     }
 
@@ -524,7 +524,7 @@ public static class PasargadResponseParser
         catch (Exception ex)
         {
             throw new PasargadProtocolException(
-                PasargadProtocolFailure.RecoverableInvalidResponse,
+                PasargadProtocolFailure.ResponseParseFailed,
                 "Failed to parse Pasargad inquiry response frame.",
                 ex);
         }

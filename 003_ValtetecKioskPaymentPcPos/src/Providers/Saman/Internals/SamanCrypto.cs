@@ -17,7 +17,7 @@ internal static class SamanCrypto
         // the caller always gets a MAC or an exception.
         if (message is null || message.Length == 0)
         {
-            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Saman MAC generation failed because input message is empty.");
+            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Saman MAC generation failed because input message is empty.");
         }
 
         try
@@ -34,7 +34,7 @@ internal static class SamanCrypto
             var encrypted = encryptor.TransformFinalBlock(message, 0, message.Length);
             if (encrypted.Length < 8)
             {
-                throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Saman MAC generation failed because encrypted output is shorter than 8 bytes.");
+                throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Saman MAC generation failed because encrypted output is shorter than 8 bytes.");
             }
 
             var mac = new byte[8];
@@ -50,7 +50,7 @@ internal static class SamanCrypto
         }
         catch (Exception ex)
         {
-            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Saman MAC generation failed.", ex);
+            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Saman MAC generation failed.", ex);
         }
     }
 
@@ -58,13 +58,13 @@ internal static class SamanCrypto
     {
         if (mac.Length == 0)
         {
-            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Saman MAC generation returned an empty MAC.");
+            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Saman MAC generation returned an empty MAC.");
         }
 
         // An all-zero result is treated as a failure rather than sent.
         if (mac.All(value => value == 0))
         {
-            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Saman MAC generation returned an all-zero MAC.");
+            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Saman MAC generation returned an all-zero MAC.");
         }
     }
 }

@@ -45,9 +45,9 @@ internal static class SamanProtocol
 
         // The pattern takes routing modes above None and below Percentage, or ExtendedPercentage;
         // Percentage itself is rejected earlier in validation.
-        var isMultiAccount = config.POSPurchaseMode == POSPurchaseModes.MultiAccount || config.AccountRoutingMode is > AccountRoutingMode.None and < AccountRoutingMode.Percentage or AccountRoutingMode.ExtendedPercentage;
-        var hasIdentifier = config.POSPurchaseMode == POSPurchaseModes.IdentifierMode
-            || config.IdentifierMode == PaymentIdentifierMode.Identifier
+        var isMultiAccount = config.POSPurchaseMode == POSPurchaseModes.MultiAccountPurchase || config.AccountRoutingMode is > AccountRoutingMode.SingleAccount and < AccountRoutingMode.PercentageApportionment or AccountRoutingMode.ExtendedPercentage;
+        var hasIdentifier = config.POSPurchaseMode == POSPurchaseModes.SinglePurchaseIdPurchase
+            || config.IdentifierMode == PaymentIdentifierMode.TreasuryIdentifier
             || (request.PurchaseIDs is { Count: > 0 });
         var isBarcode = !string.IsNullOrWhiteSpace(request.Barcode) && config.SupportsBarcode;
 
@@ -131,7 +131,7 @@ internal static class SamanProtocol
     {
         if (string.IsNullOrWhiteSpace(terminalId))
         {
-            throw new SamanProtocolException(SamanProtocolFailure.InvalidData, "Saman sale completion packet requires TerminalID.");
+            throw new SamanProtocolException(SamanProtocolFailure.PacketBuildFailed, "Saman sale completion packet requires TerminalID.");
         }
 
         // The acknowledgement code differs only in its last digit: 4 confirms and 5 reverses.
@@ -225,14 +225,14 @@ internal static class SamanProtocol
             throw new SamanProtocolException(SamanProtocolFailure.InvalidAmount, "Saman sale amounts must be positive integers.");
         }
 
-        if (config.CaptureMode is PaymentCaptureMode.Unspecified)
+        if (config.CaptureMode is PaymentCaptureMode.Unknown)
         {
-            throw new SamanProtocolException(SamanProtocolFailure.InvalidConfiguration, "Saman sale requires an explicit CaptureMode.");
+            throw new SamanProtocolException(SamanProtocolFailure.InvalidRequest, "Saman sale requires an explicit CaptureMode.");
         }
 
-        if (config.AccountRoutingMode is AccountRoutingMode.Percentage)
+        if (config.AccountRoutingMode is AccountRoutingMode.PercentageApportionment)
         {
-            throw new SamanProtocolException(SamanProtocolFailure.UnknownError, "Saman percentage apportionment is not implemented yet.");
+            throw new SamanProtocolException(SamanProtocolFailure.Unknown, "Saman percentage apportionment is not implemented yet.");
         }
     }
 
@@ -273,7 +273,7 @@ internal static class SamanProtocol
         {
             var identifier = purchaseIds.Count > i ? purchaseIds[i] : "0";
             var shaba = shabas.Count > i ? shabas[i] : "0";
-            if (config.MultiAccountType == MultiAccountTypes.PurchaseIDs && purchaseIds.Count > i)
+            if (config.MultiAccountType == MultiAccountTypes.ByMultiPurchaseIds && purchaseIds.Count > i)
             {
                 identifier = purchaseIds[i];
             }
@@ -388,7 +388,7 @@ internal static class SamanProtocol
         }
         catch (Exception ex)
         {
-            throw new SamanProtocolException(SamanProtocolFailure.InvalidData, "Saman packet build failed.", ex);
+            throw new SamanProtocolException(SamanProtocolFailure.PacketBuildFailed, "Saman packet build failed.", ex);
         }
     }
 
@@ -396,7 +396,7 @@ internal static class SamanProtocol
     {
         if (message.Length == 0)
         {
-            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Cannot calculate Saman MAC for an empty message.");
+            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Cannot calculate Saman MAC for an empty message.");
         }
 
         try
@@ -415,7 +415,7 @@ internal static class SamanProtocol
             var encrypted = encryptor.TransformFinalBlock(padded, 0, padded.Length);
             if (encrypted.Length < 8)
             {
-                throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Saman MAC output was shorter than 8 bytes.");
+                throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Saman MAC output was shorter than 8 bytes.");
             }
 
             // Takes the last cipher block as the MAC; with no padding, encrypted is exactly padded
@@ -423,7 +423,7 @@ internal static class SamanProtocol
             var mac = encrypted[^8..];
             if (mac.All(value => value == 0))
             {
-                throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Saman MAC output was all zeros.");
+                throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Saman MAC output was all zeros.");
             }
 
             return mac;
@@ -434,7 +434,7 @@ internal static class SamanProtocol
         }
         catch (Exception ex)
         {
-            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationError, "Saman MAC generation failed.", ex);
+            throw new SamanProtocolException(SamanProtocolFailure.MacGenerationFailed, "Saman MAC generation failed.", ex);
         }
     }
 }

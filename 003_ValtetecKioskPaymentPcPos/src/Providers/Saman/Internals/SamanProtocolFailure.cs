@@ -16,5 +16,6 @@ public enum SamanProtocolFailure : byte
     UnsupportedAccountRoutingMode = 5,
     MacGenerationFailed = 20,
     PacketBuildFailed = 30,
-    ResponseParseFailed = 40
+    ResponseParseFailed = 40,
+    DisposeFailed = 50
 }

@@ -24,7 +24,7 @@ internal static class SamanResponseParser
     {
         if (string.IsNullOrWhiteSpace(hexString))
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 "Saman response is empty.");
 
         // Dashes are removed so that dash-separated byte text, like BitConverter.ToString output,
@@ -33,13 +33,13 @@ internal static class SamanResponseParser
 
         if (hexString.Length < 20)
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 "Saman response is too short.");
 
         // Hex text has two chars per byte, so an odd length can't be split into whole bytes.
         if (hexString.Length % 2 != 0)
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 "Saman response hex has odd length.");
 
         var response = new POSResponse
@@ -57,7 +57,7 @@ internal static class SamanResponseParser
 
             if (index < 0)
                 throw new SamanProtocolException(
-                    SamanProtocolFailure.InvalidResponse,
+                    SamanProtocolFailure.ResponseParseFailed,
                     "Saman response header 0300 was not found.");
 
             var currentIndex = index + 4;
@@ -211,7 +211,7 @@ internal static class SamanResponseParser
 
                             if (!int.TryParse(code, out var parsedCode))
                                 throw new SamanProtocolException(
-                                    SamanProtocolFailure.InvalidResponse,
+                                    SamanProtocolFailure.ResponseParseFailed,
                                     $"Saman response code is invalid: '{code}'.");
 
                             response.ResponseCode = parsedCode;
@@ -326,7 +326,7 @@ internal static class SamanResponseParser
         catch (Exception ex)
         {
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 "Saman response parsing failed.",
                 ex);
         }
@@ -334,7 +334,7 @@ internal static class SamanResponseParser
         // -1 is the starting value, so it stays only when field 39 was never parsed.
         if (response.ResponseCode == -1)
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 "Saman response did not contain a valid response code.");
 
         return response;
@@ -467,7 +467,7 @@ internal static class SamanResponseParser
         if (!int.TryParse(lengthHex, out var bytesAmount) ||
             bytesAmount < 0)
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 $"Saman response variable field length is invalid: '{lengthHex}'.");
 
         var dataLength = bytesAmount * 2;
@@ -487,7 +487,7 @@ internal static class SamanResponseParser
         // done by the caller.
         if (string.IsNullOrWhiteSpace(bitmapHex) || bitmapHex.Length != 16)
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 "Saman response bitmap must be exactly 8 bytes.");
 
         var response = new List<int>();
@@ -505,7 +505,7 @@ internal static class SamanResponseParser
             catch (Exception ex)
             {
                 throw new SamanProtocolException(
-                    SamanProtocolFailure.InvalidResponse,
+                    SamanProtocolFailure.ResponseParseFailed,
                     "Saman response bitmap contains invalid hex.",
                     ex);
             }
@@ -547,7 +547,7 @@ internal static class SamanResponseParser
             length < 0 ||
             start + length > source.Length)
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 errorMessage);
     }
 
@@ -562,7 +562,7 @@ internal static class SamanResponseParser
 
         if (hex.Length % 2 != 0)
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 "Saman response contains odd-length hex data.");
 
         try
@@ -577,7 +577,7 @@ internal static class SamanResponseParser
         catch (Exception ex)
         {
             throw new SamanProtocolException(
-                SamanProtocolFailure.InvalidResponse,
+                SamanProtocolFailure.ResponseParseFailed,
                 "Saman response contains invalid hex data.",
                 ex);
         }
