@@ -79,8 +79,9 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat
         public async Task<POSResponse> DoPaymentAsync(POSRequest request, CancellationToken cancellationToken)
         {
             // 103 goes through the translator's terminal-center connection text. The custom
-            // Persian text replaces only the Persian message, not the English one.
-            if (_client == null || !_client.Connected || _stream == null)
+            // Persian text replaces only the Persian message, not the English one. The manager
+            // never calls ConnectAsync, so the connection is opened here when it is not open.
+            if ((_client == null || !_client.Connected || _stream == null) && !await ConnectAsync(cancellationToken))
                 return CreateErrorResponse(103, "No Connection (FA)");
 
             try
@@ -134,7 +135,7 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat
 
         public async Task<POSResponse> InquiryAsync(InquiryRequest request, CancellationToken cancellationToken)
         {
-            if (_client == null || !_client.Connected || _stream == null)
+            if ((_client == null || !_client.Connected || _stream == null) && !await ConnectAsync(cancellationToken))
                 return CreateErrorResponse(103, "No Connection");
 
             try

@@ -661,6 +661,11 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         // here behind any sale still in flight.
         await _transportLock.WaitAsync(cancellationToken).ConfigureAwait(false);
 
+        // The request's own source is what CancelCurrentOperationAsync and reset cancel.
+        var operationCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _activeOperationCancellation = operationCancellation;
+        cancellationToken = operationCancellation.Token;
+
         try
         {
             // Each request opens its own TCP connection and closes it afterwards, so no connection
@@ -716,6 +721,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         }
         finally
         {
+            Interlocked.CompareExchange(ref _activeOperationCancellation, null, operationCancellation);
             _transportLock.Release();
         }
     }
