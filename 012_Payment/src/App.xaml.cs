@@ -17,7 +17,7 @@ public partial class App : Application
 
         var splashPage = serviceProvider.GetRequiredService<SplashPage>();
         var splashViewModel = serviceProvider.GetRequiredService<SplashPageViewModel>();
-        splashPage.BindingContext = splashViewModel;
+        ((BindableObject)splashPage).BindingContext = splashViewModel;
 
         // Bars and back navigation are hidden before the page is wrapped, so the splash screen
         // never offers a way back.

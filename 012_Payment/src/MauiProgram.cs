@@ -80,6 +80,7 @@ public static class MauiProgram
 		builder.Services.AddSingleton<PaymentReceiptDocumentFactory>();
 		builder.Services.AddSingleton<IPaymentReceiptPrinter, PaymentReceiptPrinter>();
 		builder.Services.AddSingleton<IWindowsKeyboardScannerHook, WindowsKeyboardScannerHook>();
+#if WINDOWS
 		builder.ConfigureLifecycleEvents(events =>
 		{
 			events.AddWindows(windows =>
@@ -104,6 +105,7 @@ public static class MauiProgram
 				});
 			});
 		});
+#endif
 
 		RegisterLocalization();
 

@@ -48,7 +48,7 @@ public sealed class AppSettingsPaymentIntegrationConfigurationProvider : IPaymen
         return config;
     }
 
-    private static void Validate(IntegrationConfigurations config)
+    internal static void Validate(IntegrationConfigurations config)
     {
         if (config.ProviderType == IntegrationProviderType.None)
             throw new InvalidOperationException("Payment integration provider is not configured.");

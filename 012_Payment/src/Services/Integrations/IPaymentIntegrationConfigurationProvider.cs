@@ -1,5 +1,4 @@
 using Valtetec.Kiosk.Common.Contracts.Integrations.Models;
-using Valtetec.Kiosk.Common.Settings.Interfaces;
 using Valtetec.Kiosk.Common.Settings.MAUI;
 
 namespace Payment.Services.Integrations;

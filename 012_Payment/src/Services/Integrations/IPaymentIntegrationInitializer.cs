@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Configuration;
-using Valtetec.Kiosk.Application.Integrations.Commands;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Models;
 using Valtetec.Kiosk.Common.Settings.MAUI;
 using Payment.Services.Flow;

@@ -1,3 +1,5 @@
+using Valtetec.Kiosk.Application.Contracts;
+using Valtetec.Kiosk.Common.Contracts.Enums;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Interfaces;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Models;
 using Valtetec.Kiosk.Common.Contracts.Payment;
@@ -21,17 +23,20 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
     private readonly IPaymentPosInitializer _posInitializer;
     private readonly IPosServiceManager _posServiceManager;
     private readonly IIntegrationServiceManager _integrationServiceManager;
+    private readonly IOptionService _optionService;
 
     public CommonPaymentPageFlow(
         IPaymentFlowSession paymentFlowSession,
         IPaymentPosInitializer posInitializer,
         IPosServiceManager posServiceManager,
-        IIntegrationServiceManager integrationServiceManager)
+        IIntegrationServiceManager integrationServiceManager,
+        IOptionService optionService)
     {
         _paymentFlowSession = paymentFlowSession;
         _posInitializer = posInitializer;
         _posServiceManager = posServiceManager;
         _integrationServiceManager = integrationServiceManager;
+        _optionService = optionService;
     }
 
     public string DisplayAmount
@@ -39,7 +44,7 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
         get
         {
             var amount = GetAmount();
-            return amount > 0 ? $"{amount:N0} تومان" : "-";
+            return amount > 0 ? $"{amount:N0} {(_optionService.Settings.ManagerSettings.PriceUnit == PriceUnitType.TOMAN ? "تومان" : "ریال")}" : "-";
         }
     }
 
@@ -74,8 +79,8 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
         // CaptureMode is read after initialisation so it reflects the settings just applied.
         return posConfig.CaptureMode switch
         {
-            PaymentCaptureMode.OneStepSale => await HandleOneStepAsync(order, token),
-            PaymentCaptureMode.TwoStepAuthorization or PaymentCaptureMode.TwoStepSaleCapture =>
+            PaymentCaptureMode.OneStepImmediateCapture => await HandleOneStepAsync(order, token),
+            PaymentCaptureMode.TwoStepExplicitConfirm or PaymentCaptureMode.TwoStepAutoConfirm =>
                 await HandleTwoStepAsync(order, posResponse, posConfig, token),
             _ => PaymentPageFlowResult.Failure("نوع تراکنش پشتیبانی نمی‌شود.")
         };
@@ -83,7 +88,7 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
 
     public async Task CancelAsync(CancellationToken token)
     {
-        await _posServiceManager.CancelCurrentOperationAsync(PaymentCancelReason.UserCancelled, token);
+        await _posServiceManager.CancelCurrentOperationAsync(PaymentCancelReason.UserPressedBackBeforeCardSwipe, token);
     }
 
     private async Task<PaymentPageFlowResult> HandleOneStepAsync(OrderDto order, CancellationToken token)
@@ -217,7 +222,7 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
     }
 
     private static bool CanAutoConfirm(POSConfigurations config)
-        => config.CaptureMode == PaymentCaptureMode.TwoStepSaleCapture ||
+        => config.CaptureMode == PaymentCaptureMode.TwoStepAutoConfirm ||
            config.AutoConfirmAfterTimeout;
 
     /// <summary>

@@ -38,16 +38,16 @@ public sealed class AppSettingsPaymentPosConfigurationProvider : IPaymentPosConf
             SupportsMultiAccount = ReadBool(section["SupportsMultiAccount"], false),
             POSPurchaseMode = ReadEnum(
             section["PurchaseMode"],
-            POSPurchaseModes.OneStep),
+            POSPurchaseModes.DefaultPOSPurchase),
             CaptureMode = ReadEnum(
             section["CaptureMode"],
-            PaymentCaptureMode.OneStepSale),
+            PaymentCaptureMode.OneStepImmediateCapture),
             IdentifierMode = ReadEnum(
             section["IdentifierMode"],
-            PaymentIdentifierMode.MainAccount),
+            PaymentIdentifierMode.None),
             AccountRoutingMode = ReadEnum(
             section["AccountRoutingMode"],
-            AccountRoutingMode.None),
+            AccountRoutingMode.SingleAccount),
             ConnectTimeoutSeconds = ReadNullableInt(section["ConnectTimeoutSeconds"]),
             ReadTimeoutSeconds = ReadNullableInt(section["ReadTimeoutSeconds"]),
             WriteTimeoutSeconds = ReadNullableInt(section["WriteTimeoutSeconds"]),

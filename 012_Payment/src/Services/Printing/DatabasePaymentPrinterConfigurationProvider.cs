@@ -19,7 +19,7 @@ public sealed class DatabasePaymentPrinterConfigurationProvider : IPaymentPrinte
 
         // Disabled printing is reported as InvalidOperationException, the same type startup
         // catches and treats as skipped.
-        if (configurations.ProviderType == PrinterProviderType.none)
+        if (configurations.ProviderType == PrinterProviderType.None)
         {
             throw new InvalidOperationException("Printer is disabled in settings.");
         }

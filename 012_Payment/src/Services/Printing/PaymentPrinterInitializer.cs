@@ -47,12 +47,8 @@ public sealed class PaymentPrinterInitializer
                 _connected = false;
             }
 
-            if (_connected)
-            {
-                return;
-            }
-
-            // A failed connect leaves _connected false, so the next call tries to connect again.
+            // Connect is asked every time: it returns at once while the printer is connected, and a
+            // failed print drops the printer's driver, which only a new connect brings back.
             _connected = await _printerServiceManager.ConnectAsync(token);
 
             if (!_connected)

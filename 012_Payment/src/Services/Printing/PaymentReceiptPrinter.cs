@@ -1,5 +1,6 @@
 using Valtetec.Kiosk.Common.Contracts.Print.Interfaces;
 using Valtetec.Kiosk.Common.Payment.MAUI.Services;
+using Payment.Services.Flow;
 
 namespace Payment.Services.Printing;
 

@@ -1,7 +1,4 @@
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Input;
 using Payment;
 using Windows.System;
 

@@ -7,10 +7,11 @@ using CommunityToolkit.Mvvm.Input;
 using MediatR;
 using Microsoft.Maui.ApplicationModel;
 using Valtetec.Kiosk.Application.Settings;
+using GetKioskSettingsQuery = Valtetec.Kiosk.Application.Settings.GetKioskSettingsQuery;
+using GetManagerSettingsQuery = Valtetec.Kiosk.Application.Settings.GetManagerSettingsQuery;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
 using Valtetec.Kiosk.Common.Logging.Interfaces;
 using Valtetec.Kiosk.Common.Logging.Models;
-using Valtetec.Kiosk.Common.MAUI.BottomSheet;
 using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.MAUI.Navigation;
 using Valtetec.Kiosk.Common.MAUI.Toast;
@@ -264,9 +265,9 @@ public sealed partial class BarcodeScanningPageViewModel : TimedBaseViewModel<Ba
         // Kiosk types without a mapping, and a null type, fall back to BottomCenter.
         return kioskType switch
         {
-            KioskType.VerticalNormal => BarcodeScannerPlacement.LeftSide,
-            KioskType.PaymentWhiteVertical => BarcodeScannerPlacement.BottomRight,
-            KioskType.Normal => BarcodeScannerPlacement.BottomCenter,
+            KioskType.Micro => BarcodeScannerPlacement.LeftSide,
+            KioskType.StandingKiosk => BarcodeScannerPlacement.BottomRight,
+            KioskType.WallKiosk => BarcodeScannerPlacement.BottomCenter,
             _ => BarcodeScannerPlacement.BottomCenter
         };
     }

@@ -1,5 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Valtetec.Kiosk.Application.Contracts;
+using Valtetec.Kiosk.Common.Contracts.Enums;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Models;
 using Valtetec.Kiosk.Common.MAUI.Navigation;
 using Valtetec.Kiosk.Common.MAUI.ViewModels;
@@ -14,6 +16,7 @@ public partial class PriceConfirmationPageViewModel : TimedBaseViewModel<PriceCo
     private readonly IPaymentFlowSession _paymentFlowSession;
     private readonly INavigationService _navigationService;
     private readonly IPaymentAppResetService _paymentAppResetService;
+    private readonly IOptionService _optionService;
 
     [ObservableProperty]
     private string _barcode;
@@ -27,11 +30,13 @@ public partial class PriceConfirmationPageViewModel : TimedBaseViewModel<PriceCo
     public PriceConfirmationPageViewModel(
         IPaymentFlowSession paymentFlowSession,
         INavigationService navigationService,
-        IPaymentAppResetService paymentAppResetService)
+        IPaymentAppResetService paymentAppResetService,
+        IOptionService optionService)
     {
         _paymentFlowSession = paymentFlowSession;
         _navigationService = navigationService;
         _paymentAppResetService = paymentAppResetService;
+        _optionService = optionService;
 
         // Placeholders so the page never binds to null before the order is loaded or when a value
         // is missing.
@@ -80,10 +85,11 @@ public partial class PriceConfirmationPageViewModel : TimedBaseViewModel<PriceCo
 
     /// <summary>
     /// Zero or negative amounts show "-"; otherwise digits are grouped with no decimals, e.g.
-    /// 1250000 becomes "1,250,000 ریال" under a culture that uses commas.
+    /// 1250000 becomes "1,250,000 ریال" under a culture that uses commas, or تومان when the manager's
+    /// price unit says so, as on the payment page.
     /// </summary>
-    private static string FormatAmount(decimal amount)
+    private string FormatAmount(decimal amount)
         => amount <= 0
             ? "-"
-            : $"{amount:N0} ریال";
+            : $"{amount:N0} {(_optionService.Settings.ManagerSettings.PriceUnit == PriceUnitType.TOMAN ? "تومان" : "ریال")}";
 }

@@ -8,6 +8,8 @@ using Microsoft.Maui.Controls.Internals;
 using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.MAUI.Converters;
 using Valtetec.Kiosk.Common.Settings.MAUI.Views.Controls;
+using Entry = Microsoft.Maui.Controls.Entry;
+using Label = Microsoft.Maui.Controls.Label;
 
 namespace Payment.Views.Pages;
 

@@ -15,7 +15,7 @@ public partial class BarcodeScanningPage : BaseContentPage<BarcodeScanningPageVi
     {
         InitializeComponent();
 
-        BindingContext = vm;
+        ((BindableObject)this).BindingContext = vm;
 
         ScannerAnimation.Source = PlatformGifSources.BarcodeScanner;
 
@@ -31,6 +31,8 @@ public partial class BarcodeScanningPage : BaseContentPage<BarcodeScanningPageVi
 
         if (BindingContext is BarcodeScanningPageViewModel viewModel)
         {
+            viewModel.ScannerCaptureRequested -= FocusBarcodeInputEntry;
+            viewModel.ScannerCaptureRequested += FocusBarcodeInputEntry;
             viewModel.RefreshScannerPlacementAsync();
         }
 
@@ -44,6 +46,7 @@ public partial class BarcodeScanningPage : BaseContentPage<BarcodeScanningPageVi
     {
         if (BindingContext is BarcodeScanningPageViewModel viewModel)
         {
+            viewModel.ScannerCaptureRequested -= FocusBarcodeInputEntry;
             viewModel.StopScanner();
         }
 
@@ -75,6 +78,13 @@ public partial class BarcodeScanningPage : BaseContentPage<BarcodeScanningPageVi
         ScannerAnimation.IsAnimationPlaying = shouldAnimate;
         ScannerPlacementView.IsAnimationPlaying = shouldAnimate;
     }
+
+    /// <summary>
+    /// Returns the cursor to the barcode input field so the next scanner reading lands in it; this
+    /// is the only focus call on this page.
+    /// </summary>
+    private void FocusBarcodeInputEntry(object? sender, EventArgs e)
+        => BarcodeInputEntry.Focus();
 
     private void OnHeaderTapped(object sender, TappedEventArgs e)
     {
