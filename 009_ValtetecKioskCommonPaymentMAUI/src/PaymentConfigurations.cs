@@ -7,6 +7,7 @@ using Valtetec.Kiosk.Common.Contracts.Payment;
 using Valtetec.Kiosk.Common.Payment.MAUI.Services;
 using Valtetec.Kiosk.Common.Payment.MAUI.ViewModels;
 using Valtetec.Kiosk.Common.Payment.MAUI.Views.Pages;
+using Valtetec.Kiosk.Payment.PcPos.Providers.Mellat;
 using Valtetec.Kiosk.Payment.PcPos.Providers.Pasargad;
 using Valtetec.Kiosk.Payment.PcPos.Providers.Parsian;
 using Valtetec.Kiosk.Payment.PcPos.Providers.Saman;
@@ -49,6 +50,11 @@ public static class PaymentConfigurations
                 POSProviderTypes.Saman,
                 "Saman PcPos",
                 (serviceProvider, config) => ActivatorUtilities.CreateInstance<SamanService>(serviceProvider, config));
+
+            options.AddProvider(
+                POSProviderTypes.Mellat,
+                "Mellat PcPos",
+                (serviceProvider, config) => new MellatService(config));
 
             options.AddProvider(
                 POSProviderTypes.Parsian,

@@ -17,6 +17,24 @@ public partial class AppSwitch : ContentView
     }
     #endregion
 
+    #region Properties
+
+    /// <summary>
+    /// Name of the binding-context property that IsToggled follows.
+    /// </summary>
+    public const string IsToggledPropertyName = nameof(IsToggled);
+
+    public static readonly BindableProperty IsToggledProperty =
+        BindableProperty.Create(nameof(IsToggled), typeof(bool), typeof(AppSwitch), false, BindingMode.TwoWay, propertyChanged: OnIsToggledChanged);
+
+    public bool IsToggled
+    {
+        get => (bool)GetValue(IsToggledProperty);
+        set => SetValue(IsToggledProperty, value);
+    }
+
+    #endregion
+
     #region Private methods
 
     /// <summary>

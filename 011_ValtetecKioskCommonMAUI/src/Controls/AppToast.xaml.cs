@@ -4,6 +4,22 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls;
 public partial class AppToast
 #pragma warning restore S101
 {
+    /// <summary>
+    /// Name of the binding-context property that IsOpened follows.
+    /// </summary>
+    public const string IsOpenedPropertyName = nameof(IsOpened);
+
+    public static readonly BindableProperty IsOpenedProperty =
+        BindableProperty.Create(nameof(IsOpened), typeof(bool), typeof(AppToast), false, BindingMode.TwoWay);
+
+    private readonly System.Timers.Timer _resetTimer;
+
+    public bool IsOpened
+    {
+        get => (bool)GetValue(IsOpenedProperty);
+        set => SetValue(IsOpenedProperty, value);
+    }
+
     public AppToast()
     {
         InitializeComponent();

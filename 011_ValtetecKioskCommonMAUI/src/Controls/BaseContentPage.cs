@@ -17,6 +17,7 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
         /// then does nothing.
         /// </summary>
         private readonly Toast.IToastService? _toastService;
+        private readonly Interaction.IUserInteractionService? _userInteractionService;
         /// <summary>
         /// Guards against double subscription when OnAppearing runs more than once without a
         /// matching OnDisappearing.
@@ -30,16 +31,25 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
         public TViewModel BindingContext => (TViewModel)base.BindingContext;
         public ICommand RestartCommand { get; }
         public ICommand DismissErrorCommand { get; }
+        /// <summary>
+        /// Bound by the page template's pointer hook: a touch anywhere on the page restarts the
+        /// inactivity timers.
+        /// </summary>
+        public ICommand UserInteractionCommand { get; }
         public BaseContentPage()
         {
             RestartCommand = new Command(Restart);
             DismissErrorCommand = new Command(DismissError);
+            UserInteractionCommand = new Command(() => _userInteractionService?.NotifyUserInteraction());
+            // The frame with the ToastHost and the error overlay (Styles.LoadBaseContentPageTemplate).
+            SetDynamicResource(ControlTemplateProperty, "BaseContentPageTemplate");
 
             _toastService = Microsoft.Maui.Controls.Application.Current
                 ?.Handler
                 ?.MauiContext
                 ?.Services
                 ?.GetService<Toast.IToastService>();
+            _userInteractionService = IPlatformApplication.Current?.Services.GetService<Interaction.IUserInteractionService>();
         }
         protected override void OnAppearing()
         {

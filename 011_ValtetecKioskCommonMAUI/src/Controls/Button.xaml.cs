@@ -7,7 +7,7 @@ public partial class Button : Microsoft.Maui.Controls.Button
 	public Button()
     {
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		this.ResourceDictionary = new Styles();
+		this.Resources = new Styles();
 		InitializeComponent();
     }
 }

@@ -2,7 +2,7 @@ using Syncfusion.Maui.Inputs;
 
 namespace Valtetec.Kiosk.Common.MAUI.Controls
 {
-    public class ComboBox : SfComboBox
+    public partial class ComboBox : SfComboBox
     {
         public sealed record ComboItem<TId>(TId ID, string Name)
         {
@@ -11,10 +11,6 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
                 // A null Name shows "-" instead of an empty entry.
                 return this.Name ?? "-";
             }
-        }
-
-        public ComboBox()
-        {
         }
     }
 

@@ -9,7 +9,7 @@ public partial class ComboBox : SfComboBox
 	public ComboBox()
 	{
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		ResourceDictionary = new Styles();
+		Resources = new Styles();
 		InitializeComponent();
 	}
 }

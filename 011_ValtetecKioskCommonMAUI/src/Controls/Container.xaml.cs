@@ -7,7 +7,7 @@ public partial class Container : Border
     public Container()
     {
         // Set before InitializeComponent so keyed styles resolve while the markup loads.
-        ResourceDictionary = new Styles();
+        Resources = new Styles();
         InitializeComponent();
     }
 }

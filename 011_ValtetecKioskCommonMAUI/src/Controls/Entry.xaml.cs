@@ -7,7 +7,7 @@ public partial class Entry : Microsoft.Maui.Controls.Entry
 	public Entry()
 	{
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		this.ResourceDictionary = new Styles();
+		this.Resources = new Styles();
 		InitializeComponent();
 	}
 }

@@ -7,7 +7,7 @@ public partial class FieldError : Microsoft.Maui.Controls.Label
 	public FieldError()
 	{
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		ResourceDictionary = new Styles();
+		Resources = new Styles();
 		InitializeComponent();
 	}
 }

@@ -7,7 +7,7 @@ public partial class FieldLabel : Microsoft.Maui.Controls.Label
 	public FieldLabel()
 	{
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		ResourceDictionary = new Styles();
+		Resources = new Styles();
 		InitializeComponent();
 	}
 }

@@ -7,7 +7,7 @@ public partial class Label : Microsoft.Maui.Controls.Label
 	public Label()
 	{
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		ResourceDictionary = new Styles();
+		Resources = new Styles();
 		InitializeComponent();
 	}
 }

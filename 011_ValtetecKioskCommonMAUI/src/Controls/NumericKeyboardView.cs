@@ -434,7 +434,7 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
 
             // When the app defines this resource, a 10% alpha tint of it replaces the white
             // background. Otherwise the key stays white.
-            if (Application.Current?.Resources.TryGetValue("SuccessDark100", out var successDarkColor) == true)
+            if (Microsoft.Maui.Controls.Application.Current?.Resources.TryGetValue("SuccessDark100", out var successDarkColor) == true)
             {
                 border.Background = ((Color)successDarkColor).WithAlpha(0.1f);
             }
@@ -541,7 +541,7 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
                 StrokeShape = new RoundRectangle { CornerRadius = new(KeyCornerRadius) }
             };
 
-            if (Application.Current?.Resources.TryGetValue("SuccessDark100", out var successDarkColor) == true)
+            if (Microsoft.Maui.Controls.Application.Current?.Resources.TryGetValue("SuccessDark100", out var successDarkColor) == true)
             {
                 border.Background = ((Color)successDarkColor).WithAlpha(0.1f);
             }

@@ -7,7 +7,7 @@ public partial class Picker : Microsoft.Maui.Controls.Picker
 	public Picker()
 	{
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		this.ResourceDictionary = new Styles();
+		this.Resources = new Styles();
 		InitializeComponent();
 	}
 }

@@ -7,7 +7,7 @@ public partial class PickerCaretIcon : Microsoft.Maui.Controls.Image
 	public PickerCaretIcon()
 	{
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		ResourceDictionary = new Styles();
+		Resources = new Styles();
 		InitializeComponent();
 	}
 }

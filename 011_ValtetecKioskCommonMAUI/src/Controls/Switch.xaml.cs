@@ -7,7 +7,7 @@ public partial class Switch : Microsoft.Maui.Controls.Switch
 	public Switch()
 	{
 		// Set before InitializeComponent so keyed styles resolve while the markup loads.
-		ResourceDictionary = new Styles();
+		Resources = new Styles();
 		InitializeComponent();
 	}
 }

@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui;
-using Syncfusion.Maui.Toolkit.TextInputLayout;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Maui.Controls;
-using Valtetec.Kiosk.Common.MAUI.Controls.ComboBox;
+using static Valtetec.Kiosk.Common.MAUI.Controls.ComboBox;
 using Valtetec.Kiosk.Common.MAUI.Localization;
 
 namespace Valtetec.Kiosk.Common.MAUI.Converters

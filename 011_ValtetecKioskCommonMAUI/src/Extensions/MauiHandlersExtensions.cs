@@ -1,7 +1,9 @@
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
+#endif
 
 namespace Valtetec.Kiosk.Common.MAUI.Extensions
 {

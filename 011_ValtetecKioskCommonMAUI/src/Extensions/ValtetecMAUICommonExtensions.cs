@@ -6,6 +6,7 @@ using Valtetec.Kiosk.Application.Contracts;
 using Valtetec.Kiosk.Common.MAUI.FileService;
 using Valtetec.Kiosk.Common.MAUI.Interaction;
 using Valtetec.Kiosk.Common.MAUI.Navigation;
+using Valtetec.Kiosk.Common.MAUI.SettingsStorage;
 using Valtetec.Kiosk.Common.MAUI.Theme;
 using Valtetec.Kiosk.Common.MAUI.Toast;
 using Syncfusion.Maui.Core.Hosting;
@@ -37,6 +38,7 @@ namespace Valtetec.Kiosk.Common.MAUI.Extensions
             builder.Services.AddSingleton<IToastService, CustomToastService>();
             builder.Services.AddSingleton<INavigationService, NavigationService>();
             builder.Services.AddSingleton<IUserInteractionService, UserInteractionService>();
+            builder.Services.AddSingleton<IApplicationSettingsStorage, ApplicationSettingsStorage>();
             builder.Services.AddSingleton<ContinueSessionBottomSheetViewModel>();
 
             return builder;

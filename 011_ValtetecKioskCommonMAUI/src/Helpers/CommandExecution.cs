@@ -1,6 +1,5 @@
 using Microsoft.Maui.ApplicationModel;
 using Valtetec.Kiosk.Application;
-using Valtetec.Kiosk.Common.Contracts.Resources;
 using Valtetec.Kiosk.Common.MAUI.Resources;
 using System;
 using System.Threading.Tasks;

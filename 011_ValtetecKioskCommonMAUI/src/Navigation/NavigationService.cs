@@ -1,8 +1,6 @@
-using CommunityToolkit.Maui.Core.Primitives;
 using Microsoft.Extensions.Logging;
 using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.MAUI.Helpers;
-using Valtetec.Kiosk.Common.MAUI.Pages;
 using Valtetec.Kiosk.Common.MAUI.ViewModels;
 using System;
 using System.Linq;

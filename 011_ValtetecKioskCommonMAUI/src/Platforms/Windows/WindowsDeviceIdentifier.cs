@@ -1,6 +1,5 @@
 using Valtetec.Kiosk.Application.Contracts;
 using Valtetec.Kiosk.Common.MAUI.Helpers;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 
 namespace Valtetec.Kiosk.Common.MAUI.Platforms.Windows

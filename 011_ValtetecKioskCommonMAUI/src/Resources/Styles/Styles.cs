@@ -17,7 +17,7 @@ public partial class Styles : ResourceDictionary
     /// "Entry.Base", "Picker.Base", "Field.ContainerBase" and "BaseComboBoxStyle" must be added
     /// before any style based on them.
     /// </summary>
-    private void InitializeComponent()
+    private void AddCodeStyles()
     {
         var radioButtonStyle = new Style(typeof(CustomRadioButton));
         radioButtonStyle.Setters.Add(DynamicSetter(CustomRadioButton.CheckedColorProperty, "NewGreenLight100"));
@@ -127,7 +127,7 @@ public partial class Styles : ResourceDictionary
         Add("Button.Secondary", secondaryButtonStyle);
 
         var outlineButtonStyle = DerivedStyle(typeof(Button), "Button.Base");
-        outlineButtonStyle.Setters.Add(ValueSetter(VisualElement.BackgroundColorProperty, Colors.Transparent));
+        outlineButtonStyle.Setters.Add(ValueSetter(VisualElement.BackgroundColorProperty, Microsoft.Maui.Graphics.Colors.Transparent));
         outlineButtonStyle.Setters.Add(ValueSetter(Button.BorderWidthProperty, 8d));
         outlineButtonStyle.Setters.Add(DynamicSetter(Button.BorderColorProperty, "GreyDark50"));
         outlineButtonStyle.Setters.Add(DynamicSetter(Button.TextColorProperty, "GreyDark50"));
@@ -136,7 +136,7 @@ public partial class Styles : ResourceDictionary
         var baseEntryStyle = new Style(typeof(Entry));
         baseEntryStyle.Setters.Add(DynamicSetter(VisualElement.MinimumHeightRequestProperty, "Size-14"));
         baseEntryStyle.Setters.Add(DynamicSetter(VisualElement.MinimumWidthRequestProperty, "Size-12"));
-        baseEntryStyle.Setters.Add(ValueSetter(VisualElement.BackgroundColorProperty, Colors.Transparent));
+        baseEntryStyle.Setters.Add(ValueSetter(VisualElement.BackgroundColorProperty, Microsoft.Maui.Graphics.Colors.Transparent));
         baseEntryStyle.Setters.Add(ValueSetter(Entry.FontFamilyProperty, "IRANSansXFA600"));
         baseEntryStyle.Setters.Add(DynamicSetter(Entry.FontSizeProperty, "Text-sm"));
         baseEntryStyle.Setters.Add(DynamicSetter(Entry.TextColorProperty, "GreyDark10"));
@@ -246,8 +246,8 @@ public partial class Styles : ResourceDictionary
 
         var baseComboBoxStyle = new Style(typeof(CustomComboBox));
         baseComboBoxStyle.Setters.Add(DynamicSetter(VisualElement.HeightRequestProperty, "Size-14"));
-        baseComboBoxStyle.Setters.Add(ValueSetter(VisualElement.BackgroundColorProperty, Colors.Transparent));
-        baseComboBoxStyle.Setters.Add(ValueSetter(Syncfusion.Maui.Core.SfDropdownEntry.StrokeProperty, Colors.Transparent));
+        baseComboBoxStyle.Setters.Add(ValueSetter(VisualElement.BackgroundColorProperty, Microsoft.Maui.Graphics.Colors.Transparent));
+        baseComboBoxStyle.Setters.Add(ValueSetter(Syncfusion.Maui.Core.SfDropdownEntry.StrokeProperty, Microsoft.Maui.Graphics.Colors.Transparent));
         baseComboBoxStyle.Setters.Add(ValueSetter(Syncfusion.Maui.Inputs.SfComboBox.ShowBorderProperty, false));
         baseComboBoxStyle.Setters.Add(ValueSetter(Syncfusion.Maui.Inputs.SfComboBox.IsEditableProperty, false));
         baseComboBoxStyle.Setters.Add(ValueSetter(Syncfusion.Maui.Core.SfDropdownEntry.IsClearButtonVisibleProperty, false));
@@ -265,6 +265,12 @@ public partial class Styles : ResourceDictionary
 
         Add(DerivedStyle(typeof(CustomComboBox), "BaseComboBoxStyle"));
     }
+
+    /// <summary>
+    /// The page frame of BaseContentPage: the markup's GlobalErrorHandler (toast host, page content
+    /// and error overlay).
+    /// </summary>
+    private object LoadBaseContentPageTemplate() => ((ControlTemplate)this["GlobalErrorHandler"]).CreateContent();
 
     /// <summary>
     /// Throws KeyNotFoundException if baseKey has not been added to this dictionary yet.

@@ -11,5 +11,7 @@ public partial class Styles : ResourceDictionary
     {
         // Loads the markup; the dictionary stays empty unless this runs.
         InitializeComponent();
+        // The styles built in code (Styles.cs) join the markup's entries.
+        AddCodeStyles();
     }
 }
