@@ -13,8 +13,13 @@ namespace Valtetec.Kiosk.Tests.CommonMaui;
 public sealed class CommonMauiRulesTests(MauiAppFixture host)
 {
     [Fact]
-    public void Ratio_clamp_scales_within_bounds_and_ignores_bad_options()
+    public void Converters_clamp_ratios_and_translate_keys_and_levels()
     {
+        Loc.Instance.RegisterResourceFactory((key, _) => key switch { "Settings" => "تنظیمات", "Error" => "خطا", _ => null! });
+        Assert.Equal("تنظیمات", new TranslateConverter().Convert("Settings", typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal("خطا", new EnumToColor().Convert(Microsoft.Extensions.Logging.LogLevel.Error, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal("Warning", new EnumToColor().Convert(Microsoft.Extensions.Logging.LogLevel.Warning, typeof(string), null, CultureInfo.InvariantCulture));
+
         var converter = new RatioClampConverter();
         object? Convert(object? value, string? options) => converter.Convert(value!, typeof(double), options!, CultureInfo.InvariantCulture);
 
@@ -45,6 +50,33 @@ public sealed class CommonMauiRulesTests(MauiAppFixture host)
 
             combo.SelectedItem = items[0];
             Assert.Equal(LogLevelTypes.Trace, combo.SelectedValue);
+            return true;
+        });
+    }
+
+    [Fact]
+    public async Task Theme_colour_from_the_manager_settings_becomes_AppPrimary()
+    {
+        await host.Get<MediatR.ISender>().Send(new Valtetec.Kiosk.Application.Settings.SetManagerAppearanceSettingsCommand.SetManagerAppearanceSettingsCommand("C50F13", false));
+        await host.Get<Valtetec.Kiosk.Common.MAUI.Theme.AppThemeService>().InitializeAsync();
+        Assert.True(await host.WaitAsync(() => Microsoft.Maui.Controls.Application.Current!.Resources.TryGetValue("AppPrimary", out var color)
+            && ((Microsoft.Maui.Graphics.Color)color).ToArgbHex() == "#C50F13"));
+    }
+
+    [Fact]
+    public async Task Counter_field_steps_within_its_range()
+    {
+        await host.Platform.RunAsync(() =>
+        {
+            var counter = new Valtetec.Kiosk.Common.MAUI.Controls.CounterField { Start = 1, End = 10, Step = 4, Value = 5 };
+            counter.IncreaseCommand.Execute(null);
+            Assert.Equal(9, counter.Value);
+            counter.IncreaseCommand.Execute(null);
+            Assert.Equal(10, counter.Value);
+            counter.Value = -3;
+            Assert.Equal(1, counter.Value);
+            counter.DecreaseCommand.Execute(null);
+            Assert.Equal(1, counter.Value);
             return true;
         });
     }

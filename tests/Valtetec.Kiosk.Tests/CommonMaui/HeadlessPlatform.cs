@@ -39,6 +39,7 @@ public sealed class HeadlessPlatform : SynchronizationContext, IDispatcher, IDis
         SetInternal(typeof(FileSystem), "SetCurrent", new Files(AppDataDirectory));
         SetInternal(typeof(Preferences), "SetDefault", new MemoryPreferences());
         SetInternal(typeof(AppInfo), "SetCurrent", new Info());
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(AppDataDirectory, true);
     }
 
     private static void SetInternal(Type type, string method, params object[] args) =>

@@ -3,6 +3,7 @@ using Valtetec.Kiosk.Application.Contracts;
 using Valtetec.Kiosk.Common.Logging.Interfaces;
 using Valtetec.Kiosk.Common.Logging.Models;
 using Valtetec.Kiosk.Common.MAUI.Navigation;
+using Valtetec.Kiosk.Common.MAUI.Theme;
 using Valtetec.Kiosk.Common.MAUI.ViewModels;
 using Valtetec.Kiosk.Application.Settings.GetManagerSettingsQuery;
 using Payment.Services.Integrations;
@@ -86,6 +87,7 @@ public partial class SplashPageViewModel : BaseViewModel<SplashPage>
                 // This query runs after options are reloaded, so it reads the freshly loaded
                 // settings.
                 var startupSettings = await _mediator.Send(new GetManagerSettingsQuery());
+                AppThemeService.ApplyPrimaryColor(startupSettings.TemplateColor);
 
                 _logger.LogInformation("Payment app startup completed.");
 
