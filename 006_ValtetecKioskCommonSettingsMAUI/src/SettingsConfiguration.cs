@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui.Converters;
 using Microsoft.Extensions.DependencyInjection;
-using Valtetec.Kiosk.Common.MAUI.Constants;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
 using Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
 

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Valtetec.Kiosk.Application.Settings;
+using GetManagerSettingsQuery = Valtetec.Kiosk.Application.Settings.GetManagerSettingsQuery;
+using SetAppearanceSettingsCommand = Valtetec.Kiosk.Application.Settings.SetAppearanceSettingsCommand;
 using Valtetec.Kiosk.Common.Contracts.Enums;
 using Valtetec.Kiosk.Common.MAUI.Navigation;
 using Valtetec.Kiosk.Common.MAUI.ViewModels;
@@ -27,7 +28,7 @@ public partial class AppearanceSettingsForm : BaseFormViewModel<AppearanceSettin
     /// صفحه شروع
     /// </summary>
     [ObservableProperty]
-    public partial StartPageMode StartPageMode { get; set; } = StartPageMode.purchase_id;
+    public partial StartPageMode StartPageMode { get; set; } = StartPageMode.StartPageDefaultOn;
 
     /// <summary>
     /// مودتقریر رسید
@@ -49,7 +50,7 @@ public partial class AppearanceSettingsForm : BaseFormViewModel<AppearanceSettin
         var response = await Mediator.Send(new GetManagerSettingsQuery.GetManagerSettingsQuery());
         KioskName = response.KioskName;
         // The stored setting is a bool: true maps to purchase_id, false to apportion.
-        StartPageMode = response.StartPage ? StartPageMode.purchase_id : StartPageMode.apportion;
+        StartPageMode = response.StartPage ? StartPageMode.StartPageDefaultOn : StartPageMode.StartPageDefaultOff;
         PrintReceiptMode = response.PrintReceiptMode;
     }
 
@@ -64,7 +65,7 @@ public partial class AppearanceSettingsForm : BaseFormViewModel<AppearanceSettin
         StartLiveValidation();
         // While invalid, nothing is saved and the page stays open.
         if (!IsValid) return;
-        await Mediator.Send(new SetAppearanceSettingsCommand.SetAppearanceSettingsCommand(KioskName, StartPageMode == StartPageMode.purchase_id,PrintReceiptMode));
+        await Mediator.Send(new SetAppearanceSettingsCommand.SetAppearanceSettingsCommand(KioskName, StartPageMode == StartPageMode.StartPageDefaultOn,PrintReceiptMode));
         // Goes back only after the save has completed.
         await act.BackAsync();
     }

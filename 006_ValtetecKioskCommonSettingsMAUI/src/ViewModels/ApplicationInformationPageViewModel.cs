@@ -67,7 +67,7 @@ public partial class ApplicationInformationPageViewModel : Valtetec.Kiosk.Common
         IsDownloading = state == ApplicationVersionState.Downloading;
     }
 
-    private static string GetDeviceIpAddress()
+    internal static string GetDeviceIpAddress()
     {
         // Only adapters that are up and are neither loopback nor tunnel are tried, in the order
         // the platform lists them; the first one with a usable address wins.

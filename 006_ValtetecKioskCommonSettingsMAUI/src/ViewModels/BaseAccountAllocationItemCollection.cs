@@ -50,15 +50,15 @@ public class BaseAccountAllocationItemCollection  : ObservableCollection<BaseAcc
     {
         return AccountType switch
         {
-            MultiAccountTypes.Dynamic => DynamicApportionType switch
+            MultiAccountTypes.ByDynamicApportion => DynamicApportionType switch
             {
-                DynamicApportionTypes.Percentage => new AccountAllocationByPercentageForm(),
-                DynamicApportionTypes.Amount => new AccountAllocationByAmountForm(),
+                DynamicApportionTypes.ByPercentage => new AccountAllocationByPercentageForm(),
+                DynamicApportionTypes.ByAmount => new AccountAllocationByAmountForm(),
                 _ => null
             },
-            MultiAccountTypes.Index => new AccountAllocationByIndexForm(),
-            MultiAccountTypes.PurchaseId => new AccountAllocationByPurchaseIdForm(),
-            MultiAccountTypes.Iban => new AccountAllocationByIbanForm(),
+            MultiAccountTypes.ByIndex => new AccountAllocationByIndexForm(),
+            MultiAccountTypes.ByMultiPurchaseIds => new AccountAllocationByPurchaseIdForm(),
+            MultiAccountTypes.ByIBAN => new AccountAllocationByIbanForm(),
             _ => null,
         };
     }

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Valtetec.Kiosk.Application.PaperTrays;
 using Valtetec.Kiosk.Application.Settings;
 using Valtetec.Kiosk.Application.Settings.GetKioskSettingsQuery;
 using Valtetec.Kiosk.Common.Contracts.Enums;

@@ -106,12 +106,12 @@ public partial class KioskSettingsForm: BaseFormViewModel<Views.Pages.KioskSetti
             return;
 
         var command = new SetKioskSettingsCommand(
-            selectedKioskType: SelectedKioskType,
-            selectedManagementSoftware: SelectedManagementSoftware,
-            serverAddress: ServerAddress,
-            username: Username ?? string.Empty,
-            password: Password ?? string.Empty, 
-            syncOnSave: true);
+            KioskType: SelectedKioskType,
+            ManagementSoftwareType: SelectedManagementSoftware,
+            BaseUrl: ServerAddress,
+            UserName: Username ?? string.Empty,
+            Password: Password ?? string.Empty, 
+            RegisterKiosk: true);
 
         // Navigation back waits until the command has finished. If the send throws, the page stays
         // open.
@@ -127,12 +127,12 @@ public partial class KioskSettingsForm: BaseFormViewModel<Views.Pages.KioskSetti
         ClearErrors();
 
         var command = new SetKioskSettingsCommand(
-            selectedKioskType: SelectedKioskType,
-            selectedManagementSoftware: SelectedManagementSoftware,
-            serverAddress: ServerAddress ?? string.Empty,
-            username: Username ?? string.Empty,
-            password: Password ?? string.Empty,
-            syncOnSave: _settingsOptions.KioskSettings.RegisterKioskOnSave);
+            KioskType: SelectedKioskType,
+            ManagementSoftwareType: SelectedManagementSoftware,
+            BaseUrl: ServerAddress ?? string.Empty,
+            UserName: Username ?? string.Empty,
+            Password: Password ?? string.Empty,
+            RegisterKiosk: _settingsOptions.KioskSettings.RegisterKioskOnSave);
 
         await Mediator.Send(command);
         await _navigation.BackAsync();

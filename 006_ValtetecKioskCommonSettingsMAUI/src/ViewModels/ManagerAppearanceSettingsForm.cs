@@ -30,11 +30,11 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
     /// The attribute links this file to HasScreenSaverImage. The same pattern applies to the two
     /// image fields below.
     /// </summary>
-    [ObservableProperty, NotifyDataErrorInfo] [DependentRequired("HasScreenSaverImage", HasStatus.Optional)]  private FileResult? _screenSaverImage;
+    [ObservableProperty, NotifyDataErrorInfo] [DependentRequired("HasScreenSaverImage", HasStatus.Has)]  private FileResult? _screenSaverImage;
     [ObservableProperty] private HasStatus _hasStartPageImage;
-    [ObservableProperty, NotifyDataErrorInfo] [DependentRequired("HasStartPageImage", HasStatus.Optional)] private FileResult? _startPageImage;
+    [ObservableProperty, NotifyDataErrorInfo] [DependentRequired("HasStartPageImage", HasStatus.Has)] private FileResult? _startPageImage;
     [ObservableProperty] private HasStatus _hasBackgroundImage;
-    [ObservableProperty, NotifyDataErrorInfo] [DependentRequired("HasBackgroundImage", HasStatus.Optional)] private FileResult? _backgroundImage;
+    [ObservableProperty, NotifyDataErrorInfo] [DependentRequired("HasBackgroundImage", HasStatus.Has)] private FileResult? _backgroundImage;
     
     #endregion
     
@@ -43,13 +43,13 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
     public ManagerAppearanceSettingsForm(IToastService toast)
     {
         this._toast = toast;
-        _hasStartPage = HasStatus.Required;
+        _hasStartPage = HasStatus.HasNot;
         // The default colour already matches the pattern above, so an untouched form passes
         // validation.
         _templateColor = "ddd";
-        _hasScreenSaverImage = HasStatus.Required;
-        _hasStartPageImage = HasStatus.Required;
-        _hasBackgroundImage = HasStatus.Required;
+        _hasScreenSaverImage = HasStatus.HasNot;
+        _hasStartPageImage = HasStatus.HasNot;
+        _hasBackgroundImage = HasStatus.HasNot;
     }
     #endregion
     
@@ -67,7 +67,7 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
         await Mediator.Send(
             new SetManagerAppearanceSettingsCommand(
                 TemplateColor, 
-                HasStartPage == HasStatus.Optional,
+                HasStartPage == HasStatus.Has,
                 await GetStreamDto(ScreenSaverImage, HasScreenSaverImage),
                 await GetStreamDto(BackgroundImage, HasBackgroundImage),
                 await GetStreamDto(StartPageImage, HasStartPageImage)));
@@ -78,7 +78,7 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
     private static async Task<StreamDto?> GetStreamDto(FileResult? result, HasStatus hasStatus)
     {
         // Required means no image, so nothing is sent even when a file is still held.
-        if (result is null || hasStatus is HasStatus.Required)
+        if (result is null || hasStatus is HasStatus.HasNot)
             return null;
 
         return new StreamDto(
@@ -91,7 +91,7 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
     {
         var query = await Mediator.Send(new GetManagerSettingsQuery());
 
-        HasStartPage = query.StartPage ? HasStatus.Optional : HasStatus.Required;
+        HasStartPage = query.StartPage ? HasStatus.Has : HasStatus.HasNot;
         TemplateColor = query.TemplateColor;
         
         // A stored path is wrapped as a FileResult and the flag is set to Optional. The saved
@@ -99,13 +99,13 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
         if (!string.IsNullOrEmpty(query.BackgroundImage))
         {
             BackgroundImage = new FileResult(query.BackgroundImage);
-            HasBackgroundImage = HasStatus.Optional;
+            HasBackgroundImage = HasStatus.Has;
         }
         
         if (!string.IsNullOrEmpty(query.ScreenSaverImage))
         {
             ScreenSaverImage = new FileResult(query.ScreenSaverImage);
-            HasScreenSaverImage = HasStatus.Optional;
+            HasScreenSaverImage = HasStatus.Has;
         }
         
         // The early return only skips the start-page image, so this block must stay last.
@@ -113,7 +113,7 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
             return;
 
         StartPageImage = new FileResult(query.StartPageImage);
-        HasStartPageImage = HasStatus.Optional;
+        HasStartPageImage = HasStatus.Has;
     }
 
     #endregion

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valtetec.Kiosk.Application.Settings.GetManagerSettingsQuery;
 using Valtetec.Kiosk.Application.Settings.SetManagerSMSPanelSettingsCommand;
-using Valtetec.Kiosk.Common.MAUI.Interfaces;
 using Valtetec.Kiosk.Common.MAUI.Localization;
 using Valtetec.Kiosk.Common.MAUI.ViewModels;
 using Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;

@@ -95,7 +95,7 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.ViewModels
 				POSPurchaseMode = receivedPosConfiguration.POSPurchaseMode,
                 // update in items
                 MultiAccountType = AccountType,
-				DynamicApportionType = AccountType == MultiAccountTypes.DynamicApportion ? DynamicApportionType : default,
+				DynamicApportionType = AccountType == MultiAccountTypes.ByDynamicApportion ? DynamicApportionType : default,
 				SupportsBarcode = receivedPosConfiguration.SupportsBarcode,
 				SupportsCustomizedPrint = receivedPosConfiguration.SupportsCustomizedPrint,
 				ConnectTimeoutSeconds = receivedPosConfiguration.ConnectTimeoutSeconds,
@@ -140,7 +140,7 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.ViewModels
 		/// </summary>
 		bool ValidateFields()
         {
-            if(AccountType == MultiAccountTypes.DynamicApportion)
+            if(AccountType == MultiAccountTypes.ByDynamicApportion)
             {
                 if (DynamicApportionType is null)
                 {

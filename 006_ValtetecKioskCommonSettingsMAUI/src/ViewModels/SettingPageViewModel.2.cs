@@ -20,5 +20,6 @@ public enum SettingPageNavigationTypes
     PrinterSettings,
     IntegrationSettings,
     ApplicationInformation,
+    DeviceLog,
 }
 #endregion

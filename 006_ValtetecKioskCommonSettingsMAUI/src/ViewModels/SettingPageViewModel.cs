@@ -97,6 +97,14 @@ public partial class SettingPageViewModel : BaseViewModel<Views.Pages.SettingsPa
                 Command: NavigateTo(SettingPageNavigationTypes.PrinterSettings)));
         }
 
+        if (visibilityOptions.ShowDeviceLog == true)
+        {
+            items.Add(new(
+                Icon: "log.png",
+                Title: "DeviceLog",
+                Command: NavigateTo(SettingPageNavigationTypes.DeviceLog)));
+        }
+
         if (visibilityOptions.ShowApplicationInformation == true)
         {
             items.Add(new(
@@ -135,6 +143,9 @@ public partial class SettingPageViewModel : BaseViewModel<Views.Pages.SettingsPa
 
             SettingPageNavigationTypes.ApplicationInformation
                 => _navigationService.GoToAsync<ApplicationInformationPageViewModel>(),
+
+            SettingPageNavigationTypes.DeviceLog
+                => _navigationService.GoToAsync<LogListPageViewModel>(),
 
             _ => throw new NotImplementedException()
         })));

@@ -9,6 +9,9 @@ using Valtetec.Kiosk.Common.MAUI.Localization;
 using Valtetec.Kiosk.Common.Settings.MAUI.Views.Controls;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
 using GridLength = Microsoft.Maui.GridLength;
+using Label = Microsoft.Maui.Controls.Label;
+using Button = Microsoft.Maui.Controls.Button;
+using FlowDirection = Microsoft.Maui.FlowDirection;
 
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
 
@@ -591,7 +594,7 @@ public partial class ApplicationInformationPage : BaseContentPage<ApplicationInf
         if (Resources.TryGetValue(key, out var value))
             return value;
 
-        if (Application.Current is not null && Application.Current.Resources.TryGetValue(key, out value))
+        if (Microsoft.Maui.Controls.Application.Current is not null && Microsoft.Maui.Controls.Application.Current.Resources.TryGetValue(key, out value))
             return value;
 
         throw new KeyNotFoundException($"StaticResource not found for key {key}");

@@ -17,7 +17,7 @@ public class ManagerSettingsPage : BaseContentPage<ManagerSettingsPageViewModel>
         _layout = new SettingsPageLayout
         {
             Variant = SettingsHeaderVariant.Sub,
-            Breadcrumbs = ["Home", "General", "ManagerSettings"],
+            Breadcrumbs = new[] { "Home", "General", "ManagerSettings" },
         };
 
         // Tab order follows insertion order: general, panel, then appearance.

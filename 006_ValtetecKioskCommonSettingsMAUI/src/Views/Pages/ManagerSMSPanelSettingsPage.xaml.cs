@@ -4,7 +4,7 @@ using Controls = Valtetec.Kiosk.Common.MAUI.Controls;
 
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
 
-public partial class ManagerSMSPanelSettingsPage : Controls.TabItem
+public partial class ManagerSMSPanelSettingsPage : Valtetec.Kiosk.Common.MAUI.Controls.TabItem
 {
 	public ManagerSMSPanelSettingsPage(ManagerSMSPanelSettingsForm vm)
 	{

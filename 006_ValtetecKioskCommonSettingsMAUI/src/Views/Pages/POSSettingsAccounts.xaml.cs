@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using Microsoft.Maui.Controls;
 using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
+using Label = Microsoft.Maui.Controls.Label;
+using Entry = Microsoft.Maui.Controls.Entry;
 
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
 
@@ -60,7 +62,7 @@ public partial class POSSettingsAccountsPage : global::Valtetec.Kiosk.Common.MAU
 		// so casts never see null.
 		if (Resources.TryGetValue(key, out var value))
 			return value;
-		if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+		if (Microsoft.Maui.Controls.Application.Current != null && Microsoft.Maui.Controls.Application.Current.Resources.TryGetValue(key, out value))
 			return value;
 		throw new KeyNotFoundException($"Static resource '{key}' was not found.");
 	}

@@ -4,6 +4,8 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
 using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
+using Label = Microsoft.Maui.Controls.Label;
+using Entry = Microsoft.Maui.Controls.Entry;
 
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
 

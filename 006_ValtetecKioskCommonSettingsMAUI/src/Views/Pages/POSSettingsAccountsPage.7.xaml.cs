@@ -10,6 +10,10 @@ public partial class POSSettingsAccountsPage : TabItem
 {
     private sealed partial class AccountItemTemplate
     {
+        private readonly object root;
+
+        public AccountItemTemplate(object root) => this.root = root;
+
         internal object LoadDataTemplate()
         {
             var pageDetailsTemplate = new VerticalStackLayout
@@ -101,7 +105,7 @@ public partial class POSSettingsAccountsPage : TabItem
 
             // TryGetValue sets value to null on a miss, so the fallback result is null rather than
             // a page lookup leftover.
-            Application.Current?.Resources.TryGetValue(key, out value);
+            Microsoft.Maui.Controls.Application.Current?.Resources.TryGetValue(key, out value);
             return value;
         }
     }

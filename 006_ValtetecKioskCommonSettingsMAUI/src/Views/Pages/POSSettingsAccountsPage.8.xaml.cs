@@ -32,7 +32,7 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages
 				global::Microsoft.Maui.Controls.Label indexLabel = new global::Microsoft.Maui.Controls.Label();
 				indexLabel.VerticalOptions = global::Microsoft.Maui.Controls.LayoutOptions.Center;
 				indexLabel.SetBinding(global::Microsoft.Maui.Controls.Label.TextProperty,
-					static (global::Valtetec.Kiosk.Common.Settings.MAUI.ViewModels.AccountAllocationByIndexForm form) => form.Index);
+					static (global::Valtetec.Kiosk.Common.Settings.MAUI.ViewModels.AccountAllocationByIndexForm form) => form.Position);
 				indexLabel.Style = (global::Microsoft.Maui.Controls.Style)FindResource("ItemPos");
 				rowGrid.Children.Add(indexLabel);
 
@@ -46,11 +46,10 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages
 					new global::Microsoft.Maui.Controls.ColumnDefinition(global::Microsoft.Maui.GridLength.Auto));
 
 				global::Microsoft.Maui.Controls.Entry ibanEntry = new global::Microsoft.Maui.Controls.Entry();
-				// OneTime binding reads Iban once when the row is bound, so later changes to the
-				// form do not update the field.
+				// TwoWay, so edits in the field reach the form's Iban.
 				ibanEntry.SetBinding(global::Microsoft.Maui.Controls.Entry.TextProperty,
 					static (global::Valtetec.Kiosk.Common.Settings.MAUI.ViewModels.AccountAllocationByIndexForm form) => form.Iban,
-					mode: global::Microsoft.Maui.Controls.BindingMode.OneTime);
+					mode: global::Microsoft.Maui.Controls.BindingMode.TwoWay);
 				fieldGrid.Children.Add(ibanEntry);
 
 				global::Microsoft.Maui.Controls.Label countryBadge = new global::Microsoft.Maui.Controls.Label();

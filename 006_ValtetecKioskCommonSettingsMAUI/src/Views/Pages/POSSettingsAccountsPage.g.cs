@@ -2,6 +2,8 @@ using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
+using Label = Microsoft.Maui.Controls.Label;
+using Entry = Microsoft.Maui.Controls.Entry;
 
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages {
 
@@ -11,7 +13,7 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages {
 
             internal object LoadDataTemplate() {
                 var ibanEntry = new Entry { Placeholder = "وارد کنید" };
-                ibanEntry.SetBinding(Entry.TextProperty, new Binding(nameof(AccountAllocationByAmountForm.Iban), BindingMode.OneWay));
+                ibanEntry.SetBinding(Entry.TextProperty, new Binding(nameof(AccountAllocationByAmountForm.Iban), BindingMode.TwoWay));
 
                 var ibanBadge = new Label {
                     VerticalOptions = LayoutOptions.Center,
@@ -37,7 +39,7 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages {
                     Placeholder = "وارد کنید",
                     Keyboard = Keyboard.Numeric,
                 };
-                amountEntry.SetBinding(Entry.TextProperty, new Binding(nameof(AccountAllocationByAmountForm.Amount), BindingMode.OneWay));
+                amountEntry.SetBinding(Entry.TextProperty, new Binding(nameof(AccountAllocationByAmountForm.Amount), BindingMode.TwoWay));
 
                 var amountBadge = new Label {
                     VerticalOptions = LayoutOptions.Center,

@@ -10,7 +10,11 @@ using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.MAUI.Converters;
 using Valtetec.Kiosk.Common.MAUI.Localization;
 using Valtetec.Kiosk.Common.MAUI.ViewModels;
+using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
 using Valtetec.Kiosk.Common.Settings.MAUI.Views.Controls;
+using Label = Microsoft.Maui.Controls.Label;
+using Button = Microsoft.Maui.Controls.Button;
+using Entry = Microsoft.Maui.Controls.Entry;
 
 public partial class POSSettingsAccountsPage : TabItem
 {
@@ -119,7 +123,7 @@ public partial class POSSettingsAccountsPage : TabItem
         dynamicApportionField.SetValue(Field.LabelProperty, "نوع تسهیم حساب");
         dynamicApportionField.SetBinding(
             VisualElement.IsVisibleProperty,
-            new Binding("AccountType", converter: new IsEqualConverter(), converterParameter: MultiAccountTypes.DynamicApportion));
+            new Binding("AccountType", converter: new IsEqualConverter(), converterParameter: MultiAccountTypes.ByDynamicApportion));
         var dynamicApportionComboBox = new ComboBox();
         dynamicApportionComboBox.SetValue(Syncfusion.Maui.Core.SfDropdownEntry.PlaceholderProperty, "انتخاب کنید");
         dynamicApportionComboBox.SetBinding(
@@ -188,7 +192,7 @@ public partial class POSSettingsAccountsPage : TabItem
 
         var footerGrid = new Grid();
         footerGrid.SetValue(Grid.RowProperty, 1);
-        footerGrid.SetValue(Layout.PaddingProperty, FindStaticResource("p-4"));
+        footerGrid.SetValue(Microsoft.Maui.Controls.Layout.PaddingProperty, FindStaticResource("p-4"));
 
         var submitButton = new Button();
         submitButton.SetValue(View.MarginProperty, FindStaticResource("pt-5"));
@@ -212,12 +216,127 @@ public partial class POSSettingsAccountsPage : TabItem
             return value;
         }
 
-        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+        if (Microsoft.Maui.Controls.Application.Current != null && Microsoft.Maui.Controls.Application.Current.Resources.TryGetValue(key, out value))
         {
             return value;
         }
 
         // A missing key yields null, which is then set as the property value.
         return null;
+    }
+
+    /// <summary>
+    /// The page itself, named "Root" in its name scope; row templates bind commands through it.
+    /// </summary>
+    private POSSettingsAccountsPage Root;
+
+    private object LoadAmountTemplate() => new AllocationByAmountTemplate().LoadDataTemplate();
+
+    private object LoadPercentageTemplate() => new bj().LoadDataTemplate();
+
+    private object LoadBaseAccountItemTemplate() => new AccountItemTemplate(this).LoadDataTemplate();
+
+    private object LoadIndexTemplate() => new AccountAllocationItemTemplate(this).LoadDataTemplate();
+
+    private object LoadMultiPurchaseTemplate() => LoadAccountAllocationItem();
+
+    /// <summary>
+    /// Frame of a dynamic apportion row: "account N" header, delete button, separator, then the
+    /// row's own content.
+    /// </summary>
+    private object LoadBaseDynamicApportionTemplate()
+    {
+        var field = new Field
+        {
+            BackgroundColor = Colors.Transparent
+        };
+
+        var stack = new VerticalStackLayout
+        {
+            Spacing = 8,
+            Padding = (Thickness)FindStaticResource("p-5")
+        };
+
+        var header = new Grid
+        {
+            ColumnDefinitions =
+            {
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(GridLength.Auto)
+            }
+        };
+
+        var title = new Label
+        {
+            FontSize = (double)FindStaticResource("Size-4"),
+            FontFamily = "IRANSansXFA700"
+        };
+        title.SetBinding(Label.TextProperty, new Binding("Position", stringFormat: "حساب شماره {0}"));
+        header.Children.Add(title);
+
+        var deleteButton = new TouchableView();
+        Grid.SetColumn(deleteButton, 1);
+        deleteButton.SetBinding(TouchableView.CommandParameterProperty, new Binding("."));
+        deleteButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("CanDelete"));
+        deleteButton.SetBinding(TouchableView.CommandProperty, new Binding("BindingContext.DeleteAccountItemCommand", source: Root));
+        deleteButton.Content = new Image
+        {
+            Source = ImageSource.FromFile("delete.png"),
+            WidthRequest = 25,
+            VerticalOptions = LayoutOptions.Center,
+            HorizontalOptions = LayoutOptions.Start
+        };
+        header.Children.Add(deleteButton);
+        stack.Children.Add(header);
+
+        var separator = new BoxView
+        {
+            Style = (Style)FindStaticResource("Separator")
+        };
+        stack.Children.Add(separator);
+
+        var contentGrid = new Grid();
+        contentGrid.Children.Add(new ContentPresenter());
+        stack.Children.Add(contentGrid);
+
+        field.Content = stack;
+        return field;
+    }
+
+    /// <summary>
+    /// One IBAN row: its position and the account number, two-way to the row's form.
+    /// </summary>
+    private object LoadIBANTemplate()
+    {
+        var positionLabel = new Label { Style = (Style)FindStaticResource("ItemPos") };
+        positionLabel.SetBinding(Label.TextProperty, new Binding(nameof(AccountAllocationByIbanForm.Position)));
+
+        var ibanEntry = new Entry { Placeholder = "ورود شماره حساب" };
+        ibanEntry.SetBinding(Entry.TextProperty, new Binding(nameof(AccountAllocationByIbanForm.Iban), BindingMode.TwoWay));
+
+        var ibanField = new Field
+        {
+            VerticalOptions = LayoutOptions.Center,
+            Content = ibanEntry
+        };
+        Grid.SetColumn(ibanField, 1);
+
+        var itemGrid = new Grid
+        {
+            ColumnDefinitions =
+            {
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Star)
+            },
+            ColumnSpacing = (double)FindStaticResource("Size-4")
+        };
+        itemGrid.Children.Add(positionLabel);
+        itemGrid.Children.Add(ibanField);
+
+        return new ContentView
+        {
+            ControlTemplate = (ControlTemplate)FindStaticResource("BaseAccountItemTemplate"),
+            Content = itemGrid
+        };
     }
 }

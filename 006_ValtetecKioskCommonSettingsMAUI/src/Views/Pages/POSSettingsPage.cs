@@ -14,7 +14,7 @@ public class POSSettingsPage : BaseContentPage<POSSettingsPageViewModel>
         _layout = new SettingsPageLayout
         {
             Variant = SettingsHeaderVariant.Sub,
-            Breadcrumbs = ["Home", "General", "POSSettings"]
+            Breadcrumbs = new[] { "Home", "General", "POSSettings" }
         };
 
         var tabView = new TabView();
