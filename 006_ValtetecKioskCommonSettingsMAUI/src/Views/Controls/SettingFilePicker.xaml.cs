@@ -1,5 +1,4 @@
 using System.Windows.Input;
-using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Storage;
 
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Controls;
