@@ -58,8 +58,10 @@ public class SettingsTests
             Assert.IsNotType<SettingsPage>(app.Top);
         }
 
-        sheet.Password = password;
-        await sheet.SubmitCommand.ExecuteAsync(null);
+        // Typed into the sheet's field and submitted with its button, as the technician does.
+        var view = new KioskDeviceAccessBottomSheet { BindingContext = sheet };
+        Find<Entry>(view).Text = password;
+        await ((IAsyncRelayCommand)Find<Microsoft.Maui.Controls.Button>(view).Command).ExecuteAsync(null);
         Assert.False(sheet.IsOpen);
         Assert.Empty(sheet.Errors);
         Assert.IsType<SettingsPage>(app.Top);
@@ -284,6 +286,42 @@ public class SettingsTests
         Assert.NotEmpty(zip.Entries);
         Assert.False(log.IsExportOpen);
     });
+
+    [Fact]
+    public Task Account_rows_write_what_is_typed_back_to_their_item() => SettingsApp.RunAsync(async app =>
+    {
+        await OpenAsync<POSSettingsPageViewModel>(app);
+        var page = Tab<POSSettingsAccountsPage>(app);
+        var rows = new (string Template, BaseAccountAllocationItemForm Item)[]
+        {
+            ("AmountTemplate", new AccountAllocationByAmountForm()),
+            ("PercentageTemplate", new AccountAllocationByPercentageForm()),
+            ("IndexTemplate", new AccountAllocationByIndexForm()),
+            ("IBANTemplate", new AccountAllocationByIbanForm()),
+            ("MultiPurchaseTemplate", new AccountAllocationByPurchaseIdForm()),
+        };
+        foreach (var (template, item) in rows)
+        {
+            var view = (View)((DataTemplate)page.Resources[template]).CreateContent();
+            view.Parent = page;
+            view.BindingContext = item;
+            foreach (var entry in Entries(view))
+                entry.Text = "12";
+            // Every row sits in its frame: the numbered header of an apportion row, the buttons of the others.
+            Assert.NotNull(Find<Valtetec.Kiosk.Common.MAUI.Controls.TouchableView>(view));
+            Assert.Equal("12", item switch
+            {
+                AccountAllocationByAmountForm x => $"{x.Amount}{(x.Iban == "12" ? "" : "!")}",
+                AccountAllocationByPercentageForm x => $"{x.Percentage}{(x.Iban == "12" ? "" : "!")}",
+                AccountAllocationByIbanForm x => x.Iban,
+                AccountAllocationByPurchaseIdForm x => x.Id,
+                _ => null
+            });
+        }
+    });
+
+    private static IEnumerable<Entry> Entries(IVisualTreeElement root) =>
+        (root is Entry entry ? [entry] : Enumerable.Empty<Entry>()).Concat(root.GetVisualChildren().SelectMany(Entries));
 
     [Theory]
     [InlineData(IntegrationProviderType.Test, "Test", true)]

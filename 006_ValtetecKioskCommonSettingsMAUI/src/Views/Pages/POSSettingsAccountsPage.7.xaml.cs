@@ -64,11 +64,11 @@ public partial class POSSettingsAccountsPage : TabItem
                 {
                     WidthRequest = 57d,
                     HeightRequest = 57d,
-                    Stroke = (Brush)StaticResource("NewblueLight100"),
+                    Stroke = new SolidColorBrush((Microsoft.Maui.Graphics.Color)StaticResource("NewblueLight100")),
                     BackgroundColor = (Microsoft.Maui.Graphics.Color)StaticResource("NewblueLight10"),
                     StrokeShape = new RoundRectangle
                     {
-                        CornerRadius = (CornerRadius)StaticResource("Radius-md")
+                        CornerRadius = (double)StaticResource("Radius-md")
                     },
                     Content = new Image
                     {
