@@ -23,6 +23,8 @@ public sealed class HeadlessPlatform : SynchronizationContext, IDispatcher, IDis
 
     public string AppDataDirectory { get; }
     public MauiApp? App { get; private set; }
+    private MauiApp? _givenApp;
+    private bool _ownsApp;
 
     /// <summary>Exceptions that escaped work run on the UI thread (async void handlers included).</summary>
     public ConcurrentQueue<Exception> Errors { get; } = new();
@@ -32,6 +34,22 @@ public sealed class HeadlessPlatform : SynchronizationContext, IDispatcher, IDis
     {
         lock (typeof(HeadlessPlatform))
             return _current ??= new HeadlessPlatform(Path.GetFullPath(appDataDirectory));
+    }
+
+    /// <summary>The platform with a temporary app-data folder, deleted when the process ends (tests).</summary>
+    public static HeadlessPlatform Instance
+    {
+        get
+        {
+            lock (typeof(HeadlessPlatform))
+            {
+                if (_current is not null)
+                    return _current;
+                var platform = Start(Directory.CreateTempSubdirectory("kiosk-maui").FullName);
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(platform.AppDataDirectory, true);
+                return platform;
+            }
+        }
     }
 
     private HeadlessPlatform(string appDataDirectory)
@@ -69,6 +87,7 @@ public sealed class HeadlessPlatform : SynchronizationContext, IDispatcher, IDis
     public Task<Microsoft.Maui.Controls.Application> StartAppAsync(Func<MauiApp> createMauiApp) => RunAsync(() =>
     {
         var mauiApp = App = createMauiApp();
+        _ownsApp = mauiApp != _givenApp;
         var context = new MauiContext(mauiApp.Services);
         var platformApp = new PlatformApplication(mauiApp.Services);
         IPlatformApplication.Current = platformApp;
@@ -82,12 +101,15 @@ public sealed class HeadlessPlatform : SynchronizationContext, IDispatcher, IDis
         return app;
     });
 
+    /// <summary>Starts an app that is already built; its builder disposes it.</summary>
+    public Task<Microsoft.Maui.Controls.Application> StartAsync(MauiApp mauiApp) => StartAppAsync(() => _givenApp = mauiApp);
+
     /// <summary>Closes the app as its process would end: no app is current afterwards.</summary>
     public Task StopAsync() => RunAsync(async () =>
     {
         Microsoft.Maui.Controls.Application.Current = null;
         IPlatformApplication.Current = null;
-        if (App is { } app)
+        if (App is { } app && _ownsApp)
             await app.DisposeAsync();
         App = null;
     });

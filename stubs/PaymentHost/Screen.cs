@@ -90,8 +90,9 @@ public sealed class Screen(HeadlessPlatform platform)
         if (model is null)
             return;
         var commands = new List<string>();
+        // The toolkit's own bookkeeping (HasErrors) is left out; the app's view models show the state.
         foreach (var property in model.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(p => p.GetIndexParameters().Length == 0).OrderBy(p => p.MetadataToken))
+            .Where(p => p.GetIndexParameters().Length == 0 && p.DeclaringType?.Assembly != typeof(CommunityToolkit.Mvvm.ComponentModel.ObservableObject).Assembly))
         {
             var value = property.GetValue(model);
             if (value is ICommand)
@@ -104,8 +105,13 @@ public sealed class Screen(HeadlessPlatform platform)
             else if (value is IEnumerable items and not string)
                 text.AppendLine($"{indent}{property.Name} = [{string.Join(", ", items.Cast<object>().Select(Name))}]");
             else if (value is INotifyPropertyChanged and not BindableObject && value.GetType().GetProperty("IsOpen") is null)
-                text.AppendLine($"{indent}{property.Name}: {string.Join(", ", value.GetType().GetProperties()
-                    .Where(p => IsSimple(p.PropertyType) && p.GetIndexParameters().Length == 0).Select(p => $"{p.Name} = {Show(p.GetValue(value))}"))}");
+            {
+                // A part object (the error handler) shows only when something in it is set.
+                var shown = value.GetType().GetProperties().Where(p => IsSimple(p.PropertyType) && p.GetIndexParameters().Length == 0)
+                    .Select(p => (p.Name, Value: p.GetValue(value))).ToList();
+                if (shown.Any(p => p.Value is not (null or false or "")))
+                    text.AppendLine($"{indent}{property.Name}: {string.Join(", ", shown.Select(p => $"{p.Name} = {Show(p.Value)}"))}");
+            }
         }
         if (commands.Count > 0)
             text.AppendLine($"{indent}commands: {string.Join(", ", commands)}");
