@@ -4,6 +4,7 @@ using MediatR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Payment;
+using Valtetec.Kiosk.Common.MAUI.Toast;
 using PaymentHost;
 using Valtetec.Kiosk.Application.Settings.GetManagerSettingsQuery;
 using Valtetec.Kiosk.Application.Settings.SetAppearanceSettingsCommand;
@@ -29,6 +30,8 @@ public sealed class PaymentAppFixture : IAsyncLifetime
     {
         await Platform.StopAsync();
         await Platform.StartAppAsync(MauiProgram.CreateMauiApp);
+        // Toasts still show in the page's toast host, briefly, so a save does not hold a test 4 s.
+        Get<IToastService>().ToastRequested += (_, e) => e.Options.Duration = TimeSpan.FromMilliseconds(50);
         Assert.NotEqual("SplashPage", await PageAsync("SplashPage", settled: false));
     }
 
