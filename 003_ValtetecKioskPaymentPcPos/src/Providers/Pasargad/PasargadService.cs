@@ -127,7 +127,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 requestBytes,
                 cancellationToken).ConfigureAwait(false);
 
-            // The stage goes back to BuildingRequest while parsing, which keeps
+            // The stage goes back to PreparingRequest while parsing, which keeps
             // CancelCurrentOperationAsync willing to act during this window.
             PublishStage(PosOperationStage.PreparingRequest, "Parsing Pasargad sale response.");
 
