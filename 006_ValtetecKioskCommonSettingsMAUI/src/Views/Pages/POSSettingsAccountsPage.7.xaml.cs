@@ -10,6 +10,10 @@ public partial class POSSettingsAccountsPage : TabItem
 {
     private sealed partial class AccountItemTemplate
     {
+        private readonly object root;
+
+        public AccountItemTemplate(object root) => this.root = root;
+
         internal object LoadDataTemplate()
         {
             var pageDetailsTemplate = new VerticalStackLayout
@@ -60,11 +64,11 @@ public partial class POSSettingsAccountsPage : TabItem
                 {
                     WidthRequest = 57d,
                     HeightRequest = 57d,
-                    Stroke = (Brush)StaticResource("NewblueLight100"),
+                    Stroke = new SolidColorBrush((Microsoft.Maui.Graphics.Color)StaticResource("NewblueLight100")),
                     BackgroundColor = (Microsoft.Maui.Graphics.Color)StaticResource("NewblueLight10"),
                     StrokeShape = new RoundRectangle
                     {
-                        CornerRadius = (CornerRadius)StaticResource("Radius-md")
+                        CornerRadius = (double)StaticResource("Radius-md")
                     },
                     Content = new Image
                     {
@@ -101,7 +105,7 @@ public partial class POSSettingsAccountsPage : TabItem
 
             // TryGetValue sets value to null on a miss, so the fallback result is null rather than
             // a page lookup leftover.
-            Application.Current?.Resources.TryGetValue(key, out value);
+            Microsoft.Maui.Controls.Application.Current?.Resources.TryGetValue(key, out value);
             return value;
         }
     }
