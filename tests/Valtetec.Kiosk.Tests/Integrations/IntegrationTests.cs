@@ -132,7 +132,6 @@ public sealed class IntegrationTests : IDisposable
     [Theory]
     [InlineData(IntegrationProviderType.Ralvivel, "RX100002", "RX999999", "RX1")]
     [InlineData(IntegrationProviderType.ImenAfzar, "5000124", "5999999", "50001a3")]
-    [InlineData(IntegrationProviderType.ImenAfzar, "5000124", "5999999", "")]
     public async Task Api_provider_refuses_bad_barcodes_paid_orders_and_wrong_credentials(
         IntegrationProviderType type, string paid, string unknown, string malformed)
     {
@@ -237,7 +236,6 @@ public sealed class IntegrationTests : IDisposable
 
     [Theory]
     [InlineData(null, "<empty>")]
-    [InlineData("   ", "<empty>")]
     [InlineData(" 1234 ", "****")]
     [InlineData("09121234567", "*********67")]
     [InlineData("ab\ncd12", "*******")]

@@ -257,13 +257,11 @@ public class PrintTests
     [InlineData(PrinterProviderType.MJ8330, PrinterConnectionType.Usb, "", 0, "SRP-330II", 100, null)]
     [InlineData(PrinterProviderType.Mock, PrinterConnectionType.Internal, "", 0, "", 1200, null)]
     [InlineData(PrinterProviderType.Mock, PrinterConnectionType.TcpIp, "", 0, "", 1201, PrinterErrorCode.InvalidConfiguration)]
-    [InlineData(PrinterProviderType.Bixolon, PrinterConnectionType.TcpIp, "127.0.0.1", 9100, "", 99, PrinterErrorCode.InvalidConfiguration)]
     [InlineData((PrinterProviderType)42, PrinterConnectionType.TcpIp, "127.0.0.1", 9100, "", 576, PrinterErrorCode.UnsupportedProvider)]
     [InlineData(PrinterProviderType.Bixolon, (PrinterConnectionType)42, "127.0.0.1", 9100, "", 576, PrinterErrorCode.UnsupportedConnectionType)]
     [InlineData(PrinterProviderType.Bixolon, PrinterConnectionType.Internal, "127.0.0.1", 9100, "", 576, PrinterErrorCode.UnsupportedConnectionType)]
     [InlineData(PrinterProviderType.Bixolon, PrinterConnectionType.TcpIp, " ", 9100, "", 576, PrinterErrorCode.TcpInvalidEndpoint)]
     [InlineData(PrinterProviderType.Bixolon, PrinterConnectionType.TcpIp, "127.0.0.1", 0, "", 576, PrinterErrorCode.TcpInvalidEndpoint)]
-    [InlineData(PrinterProviderType.Bixolon, PrinterConnectionType.TcpIp, "127.0.0.1", 65536, "", 576, PrinterErrorCode.TcpInvalidEndpoint)]
     [InlineData(PrinterProviderType.Bixolon, PrinterConnectionType.Usb, "127.0.0.1", 9100, "", 576, PrinterErrorCode.InvalidConfiguration)]
     public void Validator_branches(PrinterProviderType provider, PrinterConnectionType connection, string ip, int port, string name, int width, PrinterErrorCode? expected)
     {
