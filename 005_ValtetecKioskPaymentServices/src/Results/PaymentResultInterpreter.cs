@@ -114,7 +114,7 @@ internal static class PaymentResultInterpreter
     private static PaymentResultInterpretation InterpretFailedSale(POSResponse response)
     {
         // These codes are fixed for every provider, independent of metadata. Any unmapped nonzero
-        // code falls through to ProviderDeclined.
+        // code falls through to ProviderRejected.
         var category = response.ResponseCode switch
         {
             17 => PaymentFailureCategory.CancelledByTerminal,

@@ -624,7 +624,7 @@ internal static class PosRequestValidator
                 EnsureMultiAccountSupported(config, errors);
                 ValidateMaxAccountItems(config, amountCount, errors);
 
-                // This error is always added, so MultiAccountByPercentage never passes validation.
+                // This error is always added, so PercentageApportionment never passes validation.
                 errors.Add(Error(
                     "PAYMENT_PERCENTAGE_APPORTIONMENT_NOT_MODELED",
                     "Percentage apportionment needs an explicit percentage model before provider packet building.",

@@ -142,7 +142,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
         catch (Exception ex)
         {
             // If the reset throws, the state of the last transaction is unknown, so the stage is
-            // set to InquiryRequired.
+            // set to Uncertain.
             PublishStage(PosOperationStage.Uncertain, "Parsian clean-slate reset failed.");
 
             _logger.LogError(
@@ -317,7 +317,7 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
     /// <summary>
     /// A successful sale needs no further step. Only a failed sale gets a reversal. A non-success
     /// reversal code throws, and every failure here, including cancellation, publishes
-    /// InquiryRequired before rethrowing to the caller.
+    /// Uncertain before rethrowing to the caller.
     /// </summary>
     public async Task FinalizePaymentAsync(
         string referenceNumber,

@@ -12,7 +12,7 @@ public sealed class ParsianSharedMetadata : IPosSharedMetadata
 {
     /// <summary>
     /// Success code 0 and the user-cancel list must stay in step with ParsianErrorTranslator, which
-    /// maps 0 to None and 17 to UserCanceled.
+    /// maps 0 to None and 17 to UserCancelled.
     /// </summary>
     public IImportantResponses ResponseCodes { get; } = new ParsianImportantResponses();
 
@@ -59,7 +59,7 @@ public sealed class ParsianSharedMetadata : IPosSharedMetadata
 
     /// <summary>
     /// Response code 17 is the only cancel code listed here, so IsUserCancelled and this list agree
-    /// only while the translator maps 17 alone to UserCanceled.
+    /// only while the translator maps 17 alone to UserCancelled.
     /// </summary>
     private sealed class ParsianImportantResponses : IImportantResponses
     {

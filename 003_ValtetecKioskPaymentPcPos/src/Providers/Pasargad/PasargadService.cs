@@ -544,7 +544,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 cancelSucceeded ? "Pasargad operation cancelled." : "Pasargad cancel request was not confirmed.");
 
             // True only when the terminal answered with 0 or a user-cancelled code; a failed or
-            // unanswered cancel request gives false and InquiryRequired.
+            // unanswered cancel request gives false and Uncertain.
             return cancelSucceeded;
         }
         catch (Exception ex)
@@ -800,7 +800,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         _pendingTwoStageReferenceNumber = response.RefNumberOrRRN;
 
         // The pending sale is still stored without a sequence number, but FinalizePaymentAsync
-        // will reject it, so the stage is forced to InquiryRequired.
+        // will reject it, so the stage is forced to Uncertain.
         if (string.IsNullOrWhiteSpace(sequenceNumber))
         {
             _logger.LogWarning(

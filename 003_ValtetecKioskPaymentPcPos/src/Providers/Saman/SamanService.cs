@@ -857,7 +857,7 @@ public sealed class SamanService : IPosService, IDisposable, IPosOperationStageS
             return response;
         }
 
-        // Capture modes Completion and PreAuthorized defer the ack. The live connection is stored
+        // Capture modes TwoStepExplicitConfirm and TwoStepAutoConfirm defer the ack. The live connection is stored
         // and left open for FinalizePaymentAsync, and DoPaymentAsync refuses new sales until it is
         // resolved.
         if (response.ResponseCode == 0 && RequiresDeferredSamanCompletion())

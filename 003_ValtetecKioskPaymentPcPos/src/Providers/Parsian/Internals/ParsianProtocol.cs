@@ -126,7 +126,7 @@ internal static class ParsianProtocol
     }
 
     /// <summary>
-    /// Only OneStep capture, Optional or RequiredHost identifiers and SingleAuto or MultiAuto
+    /// Only OneStepImmediateCapture, None or TreasuryIdentifier identifiers and SingleAccount or MultiAccountByIndex
     /// routing pass; everything else throws before any packet is built.
     /// </summary>
     private static void EnsureSupportedSaleConfiguration(POSConfigurations config)
@@ -312,7 +312,7 @@ internal static class ParsianProtocol
     }
 
     /// <summary>
-    /// Returns the trimmed value; blank input throws MissingRequiredInput with the field name in
+    /// Returns the trimmed value; blank input throws InvalidRequest with the field name in
     /// the message.
     /// </summary>
     private static string NormalizeRequired(string value, string fieldName)
