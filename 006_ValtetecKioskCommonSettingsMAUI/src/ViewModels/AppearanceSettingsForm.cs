@@ -49,7 +49,7 @@ public partial class AppearanceSettingsForm : BaseFormViewModel<AppearanceSettin
         // Loaded values overwrite the defaults set on the properties.
         var response = await Mediator.Send(new GetManagerSettingsQuery.GetManagerSettingsQuery());
         KioskName = response.KioskName;
-        // The stored setting is a bool: true maps to purchase_id, false to apportion.
+        // The stored setting is a bool: true maps to StartPageDefaultOn, false to StartPageDefaultOff.
         StartPageMode = response.StartPage ? StartPageMode.StartPageDefaultOn : StartPageMode.StartPageDefaultOff;
         PrintReceiptMode = response.PrintReceiptMode;
     }

@@ -61,7 +61,7 @@ public partial class IntegrationSettingsForm : BaseFormViewModel<IntegrationSett
     [ObservableProperty] public partial string TerminalNo { get; set; } = string.Empty;
 
     public bool ShowsTestFields => ProviderType == IntegrationProviderType.Test;
-    public bool ShowsApiFields => ProviderType == IntegrationProviderType.Ralvivel;
+    public bool ShowsApiFields => ProviderType is IntegrationProviderType.Ralvivel or IntegrationProviderType.ImenAfzar;
     public bool ShowsRalvivelFields => ProviderType == IntegrationProviderType.Ralvivel;
     public bool ShowsAlroliaFields => ProviderType == IntegrationProviderType.Alrolia;
     /// <summary>

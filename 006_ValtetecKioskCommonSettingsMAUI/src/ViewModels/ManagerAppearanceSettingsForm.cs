@@ -77,7 +77,7 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
 
     private static async Task<StreamDto?> GetStreamDto(FileResult? result, HasStatus hasStatus)
     {
-        // Required means no image, so nothing is sent even when a file is still held.
+        // HasNot means no image, so nothing is sent even when a file is still held.
         if (result is null || hasStatus is HasStatus.HasNot)
             return null;
 
@@ -94,7 +94,7 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
         HasStartPage = query.StartPage ? HasStatus.Has : HasStatus.HasNot;
         TemplateColor = query.TemplateColor;
         
-        // A stored path is wrapped as a FileResult and the flag is set to Optional. The saved
+        // A stored path is wrapped as a FileResult and the flag is set to Has. The saved
         // image then counts as present, and the dependent rule passes without a new pick.
         if (!string.IsNullOrEmpty(query.BackgroundImage))
         {

@@ -86,17 +86,18 @@ public class ApplicationJobsTests
     public async Task Manager_appearance_keeps_an_unchanged_image_and_replaces_a_new_one()
     {
         await using var host = await KioskHost.StartAsync();
+        var back = Path.Combine(host.Folder, "images", "back.png");
         await host.Mediator.Send(new SetManagerAppearanceSettingsCommand("#000", true,
             BackgroundImage: new StreamDto(new MemoryStream([1]), "back.png", ".png")));
-        // The form sends the stored image again under its file name: nothing is deleted or saved.
+        // The form sends the stored image again under its file name: the stored file is kept, not
+        // deleted and uploaded again (other bytes here, to see which copy stays).
         await host.Mediator.Send(new SetManagerAppearanceSettingsCommand("#000", true,
-            BackgroundImage: new StreamDto(new MemoryStream([1]), "back.png", ".png")));
-        Assert.Equal(["back.png"], host.Storage.Saved);
-        Assert.Empty(host.Storage.Deleted);
+            BackgroundImage: new StreamDto(new MemoryStream([9]), "back.png", ".png")));
+        Assert.Equal([1], System.IO.File.ReadAllBytes(back));
 
         await host.Mediator.Send(new SetManagerAppearanceSettingsCommand("#000", true,
             BackgroundImage: new StreamDto(new MemoryStream([2]), "other.png", ".png")));
-        Assert.Equal(["images/back.png"], host.Storage.Deleted);
+        Assert.False(System.IO.File.Exists(back));
         Assert.Equal(host.Storage.GetPath("images/other.png"), (await host.Mediator.Send(new GetManagerSettingsQuery())).BackgroundImage);
     }
 

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using TotalSolutionBackOffice;
 using Valtetec.Kiosk.Application;
 using Valtetec.Kiosk.Application.Contracts;
+using Valtetec.Kiosk.Common.MAUI.FileService;
 using Valtetec.Kiosk.Infrastructure;
 using Valtetec.Kiosk.Logging.Extensions;
 
@@ -13,7 +14,7 @@ namespace Valtetec.Kiosk.Tests.Application;
 
 /// <summary>
 /// The app's registrations on a fresh database file in a temp folder, initialised as the splash
-/// page does; the temp folder is handed in through IPathProvider and IFileStorage.
+/// page does; the temp folder is handed in through IPathProvider, files are kept by 011's storage.
 /// </summary>
 public sealed class KioskHost : IAsyncDisposable
 {
@@ -21,13 +22,12 @@ public sealed class KioskHost : IAsyncDisposable
     public ServiceProvider Services { get; }
     public ISender Mediator => Services.GetRequiredService<ISender>();
     public IOptionService Options => Services.GetRequiredService<IOptionService>();
-    public TempStorage Storage { get; }
+    public IFileStorage Storage => Services.GetRequiredService<IFileStorage>();
 
     private KioskHost()
     {
-        Storage = new TempStorage(Folder);
         var services = new ServiceCollection();
-        services.AddSingleton<IPathProvider>(Storage).AddSingleton<IFileStorage>(Storage);
+        services.AddSingleton<IPathProvider>(new TempFolder(Folder)).AddSingleton<IFileStorage, LocalFileStorage>();
         services.RegisterInfrastructureServices();
         services.RegisterApplicationServices();
         services.AddValtetecLogging(Folder);
@@ -62,30 +62,10 @@ public sealed class KioskHost : IAsyncDisposable
     }
 
     /// <summary>
-    /// Temp-folder paths and files; saved files get the id "images/&lt;name&gt;".
+    /// Paths under the temp folder; the files themselves go through 011's LocalFileStorage.
     /// </summary>
-    public sealed class TempStorage(string folder) : IPathProvider, IFileStorage
+    public sealed class TempFolder(string folder) : IPathProvider
     {
-        public List<string> Saved { get; } = [];
-        public List<string> Deleted { get; } = [];
         public string GetSafePath(string path) => Path.Combine(folder, path);
-        public string GetPath(string fileId) => Path.Combine(folder, fileId);
-        public Task<string> SaveAsync(Stream file) => SaveAsync(file, Guid.NewGuid().ToString("N"));
-        public async Task<string> SaveAsync(Stream file, string fileName)
-        {
-            Directory.CreateDirectory(Path.Combine(folder, "images"));
-            await using var target = System.IO.File.Create(GetPath("images/" + fileName));
-            await file.CopyToAsync(target);
-            Saved.Add(fileName);
-            return "images/" + fileName;
-        }
-        public Task<Stream> GetAsync(string fileId) => Task.FromResult<Stream>(System.IO.File.OpenRead(GetPath(fileId)));
-        public Task<bool> ExistsAsync(string fileId) => Task.FromResult(System.IO.File.Exists(GetPath(fileId)));
-        public Task DeleteAsync(string fileId)
-        {
-            Deleted.Add(fileId);
-            System.IO.File.Delete(GetPath(fileId));
-            return Task.CompletedTask;
-        }
     }
 }

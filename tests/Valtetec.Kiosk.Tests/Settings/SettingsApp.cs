@@ -49,7 +49,6 @@ public sealed class SettingsApp : IAsyncDisposable
         var options = new SettingsOptions();
         configure?.Invoke(options);
         options.SettingsExited += _ => { Exits.Add("exited"); return Task.CompletedTask; };
-        var storage = new KioskHost.TempStorage(Folder);
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<SettingsTestApp>().RegisterValtetecMauiCommon().RegisterSettings(options);
         builder.Services.RegisterInfrastructureServices();
@@ -57,7 +56,7 @@ public sealed class SettingsApp : IAsyncDisposable
         builder.Services.AddValtetecLogging(Folder);
         builder.Services.AddValtetecPrint();
         builder.Services.AddValtetecIntegrations();
-        builder.Services.AddSingleton<IPathProvider>(storage).AddSingleton<IFileStorage>(storage);
+        builder.Services.AddSingleton<IPathProvider>(new KioskHost.TempFolder(Folder));
         App = builder.Build();
     }
 

@@ -326,6 +326,7 @@ public class SettingsTests
     [Theory]
     [InlineData(IntegrationProviderType.Test, "Test", true)]
     [InlineData(IntegrationProviderType.Ralvivel, "Api,Ralvivel", true)]
+    [InlineData(IntegrationProviderType.ImenAfzar, "Api", false)]
     [InlineData(IntegrationProviderType.Alrolia, "Alrolia", false)]
     [InlineData(IntegrationProviderType.None, "", false)]
     public Task Integration_form_shows_the_fields_its_provider_reads(IntegrationProviderType type, string shown, bool sync) => SettingsApp.RunAsync(async app =>

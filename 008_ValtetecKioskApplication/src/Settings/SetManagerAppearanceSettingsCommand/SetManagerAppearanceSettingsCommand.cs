@@ -39,8 +39,8 @@ namespace Valtetec.Kiosk.Application.Settings.SetManagerAppearanceSettingsComman
             {
                 if (dto?.StreamDto?.FileName != Path.GetFileName(dto?.PreviousFileName))
                 {
-                    // The name returned by storage is kept, not the uploaded name, so later
-                    // comparisons use whatever storage chose.
+                    // The id returned by storage is kept, not the uploaded name; later comparisons
+                    // take its file name.
                     return await storage.SaveAsync(dto.StreamDto.Stream, dto.StreamDto.FileName);
                 }
                 return dto.PreviousFileName;
