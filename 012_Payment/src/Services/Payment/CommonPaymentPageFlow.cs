@@ -61,13 +61,20 @@ public sealed class CommonPaymentPageFlow : IPaymentPageFlow
         var posConfig = _posServiceManager.CurrentConfig;
 
         var posRequest = CreatePosRequest(amount);
-        var posResponse = await _posServiceManager.DoPaymentAsync(posRequest, token);
+        // The page's token cancels the sale on the terminal, which accepts that only while it waits
+        // for the card; a dropped wait would leave the terminal waiting for the card.
+        POSResponse posResponse;
+        using (token.Register(() => _ = CancelAsync(CancellationToken.None)))
+            posResponse = await _posServiceManager.DoPaymentAsync(posRequest, CancellationToken.None);
         var posSuccess = IsPosSuccess(posResponse);
         // Recorded before the success check so failed responses are kept for the session too.
         _paymentFlowSession.CapturePosResponse(posResponse, posSuccess);
 
         if (!posSuccess)
         {
+            // The terminal manager answers a sale the kiosk cancelled with a failure code; the page
+            // that cancelled it resets, so no failure page may follow.
+            token.ThrowIfCancellationRequested();
             _paymentFlowSession.SetReceiptDecision(PaymentReceiptKind.None);
             return PaymentPageFlowResult.Failure("پرداخت ناموفق بود.");
         }
