@@ -257,6 +257,27 @@ public sealed class PaymentAppVisitTests(PaymentAppFixture app) : IDisposable
     }
 
     [Fact]
+    public async Task Printer_that_dropped_the_connection_prints_the_next_receipt()
+    {
+        await SetUpAsync(TestIntegration());
+        foreach (var visit in new[] { "printed", "dropped", "printed again" })
+        {
+            if (visit == "dropped")
+                _printer.Drop();
+            var cuts = await _printer.WaitForAsync(_ => true);
+            await ScanAsync("12345678");
+            await app.Screen.TapAsync("ConfirmPayment", null);
+            Assert.Equal("PaymentSuccessPage", await app.PageAsync("PaymentSuccessPage"));
+            if (visit != "dropped")
+                await _printer.WaitForAsync(data => data.Length > cuts.Length && data.AsSpan(cuts.Length).IndexOf(new byte[] { 0x1D, 0x56, 0x41 }) >= 0);
+            else
+                await Task.Delay(500);
+            await TimeOutAsync();
+            await ScanningAsync();
+        }
+    }
+
+    [Fact]
     public async Task Amount_is_shown_in_the_managers_unit_on_both_pages_and_charged_rounded()
     {
         await SetUpAsync(TestIntegration(amount: "1234.5"), cardDelayMs: 300, unit: PriceUnitType.TOMAN);

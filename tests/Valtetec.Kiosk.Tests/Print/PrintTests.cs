@@ -66,6 +66,12 @@ internal sealed class RecordingPrinter : IDisposable
         catch (Exception) { }
     }
 
+    /// <summary>The printer closes the connections it holds, as a printer switched off and on does.</summary>
+    public void Drop()
+    {
+        lock (_clients) { _clients.ForEach(c => c.Dispose()); _clients.Clear(); }
+    }
+
     public void Dispose()
     {
         _listener.Stop();
