@@ -205,7 +205,6 @@ public static class PasargadProtocol
             AccountRoutingMode.SingleAccount =>
                 "200",
 
-            AccountRoutingMode.MultiAccountByIban or
             AccountRoutingMode.MultiAccountByIban =>
                 "204",
 
@@ -260,7 +259,6 @@ public static class PasargadProtocol
             AccountRoutingMode.SingleAccount =>
                 string.Empty,
 
-            AccountRoutingMode.MultiAccountByIban or
             AccountRoutingMode.MultiAccountByIban =>
                 BuildIbanSplitAdditional(request),
 
