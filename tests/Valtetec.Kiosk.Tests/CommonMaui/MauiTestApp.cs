@@ -57,7 +57,7 @@ public sealed class MauiAppFixture : IAsyncLifetime
 }
 
 /// <summary>The app's resources, merged as the Payment app merges them.</summary>
-public sealed class TestApp : Microsoft.Maui.Controls.Application
+public class TestApp : Microsoft.Maui.Controls.Application
 {
     public TestApp()
     {

@@ -2,7 +2,6 @@ using System.Reflection;
 using MediatR;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Hosting;
@@ -17,7 +16,6 @@ using Valtetec.Kiosk.Logging.Extensions;
 using Valtetec.Kiosk.Print.Extensions;
 using Valtetec.Kiosk.Tests.Application;
 using Valtetec.Kiosk.Tests.CommonMaui;
-using Styles = Valtetec.Kiosk.Common.MAUI.Resources.Styles;
 
 namespace Valtetec.Kiosk.Tests.Settings;
 
@@ -129,17 +127,9 @@ public sealed class SettingsApp : IAsyncDisposable
 }
 
 /// <summary>
-/// The dictionaries that the app's App.xaml merges from 011 and 006, and a NavigationPage root.
+/// The dictionaries that the app's App.xaml merges from 011, then 006's.
 /// </summary>
-public sealed class SettingsTestApp : Microsoft.Maui.Controls.Application
+public sealed class SettingsTestApp : TestApp
 {
-    public SettingsTestApp()
-    {
-        Resources.MergedDictionaries.Add(new Styles.Colors());
-        Resources.MergedDictionaries.Add(new Styles.DesignTokens());
-        Resources.MergedDictionaries.Add(new Styles.Styles());
-        Resources.MergedDictionaries.Add(new Valtetec.Kiosk.Common.Settings.MAUI.Resources.Styles.Styles());
-    }
-
-    protected override Window CreateWindow(IActivationState? activationState) => new(new NavigationPage(new ContentPage()));
+    public SettingsTestApp() => Resources.MergedDictionaries.Add(new Valtetec.Kiosk.Common.Settings.MAUI.Resources.Styles.Styles());
 }
