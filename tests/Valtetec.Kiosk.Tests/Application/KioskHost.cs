@@ -47,11 +47,20 @@ public sealed class KioskHost : IAsyncDisposable
     /// </summary>
     public (BackOfficeServer Server, string Url) StartBackOffice(string user = "kiosk", string password = "secret")
     {
+        var port = FreePort();
+        return (new BackOfficeServer(port, user, password, Folder), $"http://127.0.0.1:{port}");
+    }
+
+    /// <summary>
+    /// A loopback port that nothing listens on.
+    /// </summary>
+    public static int FreePort()
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        return (new BackOfficeServer(port, user, password, Folder), $"http://127.0.0.1:{port}");
+        return port;
     }
 
     public async ValueTask DisposeAsync()

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Enums;
@@ -7,6 +5,7 @@ using Valtetec.Kiosk.Common.Contracts.Integrations.Interfaces;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Models;
 using Valtetec.Kiosk.Integrations.Pharmaceuticals.Extensions;
 using Valtetec.Kiosk.Integrations.Pharmaceuticals.Internal;
+using Valtetec.Kiosk.Tests.Application;
 
 namespace Valtetec.Kiosk.Tests.Integrations;
 
@@ -38,15 +37,6 @@ public sealed class IntegrationTests : IDisposable
         var manager = provider.GetRequiredService<IIntegrationServiceManager>();
         await manager.InitializeAsync(config);
         return manager;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private string OrdersFile()
@@ -106,7 +96,7 @@ public sealed class IntegrationTests : IDisposable
     [InlineData(IntegrationProviderType.ImenAfzar)]
     public async Task Api_provider_fetches_pays_once_and_reports_health(IntegrationProviderType type)
     {
-        var port = FreePort();
+        var port = KioskHost.FreePort();
         _started.Add(type == IntegrationProviderType.Ralvivel
             ? RalvivelApiServer.Start(port, OrdersFile(), "kiosk", "secret")
             : ImenAfzarApiServer.Start(port, OrdersFile(), "kiosk", "secret"));
@@ -135,7 +125,7 @@ public sealed class IntegrationTests : IDisposable
     public async Task Api_provider_refuses_bad_barcodes_paid_orders_and_wrong_credentials(
         IntegrationProviderType type, string paid, string unknown, string malformed)
     {
-        var port = FreePort();
+        var port = KioskHost.FreePort();
         _started.Add(type == IntegrationProviderType.Ralvivel
             ? RalvivelApiServer.Start(port, OrdersFile(), "kiosk", "secret")
             : ImenAfzarApiServer.Start(port, OrdersFile(), "kiosk", "secret"));
@@ -155,7 +145,7 @@ public sealed class IntegrationTests : IDisposable
     [Fact]
     public async Task Ralvivel_refreshes_an_expired_token_once()
     {
-        var port = FreePort();
+        var port = KioskHost.FreePort();
         _started.Add(RalvivelApiServer.Start(port, OrdersFile(), "kiosk", "secret", tokenSeconds: 0.2));
         var manager = await Manager(Api(IntegrationProviderType.Ralvivel, port));
 

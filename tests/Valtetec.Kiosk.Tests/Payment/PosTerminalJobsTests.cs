@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using PcPosTerminal;
 using Valtetec.Kiosk.Common.Contracts.Payment;
@@ -14,6 +12,7 @@ using Valtetec.Kiosk.Payment.PcPos.Providers.Pasargad.Messages;
 using Valtetec.Kiosk.Payment.PcPos.Providers.Saman;
 using Valtetec.Kiosk.Payment.PcPos.Providers.Saman.Messages;
 using Valtetec.Kiosk.Payment.Services.Extensions;
+using Valtetec.Kiosk.Tests.Application;
 
 namespace Valtetec.Kiosk.Tests.Payment;
 
@@ -191,11 +190,7 @@ public sealed class PosTerminalJobsTests : IDisposable
     [Fact]
     public async Task Unreachable_terminal_fails_the_sale_with_a_connection_code()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var (manager, terminal) = await StartAsync(POSProviderTypes.Saman, port: closedPort);
+        var (manager, terminal) = await StartAsync(POSProviderTypes.Saman, port: KioskHost.FreePort());
 
         var response = await manager.DoPaymentAsync(Sale());
 

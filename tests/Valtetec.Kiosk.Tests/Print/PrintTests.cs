@@ -9,6 +9,7 @@ using Valtetec.Kiosk.Common.Contracts.Print.Models.Document;
 using Valtetec.Kiosk.Print.Errors;
 using Valtetec.Kiosk.Print.Extensions;
 using Valtetec.Kiosk.Print.Validation;
+using Valtetec.Kiosk.Tests.Application;
 
 namespace Valtetec.Kiosk.Tests.Print;
 
@@ -218,10 +219,7 @@ public class PrintTests
     [Fact]
     public async Task Unreachable_printer_fails_with_its_code_and_a_later_connect_retries()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = KioskHost.FreePort();
 
         using var services = Services();
         var manager = services.GetRequiredService<IPrinterServiceManager>();
