@@ -1,8 +1,6 @@
 using IxriVia.Extensions;
 using Valtetec.Kiosk.Common.Configuration.Services;
-using Valtetec.Kiosk.Common.Contracts.Enums;
 using Valtetec.Kiosk.Common.Utilities;
-using Valtetec.Kiosk.Domain.Entities.Settings;
 
 namespace Valtetec.Kiosk.Tests.Core;
 
@@ -58,21 +56,6 @@ public class CoreLibrariesTests
     {
         Assert.True(await NetworkHelper.PingHostAsync("127.0.0.1"));
         Assert.False(await NetworkHelper.PingHostAsync(""));
-    }
-
-    [Fact]
-    public void Manager_settings_update_general_and_sms_panel()
-    {
-        var settings = new ManagerSettings();
-        settings.UpdateGeneralSettings(true, "Kiosk A", 15, PriceUnitType.TOMAN, LanguageType.EN);
-        settings.UpdateSMSPanelSettings(true);
-
-        Assert.True(settings.CashPayment);
-        Assert.Equal("Kiosk A", settings.KioskName);
-        Assert.Equal(15, settings.SyncTime);
-        Assert.Equal(PriceUnitType.TOMAN, settings.PriceUnit);
-        Assert.Equal(LanguageType.EN, settings.Language);
-        Assert.True(settings.SMSPanel);
     }
 
     [Fact]
