@@ -12,6 +12,7 @@ if (args.Length < 1)
 var platform = HeadlessPlatform.Start(args[0]);
 await platform.StartAppAsync(Payment.MauiProgram.CreateMauiApp);
 var screen = new Screen(platform);
+await screen.WatchToastsAsync(Console.Out);
 Console.WriteLine(await screen.SettleAsync());
 
 while (Console.ReadLine() is { } line)

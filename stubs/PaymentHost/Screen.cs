@@ -9,6 +9,8 @@ using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Payment.Services.Scanner;
+using Valtetec.Kiosk.Common.MAUI.Controls;
+using Label = Microsoft.Maui.Controls.Label;
 using Windows.System;
 
 namespace PaymentHost;
@@ -47,19 +49,45 @@ public sealed class Screen(HeadlessPlatform platform)
             yield return part;
     }
 
-    /// <summary>Parts of the page with view models of their own (a tab's form).</summary>
+    /// <summary>
+    /// What the page shows: the elements of its tree whose own parent chain leads back to it with
+    /// nothing hidden on the way. A tab that is not selected is out of the tree; a shared piece (the
+    /// one shape of all field boxes) is reached from a shown box but stays with the box that took
+    /// it last, so when that box is on a hidden tab it is left out with the tab.
+    /// </summary>
+    private static List<Element> Shown(Page page) =>
+        page.GetVisualTreeDescendants().OfType<Element>().Where(element =>
+        {
+            for (var e = element; e is not null; e = e.Parent)
+            {
+                if (e == page)
+                    return true;
+                if (e is VisualElement { IsVisible: false })
+                    return false;
+            }
+            return false;
+        }).ToList();
+
+    /// <summary>Parts of the page with view models of their own (the shown tab's form).</summary>
     private static IEnumerable<object> Parts(Page page) =>
-        page.GetVisualTreeDescendants().OfType<BindableObject>().Select(e => e.BindingContext)
+        Shown(page).Select(e => e.BindingContext)
             .Where(c => c is Valtetec.Kiosk.Common.MAUI.ViewModels.IBaseViewModel && c != ((BindableObject)page).BindingContext
                 && c.GetType().GetProperty("IsOpen") is null)
             .Distinct()!;
 
-    /// <summary>Sheets are the page's parts bound to an object whose IsOpen is true.</summary>
-    private static IEnumerable<object> OpenSheets(Page page) =>
-        page.GetVisualTreeDescendants().OfType<BindableObject>().Select(e => e.BindingContext)
-            .Where(c => c is not null && c != ((BindableObject)page).BindingContext
-                && c.GetType().GetProperty("IsOpen")?.GetValue(c) is true)
+    /// <summary>
+    /// Sheets are what a shown sheet control whose IsOpen is true binds to, in itself and its
+    /// content (a sheet's view model, the log entry a detail sheet shows), less the page's view model.
+    /// </summary>
+    private static IEnumerable<object> OpenSheets(Page page)
+    {
+        var shown = Shown(page);
+        return shown.Where(e => e.GetType().GetProperty("IsOpen")?.GetValue(e) is true)
+            .SelectMany(sheet => sheet.GetVisualTreeDescendants().OfType<Element>().Where(shown.Contains))
+            .Select(e => e.BindingContext)
+            .Where(c => c is not null && c != ((BindableObject)page).BindingContext)
             .Distinct()!;
+    }
 
     public Task<string> DescribeAsync() => platform.RunAsync(() =>
     {
@@ -79,9 +107,6 @@ public sealed class Screen(HeadlessPlatform platform)
             text.AppendLine($"sheet: {sheet.GetType().Name}");
             Describe(text, sheet, "  ");
         }
-        foreach (var toast in page.GetVisualTreeDescendants().OfType<Valtetec.Kiosk.Common.MAUI.Controls.ToastHost>()
-            .SelectMany(h => h.GetVisualTreeDescendants().OfType<Label>()).Where(l => !string.IsNullOrEmpty(l.Text)))
-            text.AppendLine($"toast: {toast.Text}");
         return text.ToString().TrimEnd();
     });
 
@@ -135,6 +160,24 @@ public sealed class Screen(HeadlessPlatform platform)
         Show(item.GetType().GetProperty("Title")?.GetValue(item) ?? item.GetType().GetProperty("Name")?.GetValue(item) ?? item);
 
     /// <summary>
+    /// Prints each toast as a page's toast host shows it, one line: its kind (the state whose colour
+    /// the host gives it) and its text.
+    /// </summary>
+    public Task WatchToastsAsync(TextWriter output) => platform.RunAsync(() =>
+    {
+        var colorOf = typeof(ToastHost).GetMethod("ResolveColor", BindingFlags.Static | BindingFlags.NonPublic)!;
+        Microsoft.Maui.Controls.Application.Current!.DescendantAdded += (_, e) =>
+        {
+            if (e.Element is not View { Parent.Parent: ToastHost } toast)
+                return;
+            var color = toast.GetVisualTreeDescendants().OfType<ToastIndicator>().First().FillColor;
+            var kind = Enum.GetValues<ToastState>().Cast<ToastState?>().FirstOrDefault(state => color.Equals(colorOf.Invoke(null, [state])));
+            output.WriteLine($"toast: {kind} {string.Join(" ", toast.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text))}");
+        };
+        return true;
+    });
+
+    /// <summary>
     /// Waits until the screen stops changing (at most a few seconds), then returns it with any error
     /// that escaped on the UI thread.
     /// </summary>
@@ -166,7 +209,7 @@ public sealed class Screen(HeadlessPlatform platform)
         {
             if (target.GetType().GetProperty(commandName)?.GetValue(target) is ICommand command)
             {
-                await RunAsync(command, argument);
+                await RunAsync(command, argument, targets);
                 return;
             }
         }
@@ -176,27 +219,52 @@ public sealed class Screen(HeadlessPlatform platform)
                     foreach (var item in items.Cast<object>())
                         if (Name(item) == name && item.GetType().GetProperties().Select(p => p.GetValue(item)).OfType<ICommand>().FirstOrDefault() is { } itemCommand)
                         {
-                            await RunAsync(itemCommand, argument);
+                            await RunAsync(itemCommand, argument, targets);
                             return;
                         }
         // A control that carries its own command (a header's exit or back button).
-        foreach (var control in CurrentPage?.GetVisualTreeDescendants().OfType<VisualElement>() ?? [])
+        foreach (var control in CurrentPage is { } page ? Shown(page).OfType<VisualElement>() : [])
             if (control.GetType().GetProperty(commandName)?.GetValue(control) is ICommand controlCommand)
             {
-                await RunAsync(controlCommand, argument);
+                await RunAsync(controlCommand, argument, targets);
                 return;
             }
         throw new InvalidOperationException($"nothing to tap named {name}");
     });
 
-    private static async Task RunAsync(ICommand command, string? argument)
+    private static async Task RunAsync(ICommand command, string? text, IEnumerable<object> targets)
     {
+        var argument = Argument(command, text, targets);
         if (!command.CanExecute(argument))
             throw new InvalidOperationException("that control is disabled");
         if (command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand async)
             await async.ExecuteAsync(argument);
         else
             command.Execute(argument);
+    }
+
+    /// <summary>
+    /// The typed argument as the command takes it: converted to its parameter type (a number, an
+    /// enum by name, a bool), or, where it takes an item of a list the screen shows (a log entry, an
+    /// account row), the item at that index of the list.
+    /// </summary>
+    private static object? Argument(ICommand command, string? text, IEnumerable<object> targets)
+    {
+        var type = command.GetType();
+        while (type is not null && !(type.IsGenericType && type.GetGenericArguments().Length == 1))
+            type = type.BaseType;
+        var parameter = type?.GetGenericArguments()[0];
+        if (text is null || parameter is null || parameter == typeof(string) || parameter == typeof(object))
+            return text;
+        if (IsSimple(parameter))
+            return ConvertTo(text, parameter);
+        var index = int.Parse(text, CultureInfo.InvariantCulture);
+        foreach (var target in targets)
+            foreach (var property in target.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
+                if (property.GetValue(target) is IList list && list.GetType().GetInterfaces().Any(i => i.IsGenericType
+                    && i.GetGenericTypeDefinition() == typeof(IEnumerable<>) && parameter.IsAssignableFrom(i.GetGenericArguments()[0])))
+                    return index < list.Count ? list[index] : throw new InvalidOperationException($"{property.Name} has {list.Count} items");
+        throw new InvalidOperationException($"no list of {parameter.Name} is shown");
     }
 
     /// <summary>Typing into the field bound to the property (a dotted path reaches a part form).</summary>
