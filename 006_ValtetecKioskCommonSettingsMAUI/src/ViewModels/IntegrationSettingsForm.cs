@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valtetec.Kiosk.Application.Settings.GetIntegrationSettingsQuery;
@@ -6,7 +5,6 @@ using Valtetec.Kiosk.Application.Settings.SetIntegrationSettingsCommand;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Enums;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Interfaces;
 using Valtetec.Kiosk.Common.Contracts.Integrations.Models;
-using Valtetec.Kiosk.Common.MAUI.Attribute;
 using Valtetec.Kiosk.Common.MAUI.Navigation;
 using Valtetec.Kiosk.Common.MAUI.Toast;
 using Valtetec.Kiosk.Common.MAUI.ViewModels;
@@ -38,19 +36,16 @@ public partial class IntegrationSettingsForm : BaseFormViewModel<IntegrationSett
 
     [ObservableProperty] public partial string TestScenario { get; set; } = string.Empty;
 
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(0, 600000, ErrorMessage = "test-delay-range")]
+    [ObservableProperty]
     public partial int? TestDelayMilliseconds { get; set; }
 
     [ObservableProperty]
     public partial long? TestPayableAmount { get; set; }
 
-    [ObservableProperty, NotifyDataErrorInfo]
-    [DependentRequired(nameof(ProviderType), IntegrationProviderType.Ralvivel, ErrorMessage = "server-address-required")]
+    [ObservableProperty]
     public partial string ApiBaseUrl { get; set; } = string.Empty;
 
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(1, 65535, ErrorMessage = "port-range")]
+    [ObservableProperty]
     public partial int? ApiPort { get; set; }
 
     [ObservableProperty] public partial string ApiUsername { get; set; } = string.Empty;

@@ -24,14 +24,8 @@ public partial class POSSettingsGeneralForm : BaseFormViewModel<POSSettingsGener
     [Required(ErrorMessage = "pos-provider-required")]
     public partial POSProviderTypes? PosProvider { get; set; }
 
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Required(ErrorMessage = "ip-required")]
-    [RegularExpression(@"^((25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)\.){3}(25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)$", ErrorMessage = "ip-invalid")]
-    public partial string IP { get; set; } = string.Empty;
-
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(1, 65535, ErrorMessage = "port-range")]
-    public partial int Port { get; set; }
+    [ObservableProperty] public partial string IP { get; set; } = string.Empty;
+    [ObservableProperty] public partial int Port { get; set; }
 
     [ObservableProperty] public partial POSPurchaseModes PosPurchaseMode { get; set; }
     [ObservableProperty] public partial PaymentCaptureMode CaptureMode { get; set; }
@@ -43,21 +37,10 @@ public partial class POSSettingsGeneralForm : BaseFormViewModel<POSSettingsGener
     [ObservableProperty] public partial bool SupportsMultiAccount { get; set; }
     [ObservableProperty] public partial bool AutoConfirmAfterTimeout { get; set; }
 
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(1, 600, ErrorMessage = "timeout-range")]
-    public partial int? ConnectTimeoutSeconds { get; set; }
-
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(1, 600, ErrorMessage = "timeout-range")]
-    public partial int? ReadTimeoutSeconds { get; set; }
-
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(1, 600, ErrorMessage = "timeout-range")]
-    public partial int? WriteTimeoutSeconds { get; set; }
-
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(1, 600, ErrorMessage = "timeout-range")]
-    public partial int? ConfirmationTimeoutSeconds { get; set; }
+    [ObservableProperty] public partial int? ConnectTimeoutSeconds { get; set; }
+    [ObservableProperty] public partial int? ReadTimeoutSeconds { get; set; }
+    [ObservableProperty] public partial int? WriteTimeoutSeconds { get; set; }
+    [ObservableProperty] public partial int? ConfirmationTimeoutSeconds { get; set; }
 
     public POSSettingsGeneralForm(IToastService toastService, INavigationService navigation)
     {

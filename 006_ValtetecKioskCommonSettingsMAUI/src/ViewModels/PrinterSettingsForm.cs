@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QRCoder;
 using Valtetec.Kiosk.Application.Settings.GetPrinterSettingsQuery;
 using Valtetec.Kiosk.Application.Settings.SetPrinterSettingsCommand;
 using Valtetec.Kiosk.Common.Contracts.Print.Enums;
@@ -45,12 +44,10 @@ public partial class PrinterSettingsForm : BaseFormViewModel<PrinterSettingsPage
     [RegularExpression(@"^((25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)\.){3}(25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)$", ErrorMessage = "ip-invalid")]
     public partial string IPAddress { get; set; } = string.Empty;
 
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(1, 65535, ErrorMessage = "port-range")]
+    [ObservableProperty]
     public partial int Port { get; set; }
 
-    [ObservableProperty, NotifyDataErrorInfo]
-    [Range(1, 4096, ErrorMessage = "paper-width-range")]
+    [ObservableProperty]
     public partial int PaperWidth { get; set; }
 
     [ObservableProperty]
@@ -94,8 +91,8 @@ public partial class PrinterSettingsForm : BaseFormViewModel<PrinterSettingsPage
     }
 
     /// <summary>
-    /// Prints a test receipt (a QR image of the printer's settings) with the values on the form,
-    /// without saving them.
+    /// Tests the connection to the printer with the values on the form, without saving them or
+    /// printing anything.
     /// </summary>
     [RelayCommand]
     private async Task TestAsync()
@@ -117,24 +114,14 @@ public partial class PrinterSettingsForm : BaseFormViewModel<PrinterSettingsPage
                 HasAutoCut = HasAutoCut
             });
 
-            if (!await _printerServiceManager.ConnectAsync())
-            {
+            if (await _printerServiceManager.ConnectAsync() && await _printerServiceManager.PingAsync())
+                await _toastService.ShowSuccess("ارتباط با چاپگر برقرار است");
+            else
                 await _toastService.ShowError("خطا در برقراری ارتباط با چاپگر");
-                return;
-            }
-
-            using var qrData = QRCodeGenerator.GenerateQrCode($"{PrinterProvider} {PrinterConnection} {IPAddress}:{Port}", QRCodeGenerator.ECCLevel.M);
-            var image = new PngByteQRCode(qrData).GetGraphic(8);
-            var side = qrData.ModuleMatrix.Count * 8;
-            await _printerServiceManager.PrintBitmapAsync(image, side, side);
-            if (HasAutoCut)
-                await _printerServiceManager.CutPaperAsync();
-
-            await _toastService.ShowSuccess("چاپ آزمایشی انجام شد");
         }
         catch (Exception)
         {
-            await _toastService.ShowError("خطا در چاپ آزمایشی");
+            await _toastService.ShowError("خطا در برقراری ارتباط با چاپگر");
         }
     }
 }

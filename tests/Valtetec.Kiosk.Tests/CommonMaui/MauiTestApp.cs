@@ -96,10 +96,8 @@ public sealed class ArgsViewModel : BaseViewModel<ArgsPage, string>
     public override void OnApplyArgs(string args) => Args = args;
 }
 
-public sealed class TimedPage : BaseContentPage<TimedViewModel>
-{
-    public TimedPage() => Content = new ContinueSessionBottomSheet();
-}
+/// <summary>A page with no sheet of its own: the page template carries the continue-session sheet.</summary>
+public sealed class TimedPage : BaseContentPage<TimedViewModel>;
 
 public sealed class TimedViewModel : TimedBaseViewModel<TimedPage>
 {

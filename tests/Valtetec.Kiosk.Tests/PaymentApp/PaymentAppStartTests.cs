@@ -145,8 +145,6 @@ public sealed class PaymentAppStartTests(PaymentAppFixture app)
         await app.Screen.SetAsync("PrinterConnection", "TcpIp");
         await app.Screen.SetAsync("IPAddress", "127.0.0.1");
         await app.Screen.SetAsync("Port", printer.Port.ToString());
-        await app.Screen.TapAsync("Test", null);
-        await printer.WaitForAsync(data => data.Length > 100);
         await TapAsync("Submit", "SettingsPage");
 
         await TapAsync("GeneralSettings", "GeneralSettingsPage");

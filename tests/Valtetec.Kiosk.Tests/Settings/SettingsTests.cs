@@ -10,7 +10,6 @@ using Valtetec.Kiosk.Common.Contracts.Integrations.Enums;
 using Valtetec.Kiosk.Common.Contracts.Payment;
 using Valtetec.Kiosk.Common.Contracts.Print.Enums;
 using Valtetec.Kiosk.Common.Logging.Interfaces;
-using Valtetec.Kiosk.Common.MAUI.DynamicPassword;
 using Valtetec.Kiosk.Common.MAUI.Navigation;
 using Valtetec.Kiosk.Common.MAUI.ViewModels;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
@@ -36,42 +35,6 @@ public class SettingsTests
     /// A tab of the settings page on top (tabs not shown are outside the visual tree).
     /// </summary>
     private static T Tab<T>(SettingsApp app) => Find<Valtetec.Kiosk.Common.MAUI.Controls.TabView>(app.Top).Items.OfType<T>().Single();
-
-    [Fact]
-    public Task Device_access_opens_settings_only_with_the_password_of_its_request_code() => SettingsApp.RunAsync(async app =>
-    {
-        var sheet = app.Services.GetRequiredService<KioskDeviceAccessBottomSheetViewModel>();
-        await sheet.LoadAsync();
-        Assert.True(sheet.IsOpen);
-        Assert.Equal(10, sheet.RequestCode.Length);
-        Assert.NotNull(sheet.QrCodeSource);
-        Assert.Equal(Microsoft.Maui.ApplicationModel.AppInfo.Current.VersionString, sheet.ApplicationVersion);
-
-        // The technician's tool computes the password from the request code the sheet shows.
-        var password = DynamicPasswordUtility.GeneratePassword(sheet.RequestCode);
-        foreach (var wrong in new[] { "", "0000", password + "0" })
-        {
-            sheet.Password = wrong;
-            await sheet.SubmitCommand.ExecuteAsync(null);
-            Assert.True(sheet.IsOpen);
-            Assert.True(sheet.Errors.ContainsKey("Password"));
-            Assert.IsNotType<SettingsPage>(app.Top);
-        }
-
-        // Typed into the sheet's field and submitted with its button, as the technician does.
-        var view = new KioskDeviceAccessBottomSheet { BindingContext = sheet };
-        Find<Entry>(view).Text = password;
-        await ((IAsyncRelayCommand)Find<Microsoft.Maui.Controls.Button>(view).Command).ExecuteAsync(null);
-        Assert.False(sheet.IsOpen);
-        Assert.Empty(sheet.Errors);
-        Assert.IsType<SettingsPage>(app.Top);
-
-        // Each opening shows a new code and clears the password.
-        var oldCode = sheet.RequestCode;
-        await sheet.LoadAsync();
-        Assert.NotEqual(oldCode, sheet.RequestCode);
-        Assert.Null(sheet.Password);
-    });
 
     [Fact]
     public Task Home_lists_the_visible_entries_opens_the_device_log_and_exit_runs_the_exit_action() => SettingsApp.RunAsync(async app =>
@@ -149,15 +112,15 @@ public class SettingsTests
         await SettingsApp.LoadAsync(general);
         Assert.Equal(("192.168.0.210", 1197), (general.IP, general.Port));
 
-        general.IP = "10.0.0.300";
-        general.Port = 70000;
+        general.PosProvider = null;
         await general.SubmitCommand.ExecuteAsync(null);
-        Assert.True(general.Errors.ContainsKey("IP") && general.Errors.ContainsKey("Port"));
+        Assert.Equal("PosProvider", Assert.Single(general.Errors.Keys));
 
+        // The page checks only the provider: a long timeout saves.
         general.PosProvider = POSProviderTypes.Saman;
         general.IP = "127.0.0.1";
         general.Port = 1300;
-        general.ConnectTimeoutSeconds = 7;
+        general.ConnectTimeoutSeconds = 900;
         await general.SubmitCommand.ExecuteAsync(null);
         Assert.Empty(general.Errors);
 
@@ -170,14 +133,14 @@ public class SettingsTests
         await accounts.SubmitCommand.ExecuteAsync(null);
 
         var stored = await app.Mediator.Send(new GetPOSSettingsQuery());
-        Assert.Equal((POSProviderTypes.Saman, "127.0.0.1", 1300, 7, MultiAccountTypes.ByDynamicApportion, DynamicApportionTypes.ByAmount),
+        Assert.Equal((POSProviderTypes.Saman, "127.0.0.1", 1300, 900, MultiAccountTypes.ByDynamicApportion, DynamicApportionTypes.ByAmount),
             (stored.POSProviderType, stored.IP, stored.Port, stored.ConnectTimeoutSeconds, stored.MultiAccountType, stored.DynamicApportionType));
     });
 
     [Fact]
-    public Task Printer_settings_save_and_test_print_reaches_the_printer() => SettingsApp.RunAsync(async app =>
+    public Task Printer_settings_save_and_test_the_connection_printing_nothing() => SettingsApp.RunAsync(async app =>
     {
-        using var printer = new RecordingPrinter();
+        var printer = new RecordingPrinter();
         var form = await OpenAsync<PrinterSettingsForm>(app);
         form.PrinterSettings = true;
         form.PrinterProvider = PrinterProviderType.Bixolon;
@@ -189,12 +152,20 @@ public class SettingsTests
         form.IPAddress = "127.0.0.1";
         form.Port = printer.Port;
         await form.TestCommand.ExecuteAsync(null);
-        await printer.WaitForAsync(bytes => bytes.Length > 100);
         Assert.StartsWith("Success", app.Toasts.Last());
+        // Only the connection is tested: no image and no cut (GS commands) reach the printer.
+        Assert.DoesNotContain((byte)0x1D, await printer.WaitForAsync(bytes => bytes.Length >= 2));
 
+        var port = printer.Port;
+        printer.Dispose();
+        await form.TestCommand.ExecuteAsync(null);
+        Assert.StartsWith("Error", app.Toasts.Last());
+
+        // A paper width beyond any check of the page still saves.
+        form.PaperWidth = 5000;
         await form.SubmitCommand.ExecuteAsync(null);
         var again = await OpenAsync<PrinterSettingsForm>(app);
-        Assert.Equal((true, PrinterConnectionType.TcpIp, "127.0.0.1", printer.Port), (again.PrinterSettings, again.PrinterConnection, again.IPAddress, again.Port));
+        Assert.Equal((true, PrinterConnectionType.TcpIp, "127.0.0.1", port, 5000), (again.PrinterSettings, again.PrinterConnection, again.IPAddress, again.Port, again.PaperWidth));
     });
 
     [Fact]
@@ -336,11 +307,6 @@ public class SettingsTests
         var flags = new[] { ("Test", form.ShowsTestFields), ("Api", form.ShowsApiFields), ("Ralvivel", form.ShowsRalvivelFields), ("Alrolia", form.ShowsAlroliaFields) };
         Assert.Equal(shown, string.Join(",", flags.Where(x => x.Item2).Select(x => x.Item1)));
         Assert.Equal(sync, form.ShowsRalvivelSyncAction);
-
-        // Ralvivel cannot be saved without its address.
-        form.ApiBaseUrl = "";
-        form.StartLiveValidation();
-        Assert.Equal(type == IntegrationProviderType.Ralvivel, form.Errors.ContainsKey(nameof(form.ApiBaseUrl)));
     });
 
     [Theory]

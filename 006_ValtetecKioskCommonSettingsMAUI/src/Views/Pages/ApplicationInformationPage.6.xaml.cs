@@ -1,6 +1,7 @@
 using Microsoft.Maui.Controls;
 using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
+using Label = Microsoft.Maui.Controls.Label;
 
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
 
