@@ -81,7 +81,7 @@ public sealed class Screen(HeadlessPlatform platform)
     /// </summary>
     private static IEnumerable<object> OpenSheets(Page page)
     {
-        var shown = Shown(page);
+        var shown = Shown(page).ToHashSet();
         return shown.Where(e => e.GetType().GetProperty("IsOpen")?.GetValue(e) is true)
             .SelectMany(sheet => sheet.GetVisualTreeDescendants().OfType<Element>().Where(shown.Contains))
             .Select(e => e.BindingContext)
