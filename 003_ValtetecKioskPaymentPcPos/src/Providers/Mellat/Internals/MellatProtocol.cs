@@ -178,8 +178,9 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat.Internals
         private static void AppendTlv(StringBuilder sb, string tag, string valueHex)
         {
             // The length byte counts value bytes and is written as two hex digits, so values over
-            // 255 bytes produce a wrong length field.
+            // 255 bytes are rejected.
             int len = valueHex.Length / 2;
+            if (len > 255) throw new ArgumentException($"Value for tag {tag} exceeds 255 bytes.", nameof(valueHex));
             sb.Append(tag);
             sb.Append(len.ToString("X2"));
             sb.Append(valueHex);
