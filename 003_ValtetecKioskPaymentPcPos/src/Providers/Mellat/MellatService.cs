@@ -18,7 +18,7 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat
         private TcpClient? _client;
         private NetworkStream? _stream;
         /// <summary>
-        /// RRN of the last payment reply that carried one. Finalize falls back to it when the
+        /// RRN of the last payment reply, or null if that reply carried none. Finalize falls back to it when the
         /// caller passes no reference.
         /// </summary>
         private string? _lastRrn;
@@ -91,6 +91,7 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat
                 int timeout = SharedMetadata.Timers.PaymentTimeOutPeriodSeconds;
 
                 // ارسال و دریافت
+                _lastRrn = null;
                 var response = await ExecuteTransactionAsync(requestData, timeout, cancellationToken);
 
                 // ذخیره RRN برای تراکنش‌های موفق بعدی
