@@ -596,7 +596,14 @@ public sealed class ParsianService : IPosService, IDisposable, IPosOperationStag
 
             ClearActiveRequestConnection(activeCts);
 
-            _transportLock.Release();
+            try
+            {
+                _transportLock.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The service was disposed while this request was in flight.
+            }
         }
     }
 
