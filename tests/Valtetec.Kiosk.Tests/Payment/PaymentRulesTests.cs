@@ -129,6 +129,9 @@ public sealed class PaymentRulesTests
         Assert.Equal(PasargadProtocolFailure.InvalidMac, Assert.Throws<PasargadProtocolException>(() => PasargadResponseParser.ParseResponseFrame(frame)).Failure);
         var noCode = PasargadFrame.BuildRequestFrame("""{"RRN":"123456789012"}""");
         Assert.Equal(PasargadProtocolFailure.ResponseParseFailed, Assert.Throws<PasargadProtocolException>(() => PasargadResponseParser.ParseResponseFrame(noCode)).Failure);
+        // An inquiry's Additional amount keeps its thousands separator whole.
+        var inquiry = PasargadResponseParser.ParseInquiryResponseFrame(PasargadFrame.BuildRequestFrame("""{"RespCode":"0","Additional":"response_code=0;amount=12,000;reference=123456789012"}"""));
+        Assert.Equal((0, 12000m, "123456789012"), (inquiry.ResponseCode, inquiry.Price, inquiry.RefNumberOrRRN));
     }
 
     [Fact]

@@ -391,12 +391,14 @@ public static class PasargadResponseParser
             return result;
         }
 
-        // Splits on both ',' and ';', while ExtractAdditionalValue splits only on ';'. A value
-        // containing a comma is therefore cut here, and "a=1,b=2" gives two keys here but one key
-        // "a" with value "1,b=2" there.
+        // Splits on both ',' and ';', while ExtractAdditionalValue splits only on ';'. A fragment
+        // without '=' is joined back with a comma onto the previous value, so "amount=12,000"
+        // keeps "12,000", and "a=1,b=2" gives two keys here but one key "a" with value "1,b=2" there.
         var parts = additional.Split(
             new[] { ',', ';' },
             StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+
+        string? lastKey = null;
 
         foreach (var part in parts)
         {
@@ -404,6 +406,11 @@ public static class PasargadResponseParser
 
             if (pair.Length != 2)
             {
+                if (lastKey is not null)
+                {
+                    result[lastKey] += "," + part;
+                }
+
                 continue;
             }
 
@@ -414,6 +421,7 @@ public static class PasargadResponseParser
 
             // A duplicate key keeps its last value, and the keys are matched case-insensitively.
             result[pair[0]] = pair[1];
+            lastKey = pair[0];
         }
 
         return result;
