@@ -1116,8 +1116,9 @@ public sealed class SamanService : IPosService, IDisposable, IPosOperationStageS
                 result.Add(headerIndex);
             }
 
-            // Jumping past the match means overlapping occurrences are never reported twice.
-            searchIndex = headerIndex + 4;
+            // Jumping past an aligned match means overlapping occurrences are never reported twice.
+            // A misaligned match advances by one character only, so a nearby aligned header is still found.
+            searchIndex = (headerIndex % 2) == 0 ? headerIndex + 4 : headerIndex + 1;
         }
 
         return result;
