@@ -6,8 +6,8 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Controls;
 public partial class SettingFilePicker : ContentView
 {
     /// <summary>
-    /// Guards against opening a second picker while one is pending; it is only reset after the
-    /// picker returns, so if PickAsync throws it stays true and later taps are ignored.
+    /// Guards against opening a second picker while one is pending; it is reset once the
+    /// picker returns or fails.
     /// </summary>
     private bool _isPicking = false;
 
@@ -42,15 +42,24 @@ public partial class SettingFilePicker : ContentView
         {
             if (_isPicking) return;
             _isPicking = true;
-            var result = await FilePicker.Default.PickAsync(new PickOptions
+            try
             {
-                FileTypes = FilePickerFileType.Images,
-                PickerTitle = "انتخاب تصویر"
-            });
-            // A cancelled pick returns null, which clears any earlier selection and shows the
-            // upload area again.
-            SelectedFile = result;
-            _isPicking = false;
+                var result = await FilePicker.Default.PickAsync(new PickOptions
+                {
+                    FileTypes = FilePickerFileType.Images,
+                    PickerTitle = "انتخاب تصویر"
+                });
+                // A cancelled pick returns null, which clears any earlier selection and shows the
+                // upload area again.
+                SelectedFile = result;
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                _isPicking = false;
+            }
         });
     }
     public ICommand DeleteFileCommand
