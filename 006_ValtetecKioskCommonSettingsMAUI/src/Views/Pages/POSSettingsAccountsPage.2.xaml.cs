@@ -24,14 +24,19 @@ public partial class POSSettingsAccountsPage
     {
         FilterThenAssignEvent<Form>.Attach(AssignEvent);
         // Busy state is forwarded as-is to the account section.
-        FilterThenAssignEvent<SettingsAccountSection>.Attach(isBusy => SettingsAccountSection.IsBusy = isBusy);
+        FilterThenAssignEvent<SettingsAccountSection>.Attach(AssignBusy);
     }
 
     protected override void OnUnloaded()
     {
         // Detach passes the same AssignEvent method that Attach registered.
         FilterThenAssignEvent<Form>.Detach(AssignEvent);
-        FilterThenAssignEvent<SettingsAccountSection>.Detach(isBusy => SettingsAccountSection.IsBusy = isBusy);
+        FilterThenAssignEvent<SettingsAccountSection>.Detach(AssignBusy);
+    }
+
+    private void AssignBusy(bool isBusy)
+    {
+        SettingsAccountSection.IsBusy = isBusy;
     }
 
     protected override void OnVisible()
