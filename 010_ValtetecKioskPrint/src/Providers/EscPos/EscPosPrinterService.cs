@@ -539,8 +539,10 @@ public sealed class EscPosPrinterService : IPrinterService, IDisposable
                 // brightness가 일정 값보다 낮으면 검은 점으로 찍습니다.
                 const int blackThreshold = 160;
 
-                // Transparent pixels are premultiplied, so they read as near black here and will
-                // print as black dots.
+                // Transparent pixels are blended over white paper, so a transparent background
+                // stays white instead of printing as black dots.
+                brightness = (brightness * pixel.Alpha / 255.0) + (255 - pixel.Alpha);
+
                 if (brightness >= blackThreshold)
                     continue;
 
