@@ -38,5 +38,5 @@ public partial class AppToast
     /// Raised on a timer thread, not the UI thread.
     /// </summary>
     private void Timer_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)
-        => IsOpened = false;
+        => Dispatcher.Dispatch(() => IsOpened = false);
 }
