@@ -16,7 +16,7 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
         private readonly VerticalStackLayout _root;
 
         private readonly Grid _keyboardGrid;
-        private readonly TouchableView _submitButton;
+        private TouchableView _submitButton;
         private readonly TouchableView _backspaceButton;
 
         private bool _isInternalUpdate;
@@ -241,6 +241,12 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
             }
 
             raw += digit;
+            var rawValue = KeepDigitsOnly(raw);
+            if (rawValue.Length > 0 && !long.TryParse(rawValue, out _))
+            {
+                return;
+            }
+
             SetRawDigits(raw);
         }
 
@@ -275,13 +281,14 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
 
 
         /// <summary>
-        /// Clears the grid so the same submit and backspace instances can be placed again without
-        /// being added twice. Each rebuild makes new digit keys, while those two keys keep the
-        /// state they were created with.
+        /// Clears the grid so the same backspace instance can be placed again without being added
+        /// twice. Each rebuild makes new digit keys and a new submit key, while the backspace key
+        /// keeps the state it was created with.
         /// </summary>
         private void Rebuild()
         {
             _keyboardGrid.Children.Clear();
+            _submitButton = CreateSubmitKey();
             _keyboardGrid.RowDefinitions.Clear();
             _keyboardGrid.ColumnDefinitions.Clear();
 
@@ -294,6 +301,8 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
                     BuildBackspaceRightKeyboard();
                     break;
             }
+
+            UpdateDisplay();
         }
 
         /// <summary>
@@ -453,7 +462,7 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
 
 
         /// <summary>
-        /// Built once in the constructor, so the label text and colours are read from the property
+        /// Built again on every rebuild, so the label text and colours are read from the property
         /// values at that moment.
         /// </summary>
         private TouchableView CreateSubmitKey()
@@ -599,7 +608,7 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
             try
             {
                 Text = displayText;
-                Value = string.IsNullOrWhiteSpace(rawDigits) ? null : long.Parse(rawDigits);
+                Value = string.IsNullOrWhiteSpace(rawDigits) || !long.TryParse(rawDigits, out var parsed) ? null : parsed;
             }
             finally
             {
@@ -621,7 +630,7 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
 
             try
             {
-                Value = string.IsNullOrWhiteSpace(raw) ? null : long.Parse(raw);
+                Value = string.IsNullOrWhiteSpace(raw) || !long.TryParse(raw, out var parsed) ? null : parsed;
             }
             finally
             {
@@ -712,12 +721,12 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
         }
 
         /// <summary>
-        /// Keeps any character char.IsDigit accepts, and drops separators and every other
-        /// character.
+        /// Keeps any character char.IsDigit accepts as its ASCII digit, and drops separators and
+        /// every other character.
         /// </summary>
         private static string KeepDigitsOnly(string value)
         {
-            return new string([.. value.Where(char.IsDigit)]);
+            return new string([.. value.Where(char.IsDigit).Select(c => (char)('0' + (int)char.GetNumericValue(c)))]);
         }
 
         /// <summary>
