@@ -43,6 +43,7 @@ public static class CommandExecution
 
     private static void HandleException(Exception ex)
     {
+        System.Diagnostics.Trace.TraceError(ex.ToString());
     }
     #endregion
 }
