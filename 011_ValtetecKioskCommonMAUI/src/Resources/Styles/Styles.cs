@@ -128,7 +128,7 @@ public partial class Styles : ResourceDictionary
 
         var outlineButtonStyle = DerivedStyle(typeof(Button), "Button.Base");
         outlineButtonStyle.Setters.Add(ValueSetter(VisualElement.BackgroundColorProperty, Microsoft.Maui.Graphics.Colors.Transparent));
-        outlineButtonStyle.Setters.Add(ValueSetter(Button.BorderWidthProperty, 8d));
+        outlineButtonStyle.Setters.Add(ValueSetter(Button.BorderWidthProperty, 1d));
         outlineButtonStyle.Setters.Add(DynamicSetter(Button.BorderColorProperty, "GreyDark50"));
         outlineButtonStyle.Setters.Add(DynamicSetter(Button.TextColorProperty, "GreyDark50"));
         Add("Button.Outline", outlineButtonStyle);
