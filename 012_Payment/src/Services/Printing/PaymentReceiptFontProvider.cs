@@ -46,9 +46,14 @@ public sealed class PaymentReceiptFontProvider
 
         await using var source = assembly.GetManifestResourceStream(resourceName)
                                  ?? throw new FileNotFoundException($"Font resource could not be opened: {resourceName}");
-        // File.Create overwrites any partial file; the cache is set only after the copy finishes.
-        await using var target = File.Create(targetPath);
-        await source.CopyToAsync(target);
+        // File.Create overwrites any partial temporary file, which replaces the target only after the copy finishes;
+        // the cache is set only after that.
+        var tempPath = targetPath + ".tmp";
+        await using (var target = File.Create(tempPath))
+        {
+            await source.CopyToAsync(target);
+        }
+        File.Move(tempPath, targetPath, true);
 
         _cachedFontPath = targetPath;
         return targetPath;
