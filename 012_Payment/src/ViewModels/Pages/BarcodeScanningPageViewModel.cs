@@ -163,7 +163,7 @@ public sealed partial class BarcodeScanningPageViewModel : TimedBaseViewModel<Ba
     /// </summary>
     private async void OnBarcodeScanned(object? sender, string barcode)
     {
-        await HandleScannedBarcodeAsync(barcode);
+        await MainThread.InvokeOnMainThreadAsync(() => HandleScannedBarcodeAsync(barcode));
     }
 
     [RelayCommand]
