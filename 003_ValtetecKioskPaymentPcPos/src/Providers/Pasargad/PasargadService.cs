@@ -722,7 +722,14 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
         finally
         {
             Interlocked.CompareExchange(ref _activeOperationCancellation, null, operationCancellation);
-            _transportLock.Release();
+            try
+            {
+                _transportLock.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The service was disposed while this request was in flight.
+            }
         }
     }
 
