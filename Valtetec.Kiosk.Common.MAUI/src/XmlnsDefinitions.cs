@@ -1,4 +1,4 @@
-// The XAML namespaces that 006, 009 and 012 use for this library's controls, converters and localization.
+// The XAML namespaces that Valtetec.Kiosk.Common.Settings.MAUI, Valtetec.Kiosk.Common.Payment.MAUI and Payment use for this library's controls, converters and localization.
 [assembly: XmlnsDefinition("http://valtetec.com/schemas/local", "Valtetec.Kiosk.Common.MAUI.Controls")]
 [assembly: XmlnsDefinition("http://valtetec.com/schemas/local", "Valtetec.Kiosk.Common.MAUI.Converters")]
 [assembly: XmlnsDefinition("http://valtetec.com/schemas/local", "Valtetec.Kiosk.Common.MAUI.Localization")]

@@ -1,5 +1,5 @@
 // The pages' "local" XML namespace also names this library's view models and controls and the
-// contract enums their pickers list (011 maps its own namespaces to it).
+// contract enums their pickers list (Valtetec.Kiosk.Common.MAUI maps its own namespaces to it).
 [assembly: XmlnsDefinition("http://valtetec.com/schemas/local", "Valtetec.Kiosk.Common.Settings.MAUI.ViewModels")]
 [assembly: XmlnsDefinition("http://valtetec.com/schemas/local", "Valtetec.Kiosk.Common.Settings.MAUI.Views.Controls")]
 [assembly: XmlnsDefinition("http://valtetec.com/schemas/local", "Valtetec.Kiosk.Common.Contracts.Enums", AssemblyName = "Valtetec.Kiosk.Common.Contracts")]

@@ -1,5 +1,5 @@
 // Stand-in for the BidiReshapeSharp package (not served by the NuGet feed): only the member that
-// 010 SkiaReceiptRenderer calls. It shapes Arabic/Persian letters into their contextual
+// Valtetec.Kiosk.Print SkiaReceiptRenderer calls. It shapes Arabic/Persian letters into their contextual
 // presentation forms and puts the line into visual (left-to-right drawing) order.
 using System.Text;
 

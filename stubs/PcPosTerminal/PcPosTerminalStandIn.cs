@@ -1,7 +1,7 @@
 // Stand-in for a PC-POS card terminal (a device, not rebuilt) for Saman, Parsian, Pasargad and Mellat.
-// It listens on 127.0.0.1, reads the frames that 003 writes, and answers a sale with an approval that
+// It listens on 127.0.0.1, reads the frames that Valtetec.Kiosk.Payment.PcPos writes, and answers a sale with an approval that
 // carries the requested amount, a generated RRN and trace and its terminal id, or with the decline code
-// it was started with; inquiry, confirm/reverse and cancel are answered as 003 expects.
+// it was started with; inquiry, confirm/reverse and cancel are answered as Valtetec.Kiosk.Payment.PcPos expects.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;

@@ -1,4 +1,4 @@
-// Stand-in for Syncfusion.Maui.Toolkit (paid, not served): the bottom sheet with the members 011's BaseBottomSheet uses.
+// Stand-in for Syncfusion.Maui.Toolkit (paid, not served): the bottom sheet with the members Valtetec.Kiosk.Common.MAUI's BaseBottomSheet uses.
 // IsOpen and State follow each other; the sheet content is shown over the page content while open.
 namespace Syncfusion.Maui.Toolkit.BottomSheet;
 

@@ -14,7 +14,7 @@ namespace Valtetec.Kiosk.Tests.Application;
 
 /// <summary>
 /// The app's registrations on a fresh database file in a temp folder, initialised as the splash
-/// page does; the temp folder is handed in through IPathProvider, files are kept by 011's storage.
+/// page does; the temp folder is handed in through IPathProvider, files are kept by Valtetec.Kiosk.Common.MAUI's storage.
 /// </summary>
 public sealed class KioskHost : IAsyncDisposable
 {
@@ -71,7 +71,7 @@ public sealed class KioskHost : IAsyncDisposable
     }
 
     /// <summary>
-    /// Paths under the temp folder; the files themselves go through 011's LocalFileStorage.
+    /// Paths under the temp folder; the files themselves go through Valtetec.Kiosk.Common.MAUI's LocalFileStorage.
     /// </summary>
     public sealed class TempFolder(string folder) : IPathProvider
     {

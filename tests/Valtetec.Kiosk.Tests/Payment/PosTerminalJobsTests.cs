@@ -16,7 +16,7 @@ using Valtetec.Kiosk.Tests.Application;
 
 namespace Valtetec.Kiosk.Tests.Payment;
 
-/// <summary>Each job through IPosServiceManager, wired as 009 registers it, against the loopback terminal stand-in.</summary>
+/// <summary>Each job through IPosServiceManager, wired as Valtetec.Kiosk.Common.Payment.MAUI registers it, against the loopback terminal stand-in.</summary>
 public sealed class PosTerminalJobsTests : IDisposable
 {
     private readonly List<IDisposable> _started = [];

@@ -13,7 +13,7 @@ using Valtetec.Kiosk.Infrastructure;
 
 namespace Valtetec.Kiosk.Tests.PaymentApp;
 
-/// <summary>Issue 9's jobs, run in the app as the headless host runs it.</summary>
+/// <summary>The app's start and settings jobs, run in the app as the headless host runs it.</summary>
 [Collection("PaymentApp")]
 public sealed class PaymentAppStartTests(PaymentAppFixture app)
 {

@@ -22,7 +22,7 @@ using Valtetec.Kiosk.Tests.Print;
 
 namespace Valtetec.Kiosk.Tests.PaymentApp;
 
-/// <summary>Issue 10: a customer's visit in the app, with the terminal, printer and integration stand-ins.</summary>
+/// <summary>A customer's visit in the app, with the terminal, printer and integration stand-ins.</summary>
 [Collection("PaymentApp")]
 public sealed class PaymentAppVisitTests(PaymentAppFixture app) : IDisposable
 {

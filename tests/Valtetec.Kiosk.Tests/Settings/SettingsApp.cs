@@ -127,7 +127,7 @@ public sealed class SettingsApp : IAsyncDisposable
 }
 
 /// <summary>
-/// The dictionaries that the app's App.xaml merges from 011, then 006's.
+/// The dictionaries that the app's App.xaml merges from Valtetec.Kiosk.Common.MAUI, then Valtetec.Kiosk.Common.Settings.MAUI's.
 /// </summary>
 public sealed class SettingsTestApp : TestApp
 {
