@@ -1,30 +1,21 @@
-namespace Valtetec.Kiosk.Common.Contracts.Payment
+namespace Valtetec.Kiosk.Common.Contracts.Payment;
+
+/// <summary>
+/// Card-terminal providers start at 0 and smart-POS providers at 100; Fake at 250 is kept away from
+/// both ranges.
+/// </summary>
+public enum POSProviderTypes
 {
-    public enum POSProviderTypes
-    {
-        /// <summary>
-        /// None is 0 and is the default for an unset provider type.
-        /// </summary>
-        None,
-        QChangeV4,
-        Jarir_UL2107,
-        Aslan_UL802,
-        AhuraP30,
-        eAVA_S2P1,
-        Khazar,
-        Melli2018,
-        Mobina,
-        Jarir_UL2101,
-        Aliv1,
-        Pasargad,
-        CTBC_Bancomat_2014,
-        CTBC_Bancomat_2016,
-        Dey_C,
-        PEC5030,
-        Saderat1404,
-        /// <summary>
-        /// Inserting a member shifts the values of every member after it.
-        /// </summary>
-        ShahR
-    }
+    Saman = 0,
+    Mellat = 1,
+    Parsian = 2,
+    Pasargad = 3,
+
+    SepSmartPos = 100,
+    BehSmartPos = 101,
+
+    Fake = 250,
+
+    // Not 0: 0 (Saman) is what an unset stored setting means.
+    None = -1,
 }

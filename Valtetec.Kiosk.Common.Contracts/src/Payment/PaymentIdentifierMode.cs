@@ -1,12 +1,16 @@
 namespace Valtetec.Kiosk.Common.Contracts.Payment;
 
-public enum PaymentIdentifierMode
+/// <summary>
+/// None is zero, the value an unset field takes, and means no identifier is sent.
+/// </summary>
+public enum PaymentIdentifierMode : byte
 {
+    None = 0,
+
     /// <summary>
-    /// Barcode is 0 and is the default identifier mode.
+    /// Treasury transaction reference.
+    /// Length is usually 22.
+    /// Format: 4-digit Treasury code + 14-digit date + random/control part.
     /// </summary>
-    Barcode,
-    AccountNumber,
-    Shaba,
-    PreGeneratedId
+    TreasuryIdentifier = 1
 }

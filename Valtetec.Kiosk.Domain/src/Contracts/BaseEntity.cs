@@ -1,9 +1,10 @@
+using System;
+
 namespace Valtetec.Kiosk.Domain.Contracts;
 
 /// <summary>
-/// Id has a public setter and no constraint on TId.
+/// Fixes the identifier type to Guid for entities that use this shorter base.
 /// </summary>
-public abstract class BaseEntity<TId>
+public abstract class BaseEntity : BaseEntity<Guid>
 {
-    public TId Id { get; set; }
 }

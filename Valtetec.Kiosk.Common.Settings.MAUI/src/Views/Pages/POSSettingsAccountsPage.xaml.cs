@@ -232,7 +232,7 @@ public partial class POSSettingsAccountsPage : TabItem
 
     private object LoadAmountTemplate() => new AllocationByAmountTemplate().LoadDataTemplate();
 
-    private object LoadPercentageTemplate() => new bj().LoadDataTemplate();
+    private object LoadPercentageTemplate() => new AllocationByPercentageTemplate().LoadDataTemplate();
 
     private object LoadBaseAccountItemTemplate() => new AccountItemTemplate(this).LoadDataTemplate();
 

@@ -1,20 +1,24 @@
-using Microsoft.Maui.Controls;
+using Valtetec.Kiosk.Common.Contracts.Payment;
 using Valtetec.Kiosk.Common.MAUI.Controls;
 using Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
-using CTTabItem = Valtetec.Kiosk.Common.MAUI.Controls.TabItem;
+
 
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
 
-public partial class POSSettingsAccountsPage : CTTabItem
+[XamlCompilation(Microsoft.Maui.Controls.Xaml.XamlCompilationOptions.Compile)]
+public partial class POSSettingsGeneralPage : TabItem
 {
     /// <summary>
-    /// Accounts tab page; the form is supplied by the caller and becomes the binding source.
+    /// The view model is injected rather than created here, so each page uses whatever instance the
+    /// caller supplies.
     /// </summary>
-    public POSSettingsAccountsPage(POSSettingsAccountsForm vm)
+    public POSSettingsGeneralPage(POSSettingsGeneralForm vm)
     {
-        // Set before InitializeComponent so XAML bindings resolve against the form as they are
-        // created.
-        BindingContext = vm;
         InitializeComponent();
+        // Set after InitializeComponent so the compiled bindings already exist and resolve against
+        // this form.
+        BindingContext = vm;
+
+
     }
 }

@@ -10,7 +10,7 @@ using Entry = Microsoft.Maui.Controls.Entry;
 namespace Valtetec.Kiosk.Common.Settings.MAUI.Views.Pages;
 
 public partial class POSSettingsAccountsPage : TabItem {
-    private sealed partial class bj {
+    private sealed partial class AllocationByPercentageTemplate {
         /// <summary>
         /// Builds one allocation row: an IBAN entry with an "IR" badge in the wide column and a
         /// two-digit percentage entry with a "%" badge in the auto-sized column, both bound two-way
