@@ -45,7 +45,7 @@ public partial class ContinueSessionBottomSheetViewModel(IApplicationSettingsSto
             // Zero or negative falls back to 6 seconds, which also avoids division by zero in
             // Progress.
             if (value <= 0)
-                value = 6;
+                value = DefaultDurationSeconds;
 
             // Unchanged value leaves RemainingSeconds and Progress alone, so a running countdown
             // is not reset.

@@ -134,7 +134,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
             POSResponse response = PasargadResponseParser.ParseResponseFrame(responseBytes);
             ApplyProviderMessages(response);
 
-            if (response.ResponseCode == 0)
+            if (response.ResponseCode == PasargadResponseCodes.Success)
             {
                 // In two-stage mode an approved sale is not final; its details are kept so
                 // FinalizePaymentAsync can confirm or reverse it, and the caller must do one or
@@ -305,7 +305,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
             POSResponse response = PasargadResponseParser.ParseInquiryResponseFrame(responseBytes);
             ApplyProviderMessages(response);
 
-            if (response.ResponseCode == 0)
+            if (response.ResponseCode == PasargadResponseCodes.Success)
             {
                 PublishStage(PosOperationStage.Completed, "Pasargad inquiry completed successfully.");
 
@@ -678,7 +678,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 await connection.WriteAsync(requestBytes, cancellationToken).ConfigureAwait(false);
 
                 byte[] lengthBytes = await connection.ReadExactAsync(
-                    4,
+                    PasargadFrameConstants.LengthPrefixSize,
                     cancellationToken).ConfigureAwait(false);
 
                 // The length prefix is read big-endian; reading it in host order would give a
@@ -687,7 +687,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
 
                 // Rejects zero, negative and oversized lengths (over 1 MiB) before allocating, so
                 // a corrupt prefix cannot trigger a huge read or a negative buffer size.
-                if (jsonLength <= 0 || jsonLength > 1024 * 1024)
+                if (jsonLength <= 0 || jsonLength > PasargadFrameConstants.MaxJsonPayloadBytes)
                 {
                     throw new PasargadProtocolException(
                         PasargadProtocolFailure.InvalidLength,
@@ -697,7 +697,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
                 // After the 4-byte length prefix the frame carries 12 header bytes, the JSON body
                 // and 20 trailing bytes; for a 300-byte JSON body this reads 332 more bytes,
                 // giving a 336-byte frame.
-                int remainingLength = 12 + jsonLength + 20;
+                int remainingLength = PasargadFrameConstants.ProtocolHeaderSize + jsonLength + PasargadFrameConstants.MacSize;
 
                 byte[] remainingBytes = await connection.ReadExactAsync(
                     remainingLength,
@@ -763,7 +763,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
 
             // A user-cancelled reply also counts as success, since the previous operation ended
             // either way.
-            return response.ResponseCode == 0 || PasargadErrorTranslator.IsUserCancelled(response.ResponseCode);
+            return response.ResponseCode == PasargadResponseCodes.Success || PasargadErrorTranslator.IsUserCancelled(response.ResponseCode);
         }
         catch (Exception ex)
         {
@@ -917,7 +917,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
             PasargadProtocolFailure.InvalidMac => 501,
             PasargadProtocolFailure.BufferNotValid or
             PasargadProtocolFailure.InvalidMessageStructure or
-            PasargadProtocolFailure.InvalidJson => -2,
+            PasargadProtocolFailure.InvalidJson => PasargadResponseCodes.InvalidRequestData,
             _ => 1000
         };
 
@@ -983,7 +983,7 @@ public sealed class PasargadService : IPosService, IDisposable, IPosOperationSta
     /// </summary>
     private static bool IsSuccessfulTwoStageCompletionResponse(POSResponse response, bool isSuccess)
     {
-        if (response.ResponseCode == 0)
+        if (response.ResponseCode == PasargadResponseCodes.Success)
         {
             return true;
         }

@@ -103,14 +103,14 @@ public sealed record PasargadFrame(
             // The length prefix counts only the JSON. It excludes the header and the MAC, and
             // ParseResponseFrame relies on this when it rebuilds the expected size.
             BinaryPrimitives.WriteInt32BigEndian(
-                frameWithoutMac.AsSpan(0, 4),
+                frameWithoutMac.AsSpan(0, PasargadFrameConstants.LengthPrefixSize),
                 jsonBytes.Length);
 
             PasargadFrameConstants.RequestHeader.CopyTo(
-                frameWithoutMac.AsSpan(4, 12));
+                frameWithoutMac.AsSpan(PasargadFrameConstants.LengthPrefixSize, PasargadFrameConstants.ProtocolHeaderSize));
 
             jsonBytes.CopyTo(
-                frameWithoutMac.AsSpan(16));
+                frameWithoutMac.AsSpan(PasargadFrameConstants.FullHeaderSize));
 
             // The MAC covers the length prefix and the header as well as the JSON, so every byte
             // ahead of it must be written first.
@@ -130,7 +130,7 @@ public sealed record PasargadFrame(
         catch (PasargadProtocolException)
         {
             // Protocol exceptions pass through unchanged, so their specific Failure code is not
-            // replaced by RequestBuildFailed.
+            // replaced by PacketBuildFailed.
             throw;
         }
         catch (Exception ex)

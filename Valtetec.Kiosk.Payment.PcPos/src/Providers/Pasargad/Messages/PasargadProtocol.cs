@@ -73,7 +73,7 @@ public static class PasargadProtocol
                 return BuildRequestFrame(
                     CreateRequestNumber(),
                     amount: 0,
-                    transType: "110",
+                    transType: PasargadTransactionTypes.InquiryByTraceRequest,
                     additional: $"sequence_number={request.TraceNumber.Trim()};");
             }
 
@@ -87,7 +87,7 @@ public static class PasargadProtocol
             return BuildRequestFrame(
                 CreateRequestNumber(),
                 amount: 0,
-                transType: "112",
+                transType: PasargadTransactionTypes.InquiryByRrnRequest,
                 additional: $"rrn={request.RefNumberOrRRN.Trim()};");
         }
         catch (PasargadProtocolException)
@@ -124,7 +124,7 @@ public static class PasargadProtocol
                 "Pasargad two-stage confirm/reverse requires sequence_number.");
         }
 
-        string transType = confirm ? "214" : "216";
+        string transType = confirm ? PasargadTransactionTypes.TwoStageConfirmRequest : PasargadTransactionTypes.TwoStageCorrectionRequest;
 
         return BuildRequestFrame(
             CreateRequestNumber(requestNumber),
@@ -138,7 +138,7 @@ public static class PasargadProtocol
         return BuildRequestFrame(
             CreateRequestNumber(requestNumber),
             amount: 0,
-            transType: "400",
+            transType: PasargadTransactionTypes.CancelPreviousRequest,
             additional: string.Empty);
     }
 
@@ -197,16 +197,16 @@ public static class PasargadProtocol
     {
         if (config.IdentifierMode == PaymentIdentifierMode.TreasuryIdentifier)
         {
-            return "202";
+            return PasargadTransactionTypes.IdentifierPurchaseRequest;
         }
 
         return config.AccountRoutingMode switch
         {
             AccountRoutingMode.SingleAccount =>
-                "200",
+                PasargadTransactionTypes.PurchaseRequest,
 
             AccountRoutingMode.MultiAccountByIban =>
-                "204",
+                PasargadTransactionTypes.SplitPurchaseRequest,
 
             _ =>
                 throw new PasargadProtocolException(
@@ -233,7 +233,7 @@ public static class PasargadProtocol
                 "Pasargad v2 two-stage split/multi-account purchase is not documented.");
         }
 
-        return "212";
+        return PasargadTransactionTypes.TwoStagePurchaseRequest;
     }
 
     private static string BuildSaleAdditional(
