@@ -78,12 +78,12 @@ namespace Valtetec.Kiosk.Common.MAUI.Controls
         private static void OnIsOpenChanged(BindableObject bindable, object oldValue, object newValue)
         {
             // Only opening does work; closing leaves the offset to Close or the drag handler.
-            if (bindable is not BottomSheet b || newValue is not bool isOpen || !isOpen)
+            if (bindable is not BottomSheet sheet || newValue is not bool isOpen || !isOpen)
                 return;
 
-            b.UpdateHeightBounds();
-            if (b._sheetPanel is not null)
-                b._sheetPanel.TranslationY = 0;
+            sheet.UpdateHeightBounds();
+            if (sheet._sheetPanel is not null)
+                sheet._sheetPanel.TranslationY = 0;
         }
 
         private void UpdateHeightBounds()

@@ -558,7 +558,7 @@ public class KioskKeyboardView : ContentView
         return CreateKeyBase(action, label);
     }
 
-    private TouchableView CreateKeyBase(Action action, View Content)
+    private TouchableView CreateKeyBase(Action action, View content)
     {
         var border = new Border
         {
@@ -566,7 +566,7 @@ public class KioskKeyboardView : ContentView
             HeightRequest = KeyHeight,
             StrokeThickness = 0,
             Padding = new Thickness(8),
-            Content = Content,
+            Content = content,
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
             {
                 CornerRadius = new CornerRadius(KeyCornerRadius),

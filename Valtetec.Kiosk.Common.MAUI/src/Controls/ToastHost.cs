@@ -174,7 +174,7 @@ public class ToastHost : ContentView
             await indicator.AnimateToZeroAsync(options.Duration);
         };
 
-        var verticalStackLayout = new Grid
+        var toastLayout = new Grid
         {
             RowDefinitions =
             [
@@ -182,8 +182,8 @@ public class ToastHost : ContentView
                 new() { Height = new GridLength(7) }
             ]
         };
-        verticalStackLayout.Add(content, 0, 0);
-        verticalStackLayout.Add(indicator, 0, 1);
+        toastLayout.Add(content, 0, 0);
+        toastLayout.Add(indicator, 0, 1);
 
         return new Border
         {
@@ -191,7 +191,7 @@ public class ToastHost : ContentView
             StrokeThickness = 0,
             Padding = 0,
             HorizontalOptions = LayoutOptions.Fill,
-            Content = verticalStackLayout,
+            Content = toastLayout,
             Shadow = new Shadow
             {
                 Brush = Brush.Black,

@@ -10,14 +10,14 @@ public class LogLevelToColorConverter : IValueConverter
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        LogLevel l;
+        LogLevel level;
         if (value is LogLevel)
-             l = (LogLevel)value;
+             level = (LogLevel)value;
         else
             return Colors.Transparent;
 
         // Map log levels to colors
-        return l switch
+        return level switch
         {
             LogLevel.Warning => IsBackground ? Color.FromArgb("#FFF1C1") : Color.FromArgb("#B48A00"),
             LogLevel.Error => IsBackground ? Color.FromArgb("#F6D9D9") : Color.FromArgb("#C50F13"),

@@ -15,7 +15,7 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.ViewModels;
 /// </summary>
 public partial class AppearanceSettingsForm : BaseFormViewModel<AppearanceSettingsPage>
 {
-    private readonly INavigationService act;
+    private readonly INavigationService _navigation;
     /// <summary>
     /// نام غرفه
     /// </summary>
@@ -40,7 +40,7 @@ public partial class AppearanceSettingsForm : BaseFormViewModel<AppearanceSettin
     /// </summary>
     public AppearanceSettingsForm(INavigationService navigation)
     {
-        act = navigation;
+        _navigation = navigation;
     }
 
 
@@ -67,6 +67,6 @@ public partial class AppearanceSettingsForm : BaseFormViewModel<AppearanceSettin
         if (!IsValid) return;
         await Mediator.Send(new SetAppearanceSettingsCommand.SetAppearanceSettingsCommand(KioskName, StartPageMode == StartPageMode.StartPageDefaultOn,PrintReceiptMode));
         // Goes back only after the save has completed.
-        await act.BackAsync();
+        await _navigation.BackAsync();
     }
 }

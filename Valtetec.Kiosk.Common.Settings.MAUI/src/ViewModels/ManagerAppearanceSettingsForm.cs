@@ -89,30 +89,30 @@ public partial class ManagerAppearanceSettingsForm : BaseFormViewModel<ManagerAp
 
     protected override async Task OnLoadedAsync()
     {
-        var query = await Mediator.Send(new GetManagerSettingsQuery());
+        var response = await Mediator.Send(new GetManagerSettingsQuery());
 
-        HasStartPage = query.StartPage ? HasStatus.Has : HasStatus.HasNot;
-        TemplateColor = query.TemplateColor;
+        HasStartPage = response.StartPage ? HasStatus.Has : HasStatus.HasNot;
+        TemplateColor = response.TemplateColor;
         
         // A stored path is wrapped as a FileResult and the flag is set to Has. The saved
         // image then counts as present, and the dependent rule passes without a new pick.
-        if (!string.IsNullOrEmpty(query.BackgroundImage))
+        if (!string.IsNullOrEmpty(response.BackgroundImage))
         {
-            BackgroundImage = new FileResult(query.BackgroundImage);
+            BackgroundImage = new FileResult(response.BackgroundImage);
             HasBackgroundImage = HasStatus.Has;
         }
         
-        if (!string.IsNullOrEmpty(query.ScreenSaverImage))
+        if (!string.IsNullOrEmpty(response.ScreenSaverImage))
         {
-            ScreenSaverImage = new FileResult(query.ScreenSaverImage);
+            ScreenSaverImage = new FileResult(response.ScreenSaverImage);
             HasScreenSaverImage = HasStatus.Has;
         }
         
         // The early return only skips the start-page image, so this block must stay last.
-        if (string.IsNullOrEmpty(query.StartPageImage))
+        if (string.IsNullOrEmpty(response.StartPageImage))
             return;
 
-        StartPageImage = new FileResult(query.StartPageImage);
+        StartPageImage = new FileResult(response.StartPageImage);
         HasStartPageImage = HasStatus.Has;
     }
 

@@ -64,13 +64,13 @@ public partial class ManagerGeneralSettingsForm : BaseFormViewModel<ManagerGener
     protected override async Task OnLoadedAsync()
     {
         // Both forms read the same settings query and each copies only its own fields.
-        var query = await Mediator.Send(new GetManagerSettingsQuery());
+        var response = await Mediator.Send(new GetManagerSettingsQuery());
         
-        SyncTime = query.SyncTime;
-        PriceUnit = query.PriceUnit;
-        KioskName = query.KioskName;
-        LanguageType = query.Language;
-        CashPayment = query.CashPayment;
+        SyncTime = response.SyncTime;
+        PriceUnit = response.PriceUnit;
+        KioskName = response.KioskName;
+        LanguageType = response.Language;
+        CashPayment = response.CashPayment;
     }
 
     #endregion

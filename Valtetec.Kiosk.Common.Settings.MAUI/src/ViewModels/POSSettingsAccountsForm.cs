@@ -83,7 +83,7 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.ViewModels
 			// Each field is copied from the stored settings except MultiAccountType and
 			// DynamicApportionType, which come from this form. A new POSConfigurations field that
 			// is not listed here would be saved with its default.
-			var oldPosConfiguration = new POSConfigurations()
+			var newPosConfiguration = new POSConfigurations()
 		    {
 				IP = receivedPosConfiguration.IP,
 				Port = receivedPosConfiguration.Port,
@@ -113,7 +113,7 @@ namespace Valtetec.Kiosk.Common.Settings.MAUI.ViewModels
 			    
             };
 
-            await Mediator.Send(new SetPOSSettingsCommand(oldPosConfiguration));
+            await Mediator.Send(new SetPOSSettingsCommand(newPosConfiguration));
 			await _toastService.ShowSuccess("تنظیمات حساب کارتخوان ذخیره شد");
             // The page is left only after the save and the toast have finished.
             await _navigationService.BackAsync();

@@ -546,19 +546,19 @@ public sealed class SkiaReceiptRenderer : IReceiptRenderer
 
         var fontSize = 21;
 
-        using var headerPaint = CreateTextPaint(
+        using var rowPaint = CreateTextPaint(
             typeface,
             fontSize,
             isBold: false);
 
-        using var rowPaint = CreateTextPaint(
+        using var headerPaint = CreateTextPaint(
             typeface,
             22,
             isBold: true);
-        using var paintFont = CreateTextFont(
+        using var rowFont = CreateTextFont(
             typeface,
             fontSize);
-        using var rowFont = CreateTextFont(
+        using var headerFont = CreateTextFont(
             typeface,
             22);
 
@@ -570,7 +570,7 @@ public sealed class SkiaReceiptRenderer : IReceiptRenderer
         }
 
         var columnWidth = contentWidth / columnCount;
-        var lineHeight = GetLineHeight(headerPaint);
+        var lineHeight = GetLineHeight(rowPaint);
 
         var currentY = y;
 
@@ -579,7 +579,7 @@ public sealed class SkiaReceiptRenderer : IReceiptRenderer
             DrawTableRow(
                 canvas,
                 NormalizeCells(headers, columnCount),
-                rowPaint,
+                headerPaint,
                 paperWidth,
                 columnWidth,
                 currentY + lineHeight,
@@ -602,7 +602,7 @@ public sealed class SkiaReceiptRenderer : IReceiptRenderer
             DrawTableRow(
                 canvas,
                 NormalizeCells(row, columnCount),
-                headerPaint,
+                rowPaint,
                 paperWidth,
                 columnWidth,
                 currentY + lineHeight,

@@ -453,8 +453,8 @@ public sealed class RalvivelIntegrationService : IIntegrationService
       }
 
       var ralvivelId = TryGetString(item, "_id");
-      var serial = TryGetString(item, "id");
-      if (string.IsNullOrWhiteSpace(ralvivelId) && string.IsNullOrWhiteSpace(serial))
+      var itemId = TryGetString(item, "id");
+      if (string.IsNullOrWhiteSpace(ralvivelId) && string.IsNullOrWhiteSpace(itemId))
       {
         errorMessage = "اطلاعات نسخه یافت نشد";
         return false;
@@ -492,7 +492,7 @@ public sealed class RalvivelIntegrationService : IIntegrationService
 
       order = new OrderDto
       {
-        OrderId = string.IsNullOrWhiteSpace(serial) ? ralvivelId ?? string.Empty : serial,
+        OrderId = string.IsNullOrWhiteSpace(itemId) ? ralvivelId ?? string.Empty : itemId,
         Barcode = barcode,
         TotalPrice = payablePrice > 0 ? payablePrice : payableAmount,
         PayableAmount = payableAmount

@@ -23,8 +23,8 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat.Internals
 
             for (int i = 0; i < data.Length; i++)
             {
-                byte tmp = (byte)((crc ^ data[i]) & 0xFF);
-                crc = (ushort)(CrcTable[tmp] ^ (crc >> 8));
+                byte tableIndex = (byte)((crc ^ data[i]) & 0xFF);
+                crc = (ushort)(CrcTable[tableIndex] ^ (crc >> 8));
             }
 
             // "X4" keeps leading zeros, so the checksum is always exactly two bytes, for example

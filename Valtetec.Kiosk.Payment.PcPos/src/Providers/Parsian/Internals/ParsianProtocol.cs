@@ -220,7 +220,7 @@ internal static class ParsianProtocol
     private static byte[] BuildPacket(IReadOnlyList<KeyValuePair<string, string>> tags)
     {
         var tagPayload = BuildTagPayload(tags);
-        // For payload "PR006000000", 11 characters, this gives "RQ011PR006000000", and line 331
+        // For payload "PR006000000", 11 characters, this gives "RQ011PR006000000", and the next statement
         // prefixes "0016".
         var packetWithoutOuterLength = TagRequest + tagPayload.Length.ToString("000", CultureInfo.InvariantCulture) + tagPayload;
         // Lengths are counted in characters before encoding; Windows-1256 is single-byte, so they

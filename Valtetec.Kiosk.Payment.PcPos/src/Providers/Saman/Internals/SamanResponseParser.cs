@@ -490,7 +490,7 @@ internal static class SamanResponseParser
                 SamanProtocolFailure.ResponseParseFailed,
                 "Saman response bitmap must be exactly 8 bytes.");
 
-        var response = new List<int>();
+        var fields = new List<int>();
         var bitText = new StringBuilder();
 
         foreach (var c in bitmapHex)
@@ -519,10 +519,10 @@ internal static class SamanResponseParser
         for (var i = 0; i < bits.Length; i++)
         {
             if (bits[i] == '1')
-                response.Add(i + 1);
+                fields.Add(i + 1);
         }
 
-        return response;
+        return fields;
     }
 
     private static string ReadRequired(
