@@ -1171,7 +1171,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
         // and the field is still cleared.
         try
         {
-            (_activePosService as IDisposable)?.Dispose();
+            _activePosService?.Dispose();
         }
         catch
         {
@@ -1196,7 +1196,7 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
         // creating the replacement still goes ahead.
         try
         {
-            (_activePosService as IDisposable)?.Dispose();
+            _activePosService?.Dispose();
         }
         catch (Exception ex)
         {

@@ -95,7 +95,7 @@ public sealed class HeadlessPlatform : SynchronizationContext, IDispatcher, IDis
         platformApp.Application = app;
         Microsoft.Maui.Controls.Application.Current = app;
         app.Handler = new AppHandler(context);
-        var window = (IWindow)((IApplication)app).CreateWindow(new ActivationState(context));
+        var window = ((IApplication)app).CreateWindow(new ActivationState(context));
         window.Created();
         window.Activated();
         return app;

@@ -43,7 +43,7 @@ public sealed class Screen(HeadlessPlatform platform)
             yield break;
         foreach (var sheet in OpenSheets(page))
             yield return sheet;
-        if (((BindableObject)page).BindingContext is { } vm)
+        if (page.BindingContext is { } vm)
             yield return vm;
         foreach (var part in Parts(page))
             yield return part;
@@ -71,7 +71,7 @@ public sealed class Screen(HeadlessPlatform platform)
     /// <summary>Parts of the page with view models of their own (the shown tab's form).</summary>
     private static IEnumerable<object> Parts(Page page) =>
         Shown(page).Select(e => e.BindingContext)
-            .Where(c => c is Valtetec.Kiosk.Common.MAUI.ViewModels.IBaseViewModel && c != ((BindableObject)page).BindingContext
+            .Where(c => c is Valtetec.Kiosk.Common.MAUI.ViewModels.IBaseViewModel && c != page.BindingContext
                 && c.GetType().GetProperty("IsOpen") is null)
             .Distinct()!;
 
@@ -85,7 +85,7 @@ public sealed class Screen(HeadlessPlatform platform)
         return shown.Where(e => e.GetType().GetProperty("IsOpen")?.GetValue(e) is true)
             .SelectMany(sheet => sheet.GetVisualTreeDescendants().OfType<Element>().Where(shown.Contains))
             .Select(e => e.BindingContext)
-            .Where(c => c is not null && c != ((BindableObject)page).BindingContext)
+            .Where(c => c is not null && c != page.BindingContext)
             .Distinct()!;
     }
 
@@ -96,7 +96,7 @@ public sealed class Screen(HeadlessPlatform platform)
             return "page: (none)";
         var stack = page.Navigation.NavigationStack.Select(p => p.GetType().Name);
         text.AppendLine($"page: {page.GetType().Name}  [{string.Join(" > ", stack)}]");
-        Describe(text, ((BindableObject)page).BindingContext, "  ");
+        Describe(text, page.BindingContext, "  ");
         foreach (var part in Parts(page))
         {
             text.AppendLine($"part: {part.GetType().Name}");

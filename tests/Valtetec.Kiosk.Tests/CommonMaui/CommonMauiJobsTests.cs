@@ -32,11 +32,11 @@ public sealed class CommonMauiJobsTests(MauiAppFixture host)
         {
             await navigation.ResetAsync<HomeViewModel>();
             var home = (HomePage)Navigation.NavigationStack.Single();
-            Assert.Equal(1, ((HomeViewModel)home.BindingContext).Loads);
+            Assert.Equal(1, home.BindingContext.Loads);
 
             await navigation.GoToAsync<ArgsViewModel, string>("order-7");
             var args = Assert.IsType<ArgsPage>(Navigation.NavigationStack[^1]);
-            Assert.Equal("order-7", ((ArgsViewModel)args.BindingContext).Args);
+            Assert.Equal("order-7", args.BindingContext.Args);
 
             await navigation.ReplaceAsync<HomeViewModel>();
             Assert.Equal([typeof(HomePage), typeof(HomePage)], Navigation.NavigationStack.Select(p => p.GetType()));
@@ -75,12 +75,12 @@ public sealed class CommonMauiJobsTests(MauiAppFixture host)
     public async Task Toast_is_shown_in_the_page_toast_host()
     {
         await ResetToAsync<HomeViewModel>();
-        var host0 = await host.Platform.RunAsync(async () => (await TopAsync()).GetVisualTreeDescendants().OfType<ToastHost>().Single());
+        var toastHost = await host.Platform.RunAsync(async () => (await TopAsync()).GetVisualTreeDescendants().OfType<ToastHost>().Single());
         var shown = host.Get<IToastService>().ShowSuccess("ذخیره شد", new ToastOptions { Duration = TimeSpan.FromMilliseconds(100) });
 
-        Assert.True(await host.WaitAsync(() => host0.GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.Label>().Any(l => l.Text == "ذخیره شد")));
+        Assert.True(await host.WaitAsync(() => toastHost.GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.Label>().Any(l => l.Text == "ذخیره شد")));
         await shown.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.False(await host.Platform.RunAsync(() => host0.GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.Label>().Any()));
+        Assert.False(await host.Platform.RunAsync(() => toastHost.GetVisualTreeDescendants().OfType<Microsoft.Maui.Controls.Label>().Any()));
     }
 
     [Fact]

@@ -50,7 +50,7 @@ public sealed class PaymentAppFixture : IAsyncLifetime
         return await Platform.RunAsync(() => Screen.CurrentPage?.GetType().Name);
     }
 
-    public Task<T> ViewModelAsync<T>() => Platform.RunAsync(() => (T)((BindableObject)Screen.CurrentPage!).BindingContext);
+    public Task<T> ViewModelAsync<T>() => Platform.RunAsync(() => (T)Screen.CurrentPage!.BindingContext);
 
     public async Task SetStartPageAsync(bool landing)
     {

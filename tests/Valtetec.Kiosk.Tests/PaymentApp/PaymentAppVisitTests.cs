@@ -96,7 +96,7 @@ public sealed class PaymentAppVisitTests(PaymentAppFixture app) : IDisposable
     /// <summary>The page's inactivity time runs out (its own timer, fired at once).</summary>
     private Task TimeOutAsync() => app.Platform.RunAsync(async () =>
     {
-        var vm = ((BindableObject)PaymentHost.Screen.CurrentPage!).BindingContext;
+        var vm = PaymentHost.Screen.CurrentPage!.BindingContext;
         var timed = vm.GetType();
         while (!(timed.IsGenericType && timed.GetGenericTypeDefinition() == typeof(TimedBaseViewModel<>)))
             timed = timed.BaseType!;

@@ -205,10 +205,9 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat
             if (responseBytes.Count == 0)
                 return CreateErrorResponse(100); // Timeout
 
-            var resultBytes = responseBytes.ToArray();
             // The parser receives the raw bytes as uppercase hex without separators, for example
             // bytes 0x0A 0xB5 become "0AB5".
-            string hexResponse = BitConverter.ToString(resultBytes).Replace("-", "");
+            string hexResponse = BitConverter.ToString(responseBytes.ToArray()).Replace("-", "");
 
             // پارس کردن پاسخ
             var response = MellatResponseParser.ParseResponse(hexResponse);
