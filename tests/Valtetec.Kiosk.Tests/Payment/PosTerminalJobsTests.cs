@@ -146,7 +146,8 @@ public sealed class PosTerminalJobsTests : IDisposable
     {
         var (manager, terminal) = await StartAsync(type, cardDelayMs: 20000);
         var waiting = new TaskCompletionSource();
-        manager.OperationStageChanged += (_, e) => { if (e.Stage == PosOperationStage.WaitingForCard) waiting.TrySetResult(); };
+        var stages = new List<PosOperationStage>();
+        manager.OperationStageChanged += (_, e) => { lock (stages) stages.Add(e.Stage); if (e.Stage == PosOperationStage.WaitingForCard) waiting.TrySetResult(); };
 
         var sale = manager.DoPaymentAsync(Sale());
         Assert.True(await terminal.CardWaits.WaitAsync(5000));
@@ -157,6 +158,8 @@ public sealed class PosTerminalJobsTests : IDisposable
 
         Assert.NotEqual(0, response.ResponseCode);
         await Eventually(() => Saw(terminal, terminalSees));
+        // The cancelled wait is a cancellation, not a lost answer that needs an inquiry.
+        lock (stages) Assert.DoesNotContain(PosOperationStage.Uncertain, stages);
     }
 
     [Theory]
