@@ -89,13 +89,11 @@ public sealed class PosServiceManager : IPosServiceManager, IDisposable
 
         try
         {
-            // The new config is stored before the old provider is disconnected, so the disconnect
-            // and the replacement both log against the new settings.
-            CurrentConfig = newConfig;
             // If this disconnect throws, the exception leaves the method and no new provider is
-            // created. The old instance stays active, and it now sits beside the new
-            // CurrentConfig.
+            // created. The old instance stays active beside the old CurrentConfig, so the next
+            // update with these settings tries again.
             await DisconnectCoreAsync().ConfigureAwait(false);
+            CurrentConfig = newConfig;
             CreateServiceInstance();
 
             _logger.LogInformation(
