@@ -129,6 +129,15 @@ public sealed class PosTerminalJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task Mellat_finalize_the_terminal_answers_with_an_error_fails()
+    {
+        var (manager, _) = await StartAsync(POSProviderTypes.Mellat, decline: "51", twoStep: true);
+        var sale = await manager.DoPaymentAsync(Sale());
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.FinalizePaymentAsync(sale.RefNumberOrRRN!, true));
+    }
+
+    [Fact]
     public async Task Parsian_sale_is_reversed()
     {
         var (manager, terminal) = await StartAsync(POSProviderTypes.Parsian);

@@ -116,22 +116,21 @@ namespace Valtetec.Kiosk.Payment.PcPos.Providers.Mellat
         public async Task FinalizePaymentAsync(string referenceNumber, bool isSuccess, CancellationToken cancellationToken)
         {
             if (_client == null || !_client.Connected || _stream == null)
-                return;
+                throw new InvalidOperationException("Mellat finalize failed. No connection.");
 
-            try
-            {
-                // Empty reference: use the last RRN, or send the command with no RRN tag if none
-                // is stored.
-                string rrn = string.IsNullOrEmpty(referenceNumber) ? _lastRrn ?? "" : referenceNumber;
+            // Empty reference: use the last RRN, or send the command with no RRN tag if none
+            // is stored.
+            string rrn = string.IsNullOrEmpty(referenceNumber) ? _lastRrn ?? "" : referenceNumber;
 
-                // استفاده از پروتکل برای ساخت دستور تایید/لغو
-                byte[] cmd = MellatProtocol.BuildFinalizeRequest(rrn, isSuccess);
+            // استفاده از پروتکل برای ساخت دستور تایید/لغو
+            byte[] cmd = MellatProtocol.BuildFinalizeRequest(rrn, isSuccess);
 
-                // Uses a fixed 10-second wait. The reply is read so it does not stay in the
-                // stream, but it is discarded, and any failure is swallowed.
-                await ExecuteTransactionAsync(cmd, 10, cancellationToken);
-            }
-            catch { /* ignore finalize errors */ }
+            // Uses a fixed 10-second wait. A failed send throws, and a reply other than success
+            // (a timeout included) is thrown, so the caller knows the payment is not settled.
+            var response = await ExecuteTransactionAsync(cmd, 10, cancellationToken);
+            if (response.ResponseCode != SharedMetadata.ResponseCodes.Success)
+                throw new InvalidOperationException(
+                    $"Mellat finalize failed. Code={response.ResponseCode}, Message={response.ResponseEnglish}");
         }
 
         public async Task<POSResponse> InquiryAsync(InquiryRequest request, CancellationToken cancellationToken)
